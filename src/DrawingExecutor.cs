@@ -4,7 +4,6 @@ using System.Windows.Forms;
 using SolidWorks.Interop.sldworks;
 using SolidWorks.Interop.swconst;
 using DrariLia.Models;
-using DrariLia.Utils;
 
 namespace DrariLia.Core
 {

@@ -471,7 +471,7 @@ namespace DrariLia
                     {
                         Logger.Log("Running AI quality review (up to 6 passes)...", LogLevel.Progress);
                         totalCorrections = await _drawingExecutor.RunReviewLoopAsync(
-                            drawingPlan, _cloudService, maxIterations: 6, model: modelData);
+                            drawingPlan, 6, _cloudService, modelData);
 
                         // Record the review score against the cached plan entry.
                         double reviewScore = _drawingExecutor.LastReviewScore;

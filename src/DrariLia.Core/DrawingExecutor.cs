@@ -224,9 +224,9 @@ namespace DrariLia.Core
                                     plan, snapshot, viewPair.Value, pass,
                                     prevReviewScore > 0 ? prevReviewScore : (double?)null,
                                     lastResults,
-                                    focus: "full",
-                                    panelFilter: viewPair.Key,
-                                    visualFocus: "dimensions"));
+                                    reviewType: "full",
+                                    viewName: viewPair.Key,
+                                    focus: "dimensions"));
                             }
 
                             for (int viewIndex = 0; viewIndex < reviewTasks.Count; viewIndex++)
@@ -252,9 +252,9 @@ namespace DrariLia.Core
                                         plan, snapshot, viewsToReview[viewIndex].Value, pass,
                                         prevReviewScore > 0 ? prevReviewScore : (double?)null,
                                         lastResults,
-                                        focus: "full",
-                                        panelFilter: viewsToReview[viewIndex].Key,
-                                        visualFocus: "dimensions");
+                                        reviewType: "full",
+                                        viewName: viewsToReview[viewIndex].Key,
+                                        focus: "dimensions");
                                 }
                                 catch (Exception viewEx)
                                 {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using DrariLia.Copilot.Execution;
 using DrariLia.Core;
 using SolidWorks.Interop.swconst;
 using SolidWorks.Interop.sldworks;
@@ -478,7 +477,7 @@ namespace DrariLia.Copilot
                 else
                 {
                     string ext = DocTypeName(model) == "assembly" ? ".SLDASM" : ".SLDPRT";
-                    saved = DrariLia.Copilot.Execution.AssemblyExecutor.SaveDocument(model,
+                    saved = AssemblyExecutor.SaveDocument(model,
                         args.Has("folder") ? args.GetString("folder") : null,
                         args.Has("name") ? args.GetString("name") : (SafeTitle(model) ?? "part"), ext);
                 }

@@ -35,13 +35,13 @@ namespace DrariLia.Copilot
             _statusProvider = provider;
         }
 
-        /// <param name="exclusive">
+        /// <param name="timeoutGate">
         /// True when at most one such command may be in flight at a time; a second call is refused
         /// with a "busy" error instead of queuing up.
         /// </param>
         /// <param name="description">One-line human description, stored with the registration.</param>
         public void Register(string name, Func<BridgeRequest, object> handler,
-            bool requiresCadThread = true, bool exclusive = false, string description = null)
+            bool mutates = true, bool timeoutGate = false, string description = null)
         {
             if (string.IsNullOrWhiteSpace(name))
                 throw new ArgumentNullException(nameof(name));
@@ -51,8 +51,8 @@ namespace DrariLia.Copilot
             {
                 Name = name,
                 Handler = handler,
-                RequiresCadThread = requiresCadThread,
-                Exclusive = exclusive,
+                RequiresCadThread = mutates,
+                Exclusive = timeoutGate,
                 Description = description ?? ""
             };
         }

@@ -226,4 +226,187 @@ namespace DrariLia.Models
         [JsonProperty("confidence")]
         public double Confidence { get; set; }
     }
+
+    public class DrawingPlan
+    {
+        [JsonProperty("plan_id")]
+        public string PlanId { get; set; }
+
+        [JsonProperty("standard")]
+        public string Standard { get; set; }
+
+        [JsonProperty("standard_profile")]
+        public string StandardProfile { get; set; }
+
+        [JsonProperty("projection_angle")]
+        public string ProjectionAngle { get; set; }
+
+        [JsonProperty("units")]
+        public string Units { get; set; }
+
+        [JsonProperty("production_drawing")]
+        public bool ProductionDrawing { get; set; }
+
+        [JsonProperty("self_critique_passed")]
+        public bool SelfCritiquePassed { get; set; }
+
+        [JsonProperty("manufacturing_ready")]
+        public bool ManufacturingReady { get; set; }
+
+        [JsonProperty("release_blockers")]
+        public List<string> ReleaseBlockers { get; set; } = new List<string>();
+
+        [JsonProperty("warnings")]
+        public List<string> Warnings { get; set; } = new List<string>();
+
+        [JsonProperty("validation_report")]
+        public object ValidationReport { get; set; }
+
+        [JsonProperty("sheet_size")]
+        public string SheetSize { get; set; }
+
+        [JsonProperty("sheet_format")]
+        public string SheetFormat { get; set; }
+
+        [JsonProperty("scale_numerator")]
+        public int ScaleNumerator { get; set; }
+
+        [JsonProperty("scale_denominator")]
+        public int ScaleDenominator { get; set; }
+
+        [JsonProperty("confidence")]
+        public double Confidence { get; set; }
+
+        [JsonProperty("views")]
+        public List<ViewPlan> Views { get; set; } = new List<ViewPlan>();
+
+        [JsonProperty("dimensions")]
+        public List<DimensionPlan> Dimensions { get; set; } = new List<DimensionPlan>();
+
+        [JsonProperty("annotations")]
+        public List<AnnotationPlan> Annotations { get; set; } = new List<AnnotationPlan>();
+
+        [JsonProperty("notes")]
+        public List<NotePlan> Notes { get; set; } = new List<NotePlan>();
+
+        [JsonProperty("sheets")]
+        public List<SheetPlan> Sheets { get; set; } = new List<SheetPlan>();
+
+        [JsonProperty("uncertain_items")]
+        public List<UncertainItem> UncertainItems { get; set; } = new List<UncertainItem>();
+    }
+
+    public class SheetPlan
+    {
+        [JsonProperty("sheet_index")]
+        public int SheetIndex { get; set; }
+
+        [JsonProperty("sheet_name")]
+        public string SheetName { get; set; }
+
+        [JsonProperty("sheet_size")]
+        public string SheetSize { get; set; }
+
+        [JsonProperty("scale_numerator")]
+        public int ScaleNumerator { get; set; }
+
+        [JsonProperty("scale_denominator")]
+        public int ScaleDenominator { get; set; }
+
+        [JsonProperty("views")]
+        public List<ViewPlan> Views { get; set; } = new List<ViewPlan>();
+
+        [JsonProperty("dimensions")]
+        public List<DimensionPlan> Dimensions { get; set; } = new List<DimensionPlan>();
+
+        [JsonProperty("annotations")]
+        public List<AnnotationPlan> Annotations { get; set; } = new List<AnnotationPlan>();
+
+        [JsonProperty("notes")]
+        public List<NotePlan> Notes { get; set; } = new List<NotePlan>();
+    }
+
+    public class ViewPlan
+    {
+        [JsonProperty("id")]
+        public string Id { get; set; }
+
+        [JsonProperty("type")]
+        public string Type { get; set; }
+
+        [JsonProperty("orientation")]
+        public string Orientation { get; set; }
+
+        [JsonProperty("position_x")]
+        public double PositionX { get; set; }
+
+        [JsonProperty("position_y")]
+        public double PositionY { get; set; }
+
+        [JsonProperty("display_style")]
+        public string DisplayStyle { get; set; }
+
+        [JsonProperty("scale_override")]
+        public double? ScaleOverride { get; set; }
+
+        [JsonProperty("parent_view_id")]
+        public string ParentViewId { get; set; }
+
+        [JsonProperty("label")]
+        public string Label { get; set; }
+
+        [JsonProperty("configuration")]
+        public string Configuration { get; set; }
+
+        [JsonProperty("zone")]
+        public string Zone { get; set; }
+
+        [JsonProperty("aux_direction")]
+        public Vector3D AuxDirection { get; set; }
+
+        [JsonProperty("aux_plane_point")]
+        public Point3D AuxPlanePoint { get; set; }
+
+        [JsonProperty("section_line")]
+        public SectionLinePlan SectionLine { get; set; }
+
+        [JsonProperty("detail_circle")]
+        public DetailCirclePlan DetailCircle { get; set; }
+    }
+
+    public class SectionLinePlan
+    {
+        [JsonProperty("label")]
+        public string Label { get; set; }
+
+        [JsonProperty("start_x")]
+        public double StartX { get; set; }
+
+        [JsonProperty("start_y")]
+        public double StartY { get; set; }
+
+        [JsonProperty("end_x")]
+        public double EndX { get; set; }
+
+        [JsonProperty("end_y")]
+        public double EndY { get; set; }
+    }
+
+    public class DetailCirclePlan
+    {
+        [JsonProperty("label")]
+        public string Label { get; set; }
+
+        [JsonProperty("center_x")]
+        public double CenterX { get; set; }
+
+        [JsonProperty("center_y")]
+        public double CenterY { get; set; }
+
+        [JsonProperty("radius")]
+        public double Radius { get; set; }
+
+        [JsonProperty("scale")]
+        public double Scale { get; set; }
+    }
 }

@@ -62,7 +62,7 @@ namespace DrariLia.Copilot
             _versionInfo = versionInfo;
             _generateDrawingCallback = generateDrawingCallback;
             _isDrawingGenerationActive = isDrawingGenerationActive;
-            _dispatcher = new ComDispatcher(marshaller, defaultTimeoutMs: 600_000);
+            _dispatcher = new ComDispatcher(marshaller, timeoutMs: 600_000);
             _router = new CopilotCommandRouter(_dispatcher);
             _featureExtractor = new DrariLia.Core.FeatureExtractor(swApp);
         }
@@ -2529,7 +2529,7 @@ namespace DrariLia.Copilot
                     ["document"] = document,
                     ["document_path"] = documentPath,
                     ["profile"] = profile,
-                    ["review"] = plan.ToReport(includeActions: false, document: document),
+                    ["review"] = plan.ToReport(stale: false, document: document),
                     // Numbers the panel can show without re-parsing the report text.
                     ["views"] = snapshot.Views?.Count ?? 0,
                     ["dimensions"] = snapshot.TotalDimensions,

@@ -553,5 +553,15 @@ namespace DrariLia.Services
         {
             _client?.Dispose();
         }
+
+        public Task<ReviewResult> ReviewDrawingAsync(DrawingPlan plan, ModelData modelData)
+        {
+            throw new NotImplementedException("[drawing] CloudService.ReviewDrawingAsync");
+        }
+
+        public Task<CorrectionResponse> CorrectDrawingAsync(DrawingPlan plan, ReviewResult review, ReasoningLevel? pin = null)
+        {
+            throw new NotImplementedException("[drawing] CloudService.CorrectDrawingAsync");
+        }
     }
 }

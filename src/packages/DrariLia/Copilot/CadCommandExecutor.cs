@@ -40,7 +40,7 @@ namespace DrariLia.Copilot
 
         private IFeature BuildExtrude(IModelDoc2 model, FeatureGraphPlan plan, FeaturePlan feature, bool cut)
         {
-            var sketchFeature = EnsureSketch(model, plan, feature.Sketch, axis: null);
+            var sketchFeature = EnsureSketch(model, plan, feature.Sketch, revolveAxis: null);
             RequireClosedContour(feature.Sketch, "the " + (cut ? "cut" : "extrude") + " '" + feature.Id + "'");
             SketchFrame frame;
             _frames.TryGetValue(feature.Sketch, out frame);

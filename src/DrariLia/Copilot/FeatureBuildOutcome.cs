@@ -1,0 +1,31 @@
+using System.Collections.Generic;
+using Newtonsoft.Json;
+
+namespace DrariLia.Copilot
+{
+    public class FeatureBuildOutcome
+    {
+        public string FeatureId { get; set; }
+
+        public string Type { get; set; }
+
+        public bool Ok { get; set; }
+
+        public string Error { get; set; }
+
+        public string SolidWorksError { get; set; }
+
+        public string SolidWorksName { get; set; }
+
+        public double? VolumeDeltaMm3 { get; set; }
+    }
+
+    public class SketchContourStats
+    {
+        public int ClosedContours { get; set; }
+
+        public int OpenPaths { get; set; }
+
+        public int ExpectedSegments { get; set; }
+    }
+}

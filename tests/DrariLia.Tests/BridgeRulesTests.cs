@@ -1,0 +1,76 @@
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
+using DrariLia.Copilot;
+using Xunit;
+
+namespace DrariLia.Tests
+{
+    public class BridgeRulesTests
+    {
+        private static CopilotCommandRouter NewRouter() => new CopilotCommandRouter(new ComDispatcher(null));
+
+        private static BridgeRequest Request(string command, Dictionary<string, object> args = null) =>
+            new BridgeRequest { Command = command, RequestId = "r1", Args = args ?? new Dictionary<string, object>() };
+
+        [Fact]
+        public void UnknownCommandIsRefusedWithItsCodeAndTheKnownNames()
+        {
+            var router = NewRouter();
+            router.Register("ping", _ => "pong", mutates: false);
+
+            var response = router.Execute(Request("nope"));
+
+            Assert.False(response.Ok);
+            Assert.Equal("unknown_command", response.ErrorCode);
+            Assert.Contains("ping", response.Error);
+        }
+
+        [Fact]
+        public void SecondExclusiveCommandIsRefusedBusyWhileTheFirstRuns()
+        {
+            var router = NewRouter();
+            var started = new ManualResetEventSlim();
+            var release = new ManualResetEventSlim();
+            router.Register("long", _ => { started.Set(); release.Wait(5000); return "done"; },
+                mutates: false, timeoutGate: true);
+
+            var first = Task.Run(() => router.Execute(Request("long")));
+            Assert.True(started.Wait(5000));
+            var second = router.Execute(Request("long"));
+            release.Set();
+
+            Assert.False(second.Ok);
+            Assert.Equal("busy", second.ErrorCode);
+            Assert.True(first.Result.Ok);
+            Assert.True(router.Execute(Request("long")).Ok);
+        }
+
+        [Fact]
+        public void HandlerRefusalKeepsItsCodeAndOtherFailuresAreExecutionFailed()
+        {
+            var router = NewRouter();
+            router.Register("refuse", _ => throw new BridgeCommandException("no_active_document", "Open a part."), mutates: false);
+            router.Register("crash", _ => throw new System.InvalidOperationException("boom"), mutates: false);
+
+            var refused = router.Execute(Request("refuse"));
+            var crashed = router.Execute(Request("crash"));
+
+            Assert.Equal("no_active_document", refused.ErrorCode);
+            Assert.Equal("Open a part.", refused.Error);
+            Assert.Equal("execution_failed", crashed.ErrorCode);
+        }
+
+        [Fact]
+        public void MissingRequiredArgumentIsBadRequestAndFallbacksApply()
+        {
+            var args = new BridgeArgs(new Dictionary<string, object> { ["depth_mm"] = "12.5" });
+
+            Assert.Equal(12.5, args.GetDouble("depth_mm"));
+            Assert.Equal(3.0, args.GetDouble("width_mm", 3.0));
+            var ex = Assert.Throws<BridgeCommandException>(() => args.GetDouble("width_mm"));
+            Assert.Equal("bad_request", ex.Code);
+            Assert.Contains("width_mm", ex.Message);
+        }
+    }
+}
