@@ -269,8 +269,8 @@ namespace SolidWorks.Interop.swconst
     {
         swRefPlaneReferenceConstraint_Angle = 1,
         swRefPlaneReferenceConstraint_Coincident = 2,
-        swRefPlaneReferenceConstraint_Distance = 3,
-        swRefPlaneReferenceConstraint_OptionFlip = 4,
+        swRefPlaneReferenceConstraint_Distance = 4,
+        swRefPlaneReferenceConstraint_OptionFlip = 8,
     }
 
     public enum swSaveAsOptions_e

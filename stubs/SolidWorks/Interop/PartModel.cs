@@ -1,0 +1,347 @@
+// Stand-in for SolidWorks: the feature tree of a part as data (what the stand-in's files hold),
+// and its replay into geometry: extrusions of closed sketch profiles give planar and cylindrical
+// faces, line and circle edges, a box, a volume and an area. Other features are kept in the tree
+// with their parameters and leave the body unchanged.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using SolidWorks.Interop.sldworks;
+
+namespace SolidWorks.StandIn
+{
+    /// <summary>A sketch plane: origin, in-plane axes and normal, in metres.</summary>
+    public class PlaneData
+    {
+        public double[] Origin { get; set; } = { 0, 0, 0 };
+        public double[] XDir { get; set; } = { 1, 0, 0 };
+        public double[] YDir { get; set; } = { 0, 1, 0 };
+        public double[] Normal => Vec.Unit(Vec.Cross(XDir, YDir));
+
+        public double[] ToModel(double u, double v) => Vec.Add(Origin, Vec.Add(Vec.Mul(XDir, u), Vec.Mul(YDir, v)));
+
+        public double[] ToSketch(double[] p)
+        {
+            double[] d = Vec.Sub(p, Origin);
+            return new[] { Vec.Dot(d, XDir), Vec.Dot(d, YDir) };
+        }
+
+        // The three standard planes, with SolidWorks' sketch orientation on each.
+        public static PlaneData Standard(string name)
+        {
+            string n = (name ?? "").ToLowerInvariant();
+            if (n.StartsWith("top")) return new PlaneData { XDir = new double[] { 1, 0, 0 }, YDir = new double[] { 0, 0, -1 } };
+            if (n.StartsWith("right")) return new PlaneData { XDir = new double[] { 0, 0, -1 }, YDir = new double[] { 0, 1, 0 } };
+            if (n.StartsWith("front")) return new PlaneData();
+            return null;
+        }
+    }
+
+    /// <summary>One sketch entity in sketch coordinates (metres).</summary>
+    public class SegmentData
+    {
+        public string Kind { get; set; } = "line";   // line, arc, circle, ellipse, spline, point
+        public double X1 { get; set; }
+        public double Y1 { get; set; }
+        public double X2 { get; set; }
+        public double Y2 { get; set; }
+        public double Cx { get; set; }
+        public double Cy { get; set; }
+        public double R { get; set; }
+        public int Dir { get; set; } = 1;            // arcs: +1 counter-clockwise, -1 clockwise
+        public bool Construction { get; set; }
+        public List<double> Points { get; set; }
+
+        public double Length()
+        {
+            switch (Kind)
+            {
+                case "circle": return 2 * Math.PI * R;
+                case "arc": return R * Sweep();
+                default: return Math.Sqrt((X2 - X1) * (X2 - X1) + (Y2 - Y1) * (Y2 - Y1));
+            }
+        }
+
+        public double Sweep()
+        {
+            double a1 = Math.Atan2(Y1 - Cy, X1 - Cx), a2 = Math.Atan2(Y2 - Cy, X2 - Cx);
+            double s = Dir >= 0 ? a2 - a1 : a1 - a2;
+            while (s <= 1e-12) s += 2 * Math.PI;
+            return s;
+        }
+
+        // Points along the entity, for areas and boxes.
+        public IEnumerable<double[]> Sample()
+        {
+            if (Kind == "circle")
+            {
+                for (int i = 0; i < 64; i++)
+                    yield return new[] { Cx + R * Math.Cos(i * Math.PI / 32), Cy + R * Math.Sin(i * Math.PI / 32) };
+            }
+            else if (Kind == "arc")
+            {
+                double a1 = Math.Atan2(Y1 - Cy, X1 - Cx), sweep = Sweep() * (Dir >= 0 ? 1 : -1);
+                for (int i = 0; i < 32; i++)
+                    yield return new[] { Cx + R * Math.Cos(a1 + sweep * i / 32), Cy + R * Math.Sin(a1 + sweep * i / 32) };
+            }
+            else
+            {
+                yield return new[] { X1, Y1 };
+            }
+        }
+    }
+
+    public class SketchData
+    {
+        public string Name { get; set; }
+        public PlaneData Plane { get; set; } = new PlaneData();
+        public List<SegmentData> Segments { get; set; } = new List<SegmentData>();
+    }
+
+    /// <summary>One entry of the feature tree with its parameters.</summary>
+    public class FeatureData
+    {
+        public string Name { get; set; }
+        public string Type { get; set; }               // SolidWorks type name: ProfileFeature, Extrusion, Cut, RefPlane, ...
+        public string Sketch { get; set; }             // sketch used by an extrusion or cut
+        public double Depth { get; set; }              // metres
+        public bool ThroughAll { get; set; }
+        public bool Flip { get; set; }
+        public bool MidPlane { get; set; }
+        public bool Suppressed { get; set; }
+        public PlaneData Plane { get; set; }           // reference planes
+        public Dictionary<string, object> Params { get; set; } = new Dictionary<string, object>();
+        public string Error { get; set; }              // rebuild error, when it cannot be built
+    }
+
+    /// <summary>The body that the feature tree replays into.</summary>
+    public class BodyGeometry
+    {
+        public ModelDocBase Document { get; set; }
+        public List<FaceImpl> Faces { get; } = new List<FaceImpl>();
+        public List<EdgeImpl> Edges { get; } = new List<EdgeImpl>();
+        public double Volume { get; set; }
+        public double[] Min { get; set; }
+        public double[] Max { get; set; }
+        public bool IsEmpty => Min == null;
+
+        public double Area => Faces.Sum(f => f.Area);
+
+        public double[] Box => IsEmpty ? new double[6] : new[] { Min[0], Min[1], Min[2], Max[0], Max[1], Max[2] };
+
+        public void Grow(double[] p)
+        {
+            if (Min == null) { Min = (double[])p.Clone(); Max = (double[])p.Clone(); return; }
+            for (int i = 0; i < 3; i++) { Min[i] = Math.Min(Min[i], p[i]); Max[i] = Math.Max(Max[i], p[i]); }
+        }
+
+        /// <summary>Replays extrusions and cuts of the tree, in order, into faces, edges, volume and box.</summary>
+        public static BodyGeometry Replay(IList<FeatureData> features, IList<SketchData> sketches, Func<FeatureData, object> featureObject)
+        {
+            var body = new BodyGeometry();
+            foreach (var f in features)
+            {
+                f.Error = null;
+                if (f.Suppressed || (f.Type != "Extrusion" && f.Type != "Cut")) continue;
+                var sketch = sketches.FirstOrDefault(s => s.Name == f.Sketch);
+                var loops = sketch == null ? new List<List<SegmentData>>() : Loops(sketch.Segments);
+                if (loops.Count == 0)
+                {
+                    f.Error = "The sketch has no closed profile.";
+                    continue;
+                }
+                body.Extrude(f, sketch.Plane, loops, featureObject(f));
+            }
+            return body;
+        }
+
+        // Closed loops: circles alone, and chains of lines and arcs whose ends meet.
+        public static List<List<SegmentData>> Loops(IEnumerable<SegmentData> segments)
+        {
+            var loops = new List<List<SegmentData>>();
+            var open = new List<SegmentData>();
+            foreach (var s in segments.Where(s => !s.Construction))
+            {
+                if (s.Kind == "circle") loops.Add(new List<SegmentData> { s });
+                else if (s.Kind == "line" || s.Kind == "arc") open.Add(s);
+            }
+            const double tol = 1e-6;
+            bool Near(double ax, double ay, double bx, double by) => Math.Abs(ax - bx) < tol && Math.Abs(ay - by) < tol;
+            while (open.Count > 0)
+            {
+                var chain = new List<SegmentData> { open[0] };
+                open.RemoveAt(0);
+                double sx = chain[0].X1, sy = chain[0].Y1, ex = chain[0].X2, ey = chain[0].Y2;
+                bool grew = true;
+                while (grew && !Near(sx, sy, ex, ey))
+                {
+                    grew = false;
+                    for (int i = 0; i < open.Count; i++)
+                    {
+                        var s = open[i];
+                        if (Near(s.X1, s.Y1, ex, ey)) { ex = s.X2; ey = s.Y2; }
+                        else if (Near(s.X2, s.Y2, ex, ey)) { ex = s.X1; ey = s.Y1; }
+                        else continue;
+                        chain.Add(s); open.RemoveAt(i); grew = true; break;
+                    }
+                }
+                if (Near(sx, sy, ex, ey) && chain.Count > 1) loops.Add(chain);
+            }
+            return loops;
+        }
+
+        // Signed area of a loop from points sampled along it (chained in order).
+        public static double LoopArea(List<SegmentData> loop)
+        {
+            if (loop.Count == 1 && loop[0].Kind == "circle") return Math.PI * loop[0].R * loop[0].R;
+            var pts = LoopPoints(loop);
+            double a = 0;
+            for (int i = 0; i < pts.Count; i++)
+            {
+                var p = pts[i]; var q = pts[(i + 1) % pts.Count];
+                a += p[0] * q[1] - q[0] * p[1];
+            }
+            return Math.Abs(a / 2);
+        }
+
+        private static List<double[]> LoopPoints(List<SegmentData> loop)
+        {
+            var pts = new List<double[]>();
+            if (loop.Count == 1) return loop[0].Sample().ToList();
+            double[] cur = null;
+            foreach (var s in loop)
+            {
+                bool forward = cur == null || (Math.Abs(s.X1 - cur[0]) < 1e-6 && Math.Abs(s.Y1 - cur[1]) < 1e-6);
+                var sample = s.Sample().ToList();
+                if (s.Kind == "line") sample = new List<double[]> { new[] { s.X1, s.Y1 } };
+                if (!forward)
+                {
+                    sample = s.Kind == "line" ? new List<double[]> { new[] { s.X2, s.Y2 } } : sample.AsEnumerable().Reverse().ToList();
+                    cur = new[] { s.X1, s.Y1 };
+                }
+                else cur = new[] { s.X2, s.Y2 };
+                pts.AddRange(sample);
+            }
+            return pts;
+        }
+
+        private static bool Inside(double[] p, List<SegmentData> loop)
+        {
+            var pts = LoopPoints(loop);
+            bool inside = false;
+            for (int i = 0, j = pts.Count - 1; i < pts.Count; j = i++)
+            {
+                if ((pts[i][1] > p[1]) != (pts[j][1] > p[1]) &&
+                    p[0] < (pts[j][0] - pts[i][0]) * (p[1] - pts[i][1]) / (pts[j][1] - pts[i][1]) + pts[i][0])
+                    inside = !inside;
+            }
+            return inside;
+        }
+
+        private void Extrude(FeatureData f, PlaneData plane, List<List<SegmentData>> loops, object owner)
+        {
+            bool cut = f.Type == "Cut";
+            double[] n = plane.Normal;
+            // Bosses grow along the normal, cuts go into the material against it; Flip reverses either.
+            double dir = (cut ? -1 : 1) * (f.Flip ? -1 : 1);
+            double start = 0, end = dir * f.Depth;
+            if (f.MidPlane) { start = -f.Depth / 2; end = f.Depth / 2; }
+            if (cut && (f.ThroughAll || f.Depth <= 0) && !IsEmpty)
+            {
+                // Through all: as far as the body reaches along the direction of the cut.
+                double reach = 0;
+                foreach (var corner in Corners())
+                    reach = Math.Max(reach, dir * Vec.Dot(Vec.Sub(corner, plane.Origin), n));
+                end = dir * reach;
+            }
+            double lo = Math.Min(start, end), hi = Math.Max(start, end);
+            if (cut && !IsEmpty)
+            {
+                // Only the part of the cut inside the body removes material.
+                double bodyLo = double.MaxValue, bodyHi = double.MinValue;
+                foreach (var corner in Corners())
+                {
+                    double t = Vec.Dot(Vec.Sub(corner, plane.Origin), n);
+                    bodyLo = Math.Min(bodyLo, t); bodyHi = Math.Max(bodyHi, t);
+                }
+                lo = Math.Max(lo, bodyLo); hi = Math.Min(hi, bodyHi);
+                if (hi <= lo) { f.Error = "The cut does not intersect the body."; return; }
+            }
+            double length = hi - lo;
+
+            // Outer loops add area; loops inside another loop are holes in it.
+            double area = 0;
+            foreach (var loop in loops)
+            {
+                var probe = loop[0].Kind == "circle" ? new[] { loop[0].Cx + loop[0].R, loop[0].Cy } : new[] { loop[0].X1, loop[0].Y1 };
+                bool isHole = loops.Any(other => other != loop && LoopArea(other) > LoopArea(loop) && Inside(probe, other));
+                area += (isHole ? -1 : 1) * LoopArea(loop);
+            }
+            Volume += (cut ? -1 : 1) * area * length;
+
+            var capLo = cut ? null : new FaceImpl(this, owner, "plane") { Origin = Vec.Add(plane.Origin, Vec.Mul(n, lo)), Axis = Vec.Mul(n, -1), Area = area };
+            var capHi = cut ? null : new FaceImpl(this, owner, "plane") { Origin = Vec.Add(plane.Origin, Vec.Mul(n, hi)), Axis = n, Area = area };
+            if (capLo != null) { Faces.Add(capLo); Faces.Add(capHi); }
+
+            foreach (var s in loops.SelectMany(l => l))
+            {
+                double[] a3 = plane.ToModel(s.Kind == "circle" ? s.Cx + s.R : s.X1, s.Kind == "circle" ? s.Cy : s.Y1);
+                double[] b3 = plane.ToModel(s.X2, s.Y2);
+                FaceImpl side;
+                if (s.Kind == "line")
+                {
+                    double[] along = Vec.Unit(Vec.Sub(b3, a3));
+                    side = new FaceImpl(this, owner, "plane")
+                    {
+                        Origin = Vec.Add(a3, Vec.Mul(n, lo)),
+                        Axis = Vec.Unit(Vec.Cross(along, n)),
+                        Area = s.Length() * length,
+                    };
+                    if (cut) side.Axis = Vec.Mul(side.Axis, -1);
+                }
+                else
+                {
+                    side = new FaceImpl(this, owner, "cylinder")
+                    {
+                        Origin = Vec.Add(plane.ToModel(s.Cx, s.Cy), Vec.Mul(n, lo)),
+                        Axis = n,
+                        Radius = s.R,
+                        Area = s.Length() * length,
+                    };
+                }
+                side.Extent = new[] { Vec.Add(a3, Vec.Mul(n, lo)), Vec.Add(a3, Vec.Mul(n, hi)), Vec.Add(b3, Vec.Mul(n, lo)), Vec.Add(b3, Vec.Mul(n, hi)) };
+                if (s.Kind != "line")
+                    side.Extent = s.Sample().SelectMany(p => new[] { Vec.Add(plane.ToModel(p[0], p[1]), Vec.Mul(n, lo)), Vec.Add(plane.ToModel(p[0], p[1]), Vec.Mul(n, hi)) }).ToArray();
+                Faces.Add(side);
+
+                // The entity's edge at each end of the extrusion, shared with the cap (or the face it cuts through).
+                foreach (double t in new[] { lo, hi })
+                {
+                    var edge = new EdgeImpl(this, s, plane, t);
+                    edge.AdjacentFaces.Add(side);
+                    var cap = t == lo ? capLo : capHi;
+                    if (cap == null)
+                        cap = Faces.Where(x => x.Kind == "plane" && x != side && Math.Abs(Vec.Dot(Vec.Sub(edge.Start, x.Origin), x.Axis)) < 1e-7).FirstOrDefault();
+                    if (cap != null)
+                    {
+                        edge.AdjacentFaces.Add(cap);
+                        if (cut && s.Kind == "circle") cap.Area -= Math.PI * s.R * s.R;
+                    }
+                    Edges.Add(edge);
+                    side.Edges.Add(edge);
+                    cap?.Edges.Add(edge);
+                }
+                if (!cut)
+                {
+                    foreach (var p in side.Extent) Grow(p);
+                }
+            }
+            if (cut) Volume = Math.Max(0, Volume);
+        }
+
+        private IEnumerable<double[]> Corners()
+        {
+            for (int i = 0; i < 8; i++)
+                yield return new[] { (i & 1) == 0 ? Min[0] : Max[0], (i & 2) == 0 ? Min[1] : Max[1], (i & 4) == 0 ? Min[2] : Max[2] };
+        }
+    }
+}
