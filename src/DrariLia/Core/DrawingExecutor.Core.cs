@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Runtime.InteropServices;
 using DrariLia.Models;
 using DrariLia.Services;
 using SolidWorks.Interop.sldworks;
@@ -52,14 +53,17 @@ namespace DrariLia.Core
         public CorrectionPlan LastCorrectionPlan { get; private set; }
         public bool LastVerdictIsStale { get; private set; }
 
+        // Why the planned dimension being placed did not appear; the latest
+        // reason stands and becomes the outcome's detail.
         private void NoteDropReason(string reason)
         {
-            throw new NotImplementedException("[drawing] DrawingExecutor.NoteDropReason");
+            _lastPlacementDiagnostic = reason;
         }
 
+        // The dimension being placed went into this view instead of the planned one.
         private void NotePlacementView(IView view)
         {
-            throw new NotImplementedException("[drawing] DrawingExecutor.NotePlacementView");
+            _lastPlacementView = view;
         }
 
         private object[] GetViewEdges(IView view)
@@ -77,9 +81,17 @@ namespace DrariLia.Core
             throw new NotImplementedException("[drawing] DrawingExecutor.ViewInPlaneRows");
         }
 
+        // rows = [sheet x axis, sheet y axis] in model space; the normal is their
+        // cross product, pointing out of the sheet. Null when the rows are unusable.
         private double[] ViewNormalFromRows(double[] rows)
         {
-            throw new NotImplementedException("[drawing] DrawingExecutor.ViewNormalFromRows");
+            if (rows == null || rows.Length < 6) return null;
+            double nx = rows[1] * rows[5] - rows[2] * rows[4];
+            double ny = rows[2] * rows[3] - rows[0] * rows[5];
+            double nz = rows[0] * rows[4] - rows[1] * rows[3];
+            double len = Math.Sqrt(nx * nx + ny * ny + nz * nz);
+            if (len < 1e-9) return null;
+            return new[] { nx / len, ny / len, nz / len };
         }
 
         private bool SelectCircularEdgeByDiameter(IView view, double diameterMm)
@@ -107,39 +119,86 @@ namespace DrariLia.Core
             throw new NotImplementedException("[drawing] DrawingExecutor.PlaceDatumOffsetDimension");
         }
 
+        // How far measured geometry may sit from a planned value (mm) and still be
+        // that value: 2% of it, so a small diameter is not taken for its
+        // neighbour, and never looser than TOLERANCE_METERS.
         private double PlanValueToleranceM(double valueMm)
         {
-            throw new NotImplementedException("[drawing] DrawingExecutor.PlanValueToleranceM");
+            return Math.Min(TOLERANCE_METERS, Math.Abs(valueMm) * 0.02 / 1000.0);
         }
 
+        // Orders the review's corrections by CorrectionPriority, so the per-pass cap
+        // keeps the ones that run first.
         private static int PriorityCorrectionComparison(CorrectionAction a, CorrectionAction b)
         {
-            throw new NotImplementedException("[drawing] DrawingExecutor.PriorityCorrectionComparison");
+            return CorrectionPriority(a).CompareTo(CorrectionPriority(b));
         }
 
+        // A verdict reached outside the review loop replaces the loop's one.
         private void RecordVerdict(CorrectionPlan verdict, bool stale)
         {
-            throw new NotImplementedException("[drawing] DrawingExecutor.RecordVerdict");
+            LastCorrectionPlan = verdict;
+            LastVerdictIsStale = stale;
+            LastReviewScore = verdict.QualityScore;
         }
 
+        // True when InvokeMember failed because the object has no member of that
+        // name (DISP_E_UNKNOWNNAME from COM, a missing member from .NET), not
+        // because the member itself failed.
         private static bool IsUnknownComName(Exception ex)
         {
-            throw new NotImplementedException("[drawing] DrawingExecutor.IsUnknownComName");
+            if (ex is MissingMemberException) return true;
+            return ex is COMException && ex.HResult == unchecked((int)0x80020006);
         }
 
+        // Both edges' directions projected onto the sheet point along one line
+        // (either way round). An edge seen end-on has no sheet direction.
         private bool InPlaneParallel(EdgeInfo a, EdgeInfo b, double[] rows)
         {
-            throw new NotImplementedException("[drawing] DrawingExecutor.InPlaneParallel");
+            if (!SheetDirection(a, rows, out double ax, out double ay)) return false;
+            if (!SheetDirection(b, rows, out double bx, out double by)) return false;
+            return Math.Abs(ax * by - ay * bx) <= 0.05;
         }
 
+        // Distance on the sheet (model metres, unscaled) from b's midpoint to the
+        // line of a. reversed is true when b runs the opposite way to a.
         private double InPlanePerpendicularDistance(EdgeInfo a, EdgeInfo b, double[] rows, out bool reversed)
         {
-            throw new NotImplementedException("[drawing] DrawingExecutor.InPlanePerpendicularDistance");
+            reversed = false;
+            double dx = b.MidX - a.MidX, dy = b.MidY - a.MidY, dz = b.MidZ - a.MidZ;
+            double sx = dx * rows[0] + dy * rows[1] + dz * rows[2];
+            double sy = dx * rows[3] + dy * rows[4] + dz * rows[5];
+            if (!SheetDirection(a, rows, out double ux, out double uy))
+                return Math.Sqrt(sx * sx + sy * sy);
+            if (SheetDirection(b, rows, out double bx, out double by))
+                reversed = ux * bx + uy * by < 0;
+            return Math.Abs(sx * uy - sy * ux);
         }
 
+        private static bool SheetDirection(EdgeInfo e, double[] rows, out double x, out double y)
+        {
+            x = e.DirX * rows[0] + e.DirY * rows[1] + e.DirZ * rows[2];
+            y = e.DirX * rows[3] + e.DirY * rows[4] + e.DirZ * rows[5];
+            double len = Math.Sqrt(x * x + y * y);
+            if (len < 1e-9) return false;
+            x /= len;
+            y /= len;
+            return true;
+        }
+
+        // Applies the correction pass's actions through DrawingModifier; false when
+        // none of them could be applied, so the loop stops.
         private bool ApplyCorrections(DrawingPlan plan, CorrectionResponse correction)
         {
-            throw new NotImplementedException("[drawing] DrawingExecutor.ApplyCorrections");
+            var corrections = new CorrectionPlan();
+            foreach (object action in correction.Actions ?? new List<object>())
+            {
+                if (action is CorrectionAction ca)
+                    corrections.Corrections.Add(ca);
+            }
+            if (corrections.Corrections.Count == 0) return false;
+            var modifier = new DrawingModifier(_swApp, _drawDoc, _drawModel, _createdViews);
+            return modifier.ApplyCorrections(corrections) > 0;
         }
     }
 }

@@ -1,4 +1,3 @@
-using System;
 using DrariLia.Services;
 
 namespace DrariLia.Learning
@@ -9,9 +8,12 @@ namespace DrariLia.Learning
     {
         public static LearningService Instance { get; } = new LearningService();
 
+        /// <param name="score">Review score, 0-100; 85 is the pass mark.</param>
         public ReasoningLevel SelectReasoningLevel(double score)
         {
-            throw new NotImplementedException("[drawing] LearningService.SelectReasoningLevel");
+            if (score >= 85) return ReasoningLevel.Light;
+            if (score >= 65) return ReasoningLevel.Standard;
+            return ReasoningLevel.Deep;
         }
     }
 }

@@ -554,14 +554,57 @@ namespace DrariLia.Services
             _client?.Dispose();
         }
 
-        public Task<ReviewResult> ReviewDrawingAsync(DrawingPlan plan, ModelData modelData)
+        /// <summary>
+        /// The drawing review on the 0-100 scale: the /review verdict on the plan,
+        /// with the planned dimensions the review asks to add counted as missing.
+        /// Null when the review is unavailable.
+        /// </summary>
+        public async Task<ReviewResult> ReviewDrawingAsync(DrawingPlan plan, ModelData modelData)
         {
-            throw new NotImplementedException("[drawing] CloudService.ReviewDrawingAsync");
+            CorrectionPlan review = await ReviewDrawing(plan, null, null);
+            if (review == null || review.ReviewFailed) return null;
+
+            var corrections = review.Corrections ?? new List<CorrectionAction>();
+            var missing = new List<string>();
+            foreach (var c in corrections)
+            {
+                if (c.Action == "add_dimension")
+                    missing.Add(c.DimensionId ?? c.MeasurandKey ?? c.Target);
+            }
+            int planned = plan?.Dimensions?.Count ?? 0;
+            return new ReviewResult
+            {
+                Score = review.QualityScore * 100.0,
+                Verdict = review.Pass ? "accepted" : "needs_work",
+                IsProductionAccepted = review.Pass,
+                CompletenessPercent = planned > 0
+                    ? 100.0 * Math.Max(0, planned - missing.Count) / planned
+                    : 100.0,
+                MissingCriticalDimensions = missing,
+                Corrections = corrections
+            };
         }
 
+        /// <summary>
+        /// The review's corrections sorted into lists by action. The review call
+        /// takes no reasoning level, so a pinned level changes nothing here.
+        /// </summary>
         public Task<CorrectionResponse> CorrectDrawingAsync(DrawingPlan plan, ReviewResult review, ReasoningLevel? pin = null)
         {
-            throw new NotImplementedException("[drawing] CloudService.CorrectDrawingAsync");
+            if (review == null) return Task.FromResult<CorrectionResponse>(null);
+            var response = new CorrectionResponse();
+            foreach (var c in review.Corrections ?? new List<CorrectionAction>())
+            {
+                response.Actions.Add(c);
+                string action = c.Action ?? "";
+                if (action == "add_note") response.AddNote.Add(c);
+                else if (action == "delete_annotation") response.Annotation.Add(c);
+                else if (action.StartsWith("add_")) response.Add.Add(c);
+                else if (action.StartsWith("set_")) response.Modify.Add(c);
+                else if (action.StartsWith("move_")) response.Move.Add(c);
+                else if (action.StartsWith("delete_")) response.Delete.Add(c);
+            }
+            return Task.FromResult(response);
         }
     }
 }

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using DrariLia.Models;
 
 namespace DrariLia.Services
 {
@@ -22,6 +23,9 @@ namespace DrariLia.Services
         public ModelAgreement ModelAgreement { get; set; }
 
         public List<string> MissingCriticalDimensions { get; set; } = new List<string>();
+
+        // The corrections the review proposed, for CorrectDrawingAsync.
+        public List<CorrectionAction> Corrections { get; set; } = new List<CorrectionAction>();
     }
 
     public class ModelAgreement
