@@ -11,7 +11,7 @@ using SolidWorks.Interop.sldworks;
 
 namespace SolidWorks.StandIn
 {
-    public class SldWorksApp : SldWorks
+    public partial class SldWorksApp : SldWorks
     {
         private readonly List<ModelDocBase> _documents = new List<ModelDocBase>();
         private readonly Dictionary<int, string> _stringPreferences = new Dictionary<int, string>
@@ -187,7 +187,7 @@ namespace SolidWorks.StandIn
         void SetSheet(int paperSize, double width, double height);
     }
 
-    public class ImportDxfDwgDataImpl : ImportDxfDwgData
+    public partial class ImportDxfDwgDataImpl : ImportDxfDwgData
     {
         public Dictionary<string, object> Settings { get; } = new Dictionary<string, object>();
         public void set_AddSketchConstraints(string sheet, bool value) => Settings["constraints"] = value;

@@ -9,7 +9,7 @@ using SolidWorks.Interop.sldworks;
 
 namespace SolidWorks.StandIn
 {
-    public class ComponentData
+    public partial class ComponentData
     {
         public string Name { get; set; }
         public string Path { get; set; }
@@ -18,7 +18,7 @@ namespace SolidWorks.StandIn
         public bool Suppressed { get; set; }
     }
 
-    public class MateData
+    public partial class MateData
     {
         public string Name { get; set; }
         public int Type { get; set; }
@@ -27,7 +27,7 @@ namespace SolidWorks.StandIn
         public List<string> Components { get; set; } = new List<string>();
     }
 
-    public class AssemblyDocument : ModelDocBase, AssemblyDoc
+    public partial class AssemblyDocument : ModelDocBase, AssemblyDoc
     {
         public AssemblyDocument(SldWorksApp app, string title, DocumentData data) : base(app, title, data)
         {
@@ -116,7 +116,7 @@ namespace SolidWorks.StandIn
         public InterferenceDetectionMgr InterferenceDetectionManager => new InterferenceDetectionMgrImpl(this);
     }
 
-    public class ComponentImpl : Component2, Entity
+    public partial class ComponentImpl : Component2, Entity
     {
         private readonly AssemblyDocument _assembly;
 
@@ -177,7 +177,7 @@ namespace SolidWorks.StandIn
         public bool SelectByMark(bool append, int mark) => _assembly.Select(this, append, mark);
     }
 
-    public class MateImpl : Mate2, Feature
+    public partial class MateImpl : Mate2, Feature
     {
         private readonly AssemblyDocument _assembly;
 
@@ -209,7 +209,7 @@ namespace SolidWorks.StandIn
         public bool Select2(bool append, int mark) => _assembly.Select(this, append, mark);
     }
 
-    public class MateEntityImpl : MateEntity2
+    public partial class MateEntityImpl : MateEntity2
     {
         private readonly AssemblyDocument _assembly;
         private readonly string _component;
@@ -217,7 +217,7 @@ namespace SolidWorks.StandIn
         public Component2 ReferenceComponent => _assembly.Wrap(_assembly.Data.Components.FirstOrDefault(c => c.Name == _component));
     }
 
-    public class InterferenceDetectionMgrImpl : InterferenceDetectionMgr
+    public partial class InterferenceDetectionMgrImpl : InterferenceDetectionMgr
     {
         private readonly AssemblyDocument _assembly;
         public InterferenceDetectionMgrImpl(AssemblyDocument assembly) { _assembly = assembly; }
@@ -250,7 +250,7 @@ namespace SolidWorks.StandIn
         }
     }
 
-    public class InterferenceImpl : Interference
+    public partial class InterferenceImpl : Interference
     {
         public InterferenceImpl(object components, double volume) { Components = components; Volume = volume; }
         public object Components { get; }

@@ -8,7 +8,7 @@ using SolidWorks.Interop.sldworks;
 
 namespace SolidWorks.StandIn
 {
-    public class CommandManagerImpl : CommandManager
+    public partial class CommandManagerImpl : CommandManager
     {
         private readonly SldWorksApp _app;
         public CommandManagerImpl(SldWorksApp app) { _app = app; }
@@ -40,7 +40,7 @@ namespace SolidWorks.StandIn
         public bool RemoveCommandTab(CommandTab tab) => Tabs.Remove(tab as CommandTabImpl);
     }
 
-    public class CommandItem
+    public partial class CommandItem
     {
         public string Name;
         public string Hint;
@@ -51,7 +51,7 @@ namespace SolidWorks.StandIn
         public int CommandId;
     }
 
-    public class CommandGroupImpl : CommandGroup
+    public partial class CommandGroupImpl : CommandGroup
     {
         private static int _nextCommandId = 1000;
 
@@ -88,7 +88,7 @@ namespace SolidWorks.StandIn
         }
     }
 
-    public class CommandTabImpl : CommandTab
+    public partial class CommandTabImpl : CommandTab
     {
         public CommandTabImpl(int documentType, string title)
         {
@@ -108,7 +108,7 @@ namespace SolidWorks.StandIn
         }
     }
 
-    public class CommandTabBoxImpl : CommandTabBox
+    public partial class CommandTabBoxImpl : CommandTabBox
     {
         public List<int> CommandIds { get; } = new List<int>();
 
@@ -119,7 +119,7 @@ namespace SolidWorks.StandIn
         }
     }
 
-    public class TaskpaneViewImpl : TaskpaneView
+    public partial class TaskpaneViewImpl : TaskpaneView
     {
         private readonly SldWorksApp _app;
 

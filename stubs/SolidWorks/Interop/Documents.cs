@@ -10,7 +10,7 @@ using SolidWorks.Interop.sldworks;
 namespace SolidWorks.StandIn
 {
     /// <summary>Everything a stand-in document file holds.</summary>
-    public class DocumentData
+    public partial class DocumentData
     {
         public string Type { get; set; } = "part";           // part, assembly, drawing
         public string Material { get; set; } = "";
@@ -24,7 +24,7 @@ namespace SolidWorks.StandIn
         public Newtonsoft.Json.Linq.JObject Drawing { get; set; }
     }
 
-    public abstract class ModelDocBase : ModelDoc2, ModelDocExtension
+    public abstract partial class ModelDocBase : ModelDoc2, ModelDocExtension
     {
         private readonly List<KeyValuePair<object, int>> _selection = new List<KeyValuePair<object, int>>();
         private readonly Stack<string> _undo = new Stack<string>();
@@ -200,7 +200,7 @@ namespace SolidWorks.StandIn
         }
     }
 
-    public class SelectionMgrImpl : SelectionMgr
+    public partial class SelectionMgrImpl : SelectionMgr
     {
         private readonly ModelDocBase _doc;
         public SelectionMgrImpl(ModelDocBase doc) { _doc = doc; }
@@ -213,12 +213,12 @@ namespace SolidWorks.StandIn
         }
     }
 
-    public class SelectDataImpl : SelectData
+    public partial class SelectDataImpl : SelectData
     {
         public int Mark { get; set; }
     }
 
-    public class CustomPropertyManagerImpl : CustomPropertyManager
+    public partial class CustomPropertyManagerImpl : CustomPropertyManager
     {
         private readonly ModelDocBase _doc;
         private readonly string _configuration;
@@ -268,7 +268,7 @@ namespace SolidWorks.StandIn
         public object GetNames() => Values.Count == 0 ? null : Values.Keys.ToArray();
     }
 
-    public class MassPropertyImpl : MassProperty
+    public partial class MassPropertyImpl : MassProperty
     {
         private readonly ModelDocBase _doc;
         public MassPropertyImpl(ModelDocBase doc) { _doc = doc; }

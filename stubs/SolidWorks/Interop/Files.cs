@@ -16,7 +16,7 @@ using SolidWorks.Interop.sldworks;
 
 namespace SolidWorks.StandIn
 {
-    public class DocumentFiles
+    public partial class DocumentFiles
     {
         private static readonly string[] NativeExtensions = { ".sldprt", ".sldasm", ".slddrw", ".prtdot", ".asmdot", ".drwdot" };
         private readonly SldWorksApp _app;

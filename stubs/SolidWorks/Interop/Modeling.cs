@@ -9,7 +9,7 @@ using SolidWorks.Interop.sldworks;
 
 namespace SolidWorks.StandIn
 {
-    public class SketchManagerImpl : SketchManager
+    public partial class SketchManagerImpl : SketchManager
     {
         private readonly PartDocument _part;
         public SketchManagerImpl(PartDocument part) { _part = part; }
@@ -75,7 +75,7 @@ namespace SolidWorks.StandIn
         public SketchSlot CreateSketchSlot(int creationType, int lengthType, double width, double x1, double y1, int z1, double x2, double y2, int z2, int x3, int y3, int z3, int direction, bool addDimension) => null;
     }
 
-    public class FeatureManagerImpl : FeatureManager
+    public partial class FeatureManagerImpl : FeatureManager
     {
         private readonly PartDocument _part;
         public FeatureManagerImpl(PartDocument part) { _part = part; }

@@ -9,7 +9,7 @@ using SolidWorks.Interop.sldworks;
 
 namespace SolidWorks.StandIn
 {
-    public class PartDocument : ModelDocBase, PartDoc
+    public partial class PartDocument : ModelDocBase, PartDoc
     {
         private static readonly string[] StandardPlanes = { "Front Plane", "Top Plane", "Right Plane" };
         private BodyGeometry _body;
@@ -179,7 +179,7 @@ namespace SolidWorks.StandIn
         }
     }
 
-    public class FeatureImpl : Feature, Entity
+    public partial class FeatureImpl : Feature, Entity
     {
         private readonly PartDocument _part;
 
@@ -239,7 +239,7 @@ namespace SolidWorks.StandIn
         public bool SelectByMark(bool append, int mark) => _part.Select(this, append, mark);
     }
 
-    public class RefPlaneImpl : RefPlane
+    public partial class RefPlaneImpl : RefPlane
     {
         private readonly PlaneData _plane;
         public RefPlaneImpl(PlaneData plane) { _plane = plane; }
@@ -254,7 +254,7 @@ namespace SolidWorks.StandIn
         }
     }
 
-    public class SketchImpl : Sketch
+    public partial class SketchImpl : Sketch
     {
         private readonly PartDocument _part;
         public SketchImpl(PartDocument part, SketchData data) { _part = part; Data = data; }
@@ -267,17 +267,17 @@ namespace SolidWorks.StandIn
         public SketchRelationManager RelationManager => new SketchRelationManagerImpl();
     }
 
-    public class SketchRegionImpl : SketchRegion
+    public partial class SketchRegionImpl : SketchRegion
     {
         public bool Select2(bool append, SelectData data) => true;
     }
 
-    public class SketchRelationManagerImpl : SketchRelationManager
+    public partial class SketchRelationManagerImpl : SketchRelationManager
     {
         public object GetRelations(int filter) => new object[0];
     }
 
-    public class SketchSegmentImpl : SketchSegment, SketchLine, SketchArc
+    public partial class SketchSegmentImpl : SketchSegment, SketchLine, SketchArc
     {
         private readonly PartDocument _part;
         private readonly SketchData _sketch;
@@ -315,7 +315,7 @@ namespace SolidWorks.StandIn
         public int IsCircle() => Data.Kind == "circle" ? 1 : 0;
     }
 
-    public class SketchPointImpl : SketchPoint
+    public partial class SketchPointImpl : SketchPoint
     {
         public SketchPointImpl(double x, double y) { X = x; Y = y; }
         public double X { get; }

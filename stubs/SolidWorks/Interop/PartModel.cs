@@ -10,7 +10,7 @@ using SolidWorks.Interop.sldworks;
 namespace SolidWorks.StandIn
 {
     /// <summary>A sketch plane: origin, in-plane axes and normal, in metres.</summary>
-    public class PlaneData
+    public partial class PlaneData
     {
         public double[] Origin { get; set; } = { 0, 0, 0 };
         public double[] XDir { get; set; } = { 1, 0, 0 };
@@ -37,7 +37,7 @@ namespace SolidWorks.StandIn
     }
 
     /// <summary>One sketch entity in sketch coordinates (metres).</summary>
-    public class SegmentData
+    public partial class SegmentData
     {
         public string Kind { get; set; } = "line";   // line, arc, circle, ellipse, spline, point
         public double X1 { get; set; }
@@ -90,7 +90,7 @@ namespace SolidWorks.StandIn
         }
     }
 
-    public class SketchData
+    public partial class SketchData
     {
         public string Name { get; set; }
         public PlaneData Plane { get; set; } = new PlaneData();
@@ -98,7 +98,7 @@ namespace SolidWorks.StandIn
     }
 
     /// <summary>One entry of the feature tree with its parameters.</summary>
-    public class FeatureData
+    public partial class FeatureData
     {
         public string Name { get; set; }
         public string Type { get; set; }               // SolidWorks type name: ProfileFeature, Extrusion, Cut, RefPlane, ...
@@ -114,7 +114,7 @@ namespace SolidWorks.StandIn
     }
 
     /// <summary>The body that the feature tree replays into.</summary>
-    public class BodyGeometry
+    public partial class BodyGeometry
     {
         public ModelDocBase Document { get; set; }
         public List<FaceImpl> Faces { get; } = new List<FaceImpl>();

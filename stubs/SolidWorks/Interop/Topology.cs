@@ -6,7 +6,7 @@ using SolidWorks.Interop.sldworks;
 
 namespace SolidWorks.StandIn
 {
-    public class FaceImpl : Face2, Entity
+    public partial class FaceImpl : Face2, Entity
     {
         private readonly BodyGeometry _body;
         private readonly object _feature;
@@ -48,7 +48,7 @@ namespace SolidWorks.StandIn
         public bool SelectByMark(bool append, int mark) => Document?.Select(this, append, mark) ?? false;
     }
 
-    public class SurfaceImpl : Surface
+    public partial class SurfaceImpl : Surface
     {
         private readonly FaceImpl _face;
         public SurfaceImpl(FaceImpl face) { _face = face; }
@@ -79,7 +79,7 @@ namespace SolidWorks.StandIn
         }
     }
 
-    public class EdgeImpl : Edge, Entity
+    public partial class EdgeImpl : Edge, Entity
     {
         private readonly BodyGeometry _body;
 
@@ -128,7 +128,7 @@ namespace SolidWorks.StandIn
         public bool SelectByMark(bool append, int mark) => _body.Document?.Select(this, append, mark) ?? false;
     }
 
-    public class CurveImpl : Curve
+    public partial class CurveImpl : Curve
     {
         private readonly EdgeImpl _edge;
         public CurveImpl(EdgeImpl edge) { _edge = edge; }
@@ -151,14 +151,14 @@ namespace SolidWorks.StandIn
         public object CircleParams => new[] { _edge.Center[0], _edge.Center[1], _edge.Center[2], _edge.Axis[0], _edge.Axis[1], _edge.Axis[2], _edge.Radius };
     }
 
-    public class VertexImpl : Vertex
+    public partial class VertexImpl : Vertex
     {
         private readonly double[] _p;
         public VertexImpl(double[] p) { _p = p; }
         public object GetPoint() => new[] { _p[0], _p[1], _p[2] };
     }
 
-    public class BodyImpl : Body2
+    public partial class BodyImpl : Body2
     {
         private readonly BodyGeometry _body;
         public BodyImpl(BodyGeometry body) { _body = body; }
