@@ -470,6 +470,7 @@ namespace DrariLia.UI
                     Scale = current.Preferences.Scale,
                     ActivePreset = current.Preferences.ActivePreset,
                     ReviewStrictness = current.Preferences.ReviewStrictness,
+                    VerifyAfterGenerate = current.Preferences.VerifyAfterGenerate,
                     StandardsFilePath = current.Preferences.StandardsFilePath
                 }
             };
