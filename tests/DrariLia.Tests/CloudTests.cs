@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -36,18 +35,22 @@ namespace DrariLia.Tests
     {
         private readonly CloudServer _server;
         private readonly string _url;
+        private readonly string _data = Path.Combine(Path.GetTempPath(), "drarilia-cloud-" + Guid.NewGuid().ToString("N"));
 
         public CloudTests()
         {
-            string data = Path.Combine(Path.GetTempPath(), "drarilia-cloud-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(Path.Combine(data, "knowledge_bases"));
-            File.WriteAllText(Path.Combine(data, "knowledge_bases", "ISO_machining.md"), "ISO 2768-m");
+            Directory.CreateDirectory(Path.Combine(_data, "knowledge_bases"));
+            File.WriteAllText(Path.Combine(_data, "knowledge_bases", "ISO_machining.md"), "ISO 2768-m");
             int port = FreePort();
             _url = "http://127.0.0.1:" + port;
-            _server = new CloudServer(port, data).Start();
+            _server = new CloudServer(port, _data).Start();
         }
 
-        public void Dispose() => _server.Stop();
+        public void Dispose()
+        {
+            _server.Stop();
+            Directory.Delete(_data, true);
+        }
 
         [Fact]
         public void SettingsFormLoadsSavesAndTestsTheConnection()
