@@ -210,8 +210,8 @@ namespace SolidWorks.StandIn
             : null;
         public object GetNextSubFeature() => null;
         public Feature GetOwnerFeature() => null;
-        public object GetFirstDisplayDimension() => null;
-        public object GetNextDisplayDimension(IDisplayDimension current) => null;
+        public object GetFirstDisplayDimension() => FirstDisplayDimension();
+        public object GetNextDisplayDimension(IDisplayDimension current) => NextDisplayDimension(current);
 
         public int GetErrorCode2(out bool isWarning)
         {
