@@ -132,6 +132,7 @@ namespace DrariLia.Copilot
             if (captured != null)
             {
                 PluginLog.WriteLine("[Copilot] Marshaled CAD call failed: " + captured);
+                if (captured is BridgeCommandException) throw captured;
                 throw new InvalidOperationException(captured.Message, captured);
             }
             return result;
