@@ -270,11 +270,13 @@ namespace SolidWorks.StandIn
 
             // Outer loops add area; loops inside another loop are holes in it.
             double area = 0;
+            var holes = new List<List<SegmentData>>();
             foreach (var loop in loops)
             {
                 var probe = loop[0].Kind == "circle" ? new[] { loop[0].Cx + loop[0].R, loop[0].Cy } : new[] { loop[0].X1, loop[0].Y1 };
                 bool isHole = loops.Any(other => other != loop && LoopArea(other) > LoopArea(loop) && Inside(probe, other));
                 area += (isHole ? -1 : 1) * LoopArea(loop);
+                if (isHole) holes.Add(loop);
             }
             Volume += (cut ? -1 : 1) * area * length;
 
@@ -306,6 +308,8 @@ namespace SolidWorks.StandIn
                         Axis = n,
                         Radius = s.R,
                         Area = s.Length() * length,
+                        // Material outside the cylinder (a cut's loop, or a hole in a boss's profile).
+                        Reversed = cut != holes.Any(h => h.Contains(s)),
                     };
                 }
                 side.Extent = new[] { Vec.Add(a3, Vec.Mul(n, lo)), Vec.Add(a3, Vec.Mul(n, hi)), Vec.Add(b3, Vec.Mul(n, lo)), Vec.Add(b3, Vec.Mul(n, hi)) };

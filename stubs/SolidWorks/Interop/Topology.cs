@@ -27,7 +27,7 @@ namespace SolidWorks.StandIn
         public List<EdgeImpl> Edges { get; } = new List<EdgeImpl>();
         public ModelDocBase Document => _body.Document;
 
-        public bool FaceInSurfaceSense() => true;
+        public bool FaceInSurfaceSense() => !Reversed;
         public double GetArea() => Area;
 
         public object GetBox()

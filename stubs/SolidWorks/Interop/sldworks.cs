@@ -18,7 +18,9 @@ namespace SolidWorks.Interop.sldworks
         FeatureManager FeatureManager { get; }
         object FirstFeature();
         bool ForceRebuild3(bool p0);
+        object GetActiveConfiguration();
         object GetActiveSketch2();
+        object GetConfigurationNames();
         object GetFirstAnnotation2();
         object GetNext();
         string GetPathName();
@@ -630,6 +632,11 @@ namespace SolidWorks.Interop.sldworks
         double CharHeight { get; set; }
     }
 
+    public interface IConfiguration
+    {
+        string Name { get; }
+    }
+
     public interface IBodyFolder
     {
         object GetBodies();
@@ -748,6 +755,7 @@ namespace SolidWorks.Interop.sldworks
     public interface RefPlane : IRefPlane { }
     public interface SketchRelation : ISketchRelation { }
     public interface TextFormat : ITextFormat { }
+    public interface Configuration : IConfiguration { }
     public interface BodyFolder : IBodyFolder { }
     public interface CommandTab : ICommandTab { }
     public interface CommandTabBox : ICommandTabBox { }
