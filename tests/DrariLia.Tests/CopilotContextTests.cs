@@ -1,7 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
 using DrariLia.Copilot;
 using DrariLia.Core;
 using DrariLia.Models;
@@ -39,6 +44,26 @@ namespace DrariLia.Tests
 
         private BridgeResponse Run(string command, Dictionary<string, object> args = null) =>
             _router.Execute(new BridgeRequest { Command = command, RequestId = command, Args = args ?? new Dictionary<string, object>() });
+
+        // As the bridge does it: from another thread, while this (the CAD) thread runs its messages.
+        private BridgeResponse RunFromBridge(string command, Dictionary<string, object> args)
+        {
+            var call = Task.Run(() => Run(command, args));
+            while (!call.IsCompleted)
+            {
+                Application.DoEvents();
+                Thread.Sleep(5);
+            }
+            return call.Result;
+        }
+
+        private static string TempFile(string name, string text)
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "ctx-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, name), text);
+            return Path.Combine(dir, name);
+        }
 
         private static Dictionary<string, object> Result(BridgeResponse response)
         {
@@ -102,6 +127,120 @@ namespace DrariLia.Tests
             plate.Data.Sketches[1].Segments[0].Cx -= 0.005;
             plate.Changed();
             Assert.Equal(first, Hash());
+        }
+    
+        [Fact]
+        public void AnAssemblyIsDescribedByItsPlacedComponents()
+        {
+            var assembly = (AssemblyDocument)_app.NewDocument("Assembly.asmdot", 0, 0, 0);
+            assembly.AddComponent5(AddinHostTests.SamplePart, 0, "", false, "", 0, 0, 0);
+            assembly.AddComponent5(AddinHostTests.SamplePart, 0, "", false, "", 0, 0.05, 0);
+
+            var geometry = Result(Run("get_geometry"));
+
+            var components = (List<Dictionary<string, object>>)geometry["features"];
+            Assert.Equal(new[] { "plate-1", "plate-2" }, components.Select(c => (string)c["name"]));
+            Assert.Equal(60.0, ((Dictionary<string, object>)geometry["bounding_box_mm"])["height"]);
+            Assert.Equal(1.409, (double)geometry["mass_kg"], 3);
+            Assert.Equal(10, ((List<Dictionary<string, object>>)geometry["cylindrical_faces"]).Count);
+            Assert.Equal("AISI 1020", geometry["material"]);
+        }
+
+        [Fact]
+        public void StatusShowsARunningBatchAndCancelStopsItAfterTheCurrentFile()
+        {
+            var files = new List<string> { TempFile("a.sldprt", "not a part"), TempFile("b.sldprt", "not a part") };
+            // The batch runs on a bridge thread and waits for this thread to open its first file.
+            var batch = Task.Run(() => Run("generate_drawings_batch", new Dictionary<string, object> { ["files"] = files }));
+            for (int i = 0; i < 500 && _router.GetStatus().Operation == null; i++) Thread.Sleep(10);
+
+            var cancel = Result(Run("cancel_operation"));
+            var status = _router.GetStatus();
+            while (!batch.IsCompleted)
+            {
+                Application.DoEvents();
+                Thread.Sleep(5);
+            }
+
+            Assert.True((bool)cancel["cancelling"]);
+            Assert.Equal("generate_drawings_batch", cancel["operation"]);
+            Assert.True(status.Busy);
+            Assert.Equal("generate_drawings_batch", status.Operation);
+            Assert.True((bool)status.Progress["cancel_requested"]);
+            var done = Result(batch.Result);
+            Assert.True((bool)done["cancelled"]);
+            Assert.Equal(1, done["failed"]);
+            Assert.Null(_router.GetStatus().Operation);
+            Assert.False((bool)Result(Run("cancel_operation"))["cancelling"]);
+        }
+
+        [Fact]
+        public void OpenAndImportBringFilesInAsActiveDocuments()
+        {
+            string dxf = TempFile("outline.dxf", string.Join("\n", "0", "SECTION", "2", "ENTITIES",
+                "0", "LINE", "10", "0", "20", "0", "11", "100", "21", "0", "0", "LINE", "10", "100", "20", "0", "11", "100", "21", "50",
+                "0", "LINE", "10", "100", "20", "50", "11", "0", "21", "50", "0", "LINE", "10", "0", "20", "50", "11", "0", "21", "0",
+                "0", "CIRCLE", "10", "25", "20", "25", "40", "5", "0", "ENDSEC", "0", "EOF"));
+            string step = TempFile("bracket.step", "ISO-10303-21;\nEND-ISO-10303-21;\n");
+
+            var opened = Result(Run("open_document", new Dictionary<string, object> { ["path"] = AddinHostTests.SamplePart }));
+            var context = (Dictionary<string, object>)opened["context"];
+            Assert.Equal("plate.sldprt", context["document_name"]);
+            Assert.Equal(7, context["feature_count"]);
+
+            // Target and plane are optional: a sketch on the front plane.
+            var imported = Result(Run("import_dxf_dwg", new Dictionary<string, object> { ["path"] = dxf }));
+            var sketch = ((List<Dictionary<string, object>>)imported["sketches"]).Single();
+            Assert.Equal("front", sketch["plane"]);
+            Assert.Equal(5, sketch["segment_count"]);
+            Assert.Equal(new[] { 0.0, 0.0, 100.0, 50.0 }, (double[])sketch["bbox_mm"]);
+            Assert.Equal("outline", _app.Active.GetTitle());
+
+            var neutral = Result(Run("import_cad_file", new Dictionary<string, object> { ["path"] = step }));
+            Assert.Equal("bracket", neutral["document"]);
+            Assert.Equal(3, ((Dictionary<string, object>)neutral["context"])["open_document_count"]);
+            Assert.NotEmpty((string)neutral["image_base64"]);
+        }
+
+        [Fact]
+        public void SaveDocumentNamesTheFileAfterTheDocumentWithOneExtension()
+        {
+            OpenPlate();
+            string folder = "ctx-" + Guid.NewGuid().ToString("N");
+
+            var saved = Result(Run("save_document", new Dictionary<string, object> { ["folder"] = folder }));
+
+            string path = (string)saved["saved_path"];
+            Assert.Equal("plate.SLDPRT", Path.GetFileName(path));
+            int errors = 0;
+            Assert.Equal("Extrusion", ((PartDocument)_app.Files.Open(path, ref errors)).Data.Features[1].Type);
+            Directory.Delete(Path.GetDirectoryName(path), true);
+        }
+
+        [Fact]
+        public void ScreenshotIsAnImageOfTheActiveModelAndNeedsOne()
+        {
+            Assert.Equal("no_active_document", Run("capture_model_screenshot").ErrorCode);
+            OpenPlate();
+
+            var shot = Result(Run("capture_model_screenshot"));
+
+            using (var image = Image.FromStream(new MemoryStream(Convert.FromBase64String((string)shot["image_base64"]))))
+            {
+                Assert.Equal(new Size(1200, 900), image.Size);
+            }
+            Assert.Equal("plate.sldprt", shot["document"]);
+        }
+
+        [Fact]
+        public void RefusalsKeepTheirCodeAcrossTheHopToTheCadThread()
+        {
+            var missing = RunFromBridge("open_document", new Dictionary<string, object>());
+            var noDocument = RunFromBridge("capture_model_screenshot", null);
+
+            Assert.Equal("bad_request", missing.ErrorCode);
+            Assert.Contains("'path'", missing.Error);
+            Assert.Equal("no_active_document", noDocument.ErrorCode);
         }
     }
 }

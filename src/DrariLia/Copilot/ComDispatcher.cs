@@ -132,7 +132,7 @@ namespace DrariLia.Copilot
             if (captured != null)
             {
                 PluginLog.WriteLine("[Copilot] Marshaled CAD call failed: " + captured);
-                throw new InvalidOperationException(captured.Message, captured);
+                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(captured).Throw();
             }
             return result;
         }

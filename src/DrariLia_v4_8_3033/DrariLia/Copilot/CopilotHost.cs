@@ -1088,8 +1088,8 @@ namespace DrariLia.Copilot
                 throw new BridgeCommandException("bad_request", "import_dxf_dwg accepts .dxf or .dwg only.");
             }
 
-            var target = (args.GetString("target") ?? "sketch").ToLowerInvariant();
-            var plane = (args.GetString("plane") ?? "front").ToLowerInvariant();
+            var target = args.GetString("target", "sketch").ToLowerInvariant();
+            var plane = args.GetString("plane", "front").ToLowerInvariant();
             int errors = 0;
 
             ImportDxfDwgData importData = null;
@@ -1836,7 +1836,7 @@ namespace DrariLia.Copilot
 
             var folder = args.Has("folder") ? args.GetString("folder") : null;
             var name = args.Has("name") ? args.GetString("name")
-                : (SafeGet(() => doc.GetTitle()) ?? "document");
+                : NormaliseTitle(SafeGet(() => doc.GetTitle()) ?? "document");
             var ext = doc.GetType() == (int)swDocumentTypes_e.swDocASSEMBLY ? ".SLDASM"
                 : doc.GetType() == (int)swDocumentTypes_e.swDocDRAWING ? ".SLDDRW" : ".SLDPRT";
 
