@@ -31,7 +31,13 @@ namespace DrariLia.Tests
             _router = (CopilotCommandRouter)Field(host, "_router");
         }
 
-        public void Dispose() => _addin.DisconnectFromSW();
+        private readonly List<string> _tempDirs = new List<string>();
+
+        public void Dispose()
+        {
+            _addin.DisconnectFromSW();
+            foreach (var dir in _tempDirs) Directory.Delete(dir, true);
+        }
 
         private static object Field(object owner, string name) =>
             owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
@@ -57,10 +63,11 @@ namespace DrariLia.Tests
             return call.Result;
         }
 
-        private static string TempFile(string name, string text)
+        private string TempFile(string name, string text)
         {
             string dir = Path.Combine(Path.GetTempPath(), "ctx-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
+            _tempDirs.Add(dir);
             File.WriteAllText(Path.Combine(dir, name), text);
             return Path.Combine(dir, name);
         }
