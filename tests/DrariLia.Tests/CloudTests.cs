@@ -41,6 +41,10 @@ namespace DrariLia.Tests
         [Fact]
         public void SettingsFormLoadsSavesAndTestsTheConnection()
         {
+            // The form's async handlers resume where the awaited call ends, not on a
+            // context an earlier test's controls left on this thread.
+            WindowsFormsSynchronizationContext.AutoInstall = false;
+            SynchronizationContext.SetSynchronizationContext(null);
             var prefs = new DrawingPreferences { SheetSize = "A2", DrawnBy = "A. Maker", KnowledgeBase = "ISO_machining",
                                                  VerifyAfterGenerate = true, StandardsFilePath = "/std/iso.sldstd" };
             using (CloudService cloud = SignIn("company-key", prefs))
@@ -64,6 +68,7 @@ namespace DrariLia.Tests
 
                 Assert.Equal("Failed", TestConnection(new SettingsForm(cloud)));
             }
+            WindowsFormsSynchronizationContext.AutoInstall = true;
         }
 
         [Fact]
