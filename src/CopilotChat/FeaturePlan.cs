@@ -210,7 +210,12 @@ namespace DrariLia.Copilot
         [JsonProperty("radius_mm")]
         public double? Radius { get; set; }
 
+        [JsonProperty("diameter_mm")]
         public double? Diameter { get; set; }
+
+        /// <summary>A pitch-circle entity writes its diameter as "diameter".</summary>
+        [JsonProperty("diameter")]
+        private double? PitchDiameter { set => Diameter = value; }
 
         [JsonProperty("start_angle")]
         public double? StartAngle { get; set; }

@@ -27,5 +27,12 @@ namespace DrariLia.Copilot
         public int OpenPaths { get; set; }
 
         public int ExpectedSegments { get; set; }
+
+        public override string ToString()
+        {
+            return ClosedContours + " closed contour" + (ClosedContours == 1 ? "" : "s") + ", "
+                + OpenPaths + " open path" + (OpenPaths == 1 ? "" : "s")
+                + (ExpectedSegments > 0 ? " (" + ExpectedSegments + " profile segments planned)" : "");
+        }
     }
 }

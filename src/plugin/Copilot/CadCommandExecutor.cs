@@ -360,7 +360,7 @@ namespace DrariLia.Copilot
                 SketchFrame frame = BuildSketchFrame(model, sketch);
                 _frames[sketch.Id] = frame;
 
-                List<SketchEntityPlan> entities = sketch.Entities ?? new List<SketchEntityPlan>();
+                List<SketchEntityPlan> entities = ExpandCompositeEntities(sketch.Entities ?? new List<SketchEntityPlan>());
 
                 int snapped = SnapLineEndpoints(entities);
                 if (snapped > 0)

@@ -16,6 +16,7 @@ namespace SolidWorks.StandIn
         private readonly List<ModelDocBase> _documents = new List<ModelDocBase>();
         private readonly Dictionary<int, string> _stringPreferences = new Dictionary<int, string>
         {
+            [(int)swUserPreferenceStringValue_e.swDefaultTemplatePart] = "Part.prtdot",
             [(int)swUserPreferenceStringValue_e.swDefaultTemplateAssembly] = "Assembly.asmdot",
             [10] = "Drawing.drwdot",
         };

@@ -1,6 +1,6 @@
 // Stand-in for SolidWorks: the sketch manager and feature manager of a part. Sketch entities are
-// recorded in sketch coordinates; extrusions and cuts are replayed into the body, every other
-// feature is recorded in the tree with its parameters.
+// recorded in sketch coordinates; extrusions, cuts and hole-wizard holes are replayed into the
+// body, every other feature is recorded in the tree with its parameters.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -72,7 +72,18 @@ namespace SolidWorks.StandIn
             });
         }
 
-        public SketchSlot CreateSketchSlot(int creationType, int lengthType, double width, double x1, double y1, int z1, double x2, double y2, int z2, int x3, int y3, int z3, int direction, bool addDimension) => null;
+        // A straight slot between two end centres: two sides and two half-circle ends.
+        public SketchSlot CreateSketchSlot(int creationType, int lengthType, double width, double x1, double y1, int z1, double x2, double y2, int z2, int x3, int y3, int z3, int direction, bool addDimension)
+        {
+            double dx = x2 - x1, dy = y2 - y1, len = Math.Sqrt(dx * dx + dy * dy), r = width / 2;
+            if (_part.ActiveSketch == null || len < 1e-12 || r <= 0) return null;
+            double nx = -dy / len * r, ny = dx / len * r;
+            CreateLine(x1 + nx, y1 + ny, 0, x2 + nx, y2 + ny, 0);
+            CreateArc(x2, y2, 0, x2 + nx, y2 + ny, 0, x2 - nx, y2 - ny, 0, -1);
+            CreateLine(x2 - nx, y2 - ny, 0, x1 - nx, y1 - ny, 0);
+            CreateArc(x1, y1, 0, x1 - nx, y1 - ny, 0, x1 + nx, y1 + ny, 0, -1);
+            return new SketchSlotImpl();
+        }
     }
 
     public partial class FeatureManagerImpl : FeatureManager
@@ -88,20 +99,28 @@ namespace SolidWorks.StandIn
             return _part.Data.Features.LastOrDefault(f => f.Type == "ProfileFeature")?.Name;
         }
 
-        private Feature Extrude(string type, string prefix, bool flip, int endCondition, double depth)
+        // reverse is the API's direction flag (Dir); both extrudes the same way on the other side too.
+        private Feature Extrude(string type, string prefix, bool reverse, int endCondition, double depth, bool both)
         {
             string sketch = ProfileSketch();
             if (sketch == null) return null;
-            var feature = _part.AddFeature(new FeatureData
+            return Replayed(new FeatureData
             {
                 Name = _part.NextName(prefix),
                 Type = type,
                 Sketch = sketch,
                 Depth = depth,
-                Flip = flip,
+                Flip = reverse,
+                BothDirections = both,
                 ThroughAll = endCondition == (int)swEndConditions_e.swEndCondThroughAll,
                 MidPlane = endCondition == (int)swEndConditions_e.swEndCondMidPlane,
             });
+        }
+
+        // Adds a feature that changes the body; one that cannot be built is taken out again.
+        private Feature Replayed(FeatureData data)
+        {
+            var feature = _part.AddFeature(data);
             _part.ClearSelection2(true);
             var body = _part.Body;
             if (feature.Error != null)
@@ -114,15 +133,36 @@ namespace SolidWorks.StandIn
         }
 
         public Feature FeatureExtrusion3(bool sd, bool flip, bool dir, int t1, int t2, double d1, double d2, bool dchk1, bool dchk2, bool ddir1, bool ddir2, double dang1, int offsetReverse1, bool offsetReverse2, bool translateSurface1, bool translateSurface2, bool merge, bool useFeatScope, bool useAutoSelect, bool assemblyFeatureScope, int t0, double startOffset, bool flipStartOffset) =>
-            Extrude("Extrusion", "Boss-Extrude", flip, t1, d1);
+            Extrude("Extrusion", "Boss-Extrude", dir, t1, d1, !sd);
 
         public Feature FeatureCut4(bool sd, bool flip, bool dir, int t1, int t2, double d1, double d2, bool dchk1, bool dchk2, bool ddir1, bool ddir2, double dang1, int dang2, bool offsetReverse1, bool offsetReverse2, bool translateSurface1, bool translateSurface2, bool normalCut, bool useFeatScope, bool useAutoSelect, bool assemblyFeatureScope, bool autoSelectComponents, bool propagateFeatureToParts, int t0, double startOffset, bool flipStartOffset, bool optimizeGeometry) =>
-            Extrude("Cut", "Cut-Extrude", flip, t1, d1);
+            Extrude("Cut", "Cut-Extrude", dir, t1, d1, !sd);
 
-        // Features the stand-in keeps in the tree without changing the body.
+        // Holes of the given diameter at the points of the selected sketch, cut into the body.
+        public Feature HoleWizard5(int holeType, int standard, int fastener, string size, int endType, double diameter, double depth, double length, double v1, double v2, double v3, double v4, double v5, double v6, double v7, double v8, double v9, double v10, double v11, double v12, int threadClass, bool removeThread, bool a, bool b, bool c, bool d, bool e)
+        {
+            string sketch = ProfileSketch();
+            if (sketch == null || diameter <= 0) return null;
+            var data = new FeatureData
+            {
+                Name = _part.NextName(holeType == 4 ? "Tapped Hole" : "Hole"),
+                Type = "HoleWzd",
+                Sketch = sketch,
+                Depth = depth,
+                ThroughAll = endType == (int)swEndConditions_e.swEndCondThroughAll || endType == (int)swEndConditions_e.swEndCondUpToNext,
+            };
+            data.Params["diameter"] = diameter;
+            data.Params["size"] = size;
+            data.Params["hole_type"] = holeType;
+            return Replayed(data);
+        }
+
+        // Features the stand-in keeps in the tree without changing the body. A feature made from a
+        // sketch names the selected sketch.
         private Feature Record(string type, string prefix, params object[] parameters)
         {
-            var data = new FeatureData { Name = _part.NextName(prefix), Type = type, Sketch = ProfileSketch() };
+            var sketch = _part.Selected().OfType<FeatureImpl>().FirstOrDefault(f => f.Data.Type == "ProfileFeature");
+            var data = new FeatureData { Name = _part.NextName(prefix), Type = type, Sketch = sketch?.Data.Name };
             for (int i = 0; i < parameters.Length; i++) data.Params["p" + i] = parameters[i];
             data.Params["selection"] = _part.Selected().Select(o => (o as FeatureImpl)?.Data.Name ?? o.GetType().Name).ToArray();
             _part.AddFeature(data);
@@ -149,22 +189,53 @@ namespace SolidWorks.StandIn
         public Feature InsertCutSwept5(bool a, bool b, int c, bool d, bool e, int f, int g, bool h, int i, int j, int k, int l, bool m, bool n, int o, bool p, bool q, bool r, bool s, bool t, int u, int v) =>
             Record("CutSweep", "Cut-Sweep");
         public Feature InsertMirrorFeature2(bool bodies, bool geometry, bool merge, bool knit, int scope) =>
-            Record("MirrorPattern", "Mirror");
+            Record(bodies ? "MirrorSolid" : "MirrorPattern", "Mirror");
+        public Feature InsertHelix(bool reversed, bool clockwise, bool tapered, bool outward, int definedBy, double height, double pitch, double revolutions, double taperAngle, double startAngle) =>
+            Record("Helix", "Helix/Spiral", height, pitch, revolutions, clockwise, taperAngle);
+        public Feature InsertMultiFaceDraft(double angle, bool flip, bool edgeDraft, int propagation, bool stepDraft, bool stepPerpendicular) =>
+            Record("Draft", "Draft", angle, flip);
+        public Feature InsertRib(bool twoSided, bool reverseThickness, double thickness, int referenceEdge, bool reverseMaterial, bool drafted, bool draftOutward, double draftAngle, bool normalToSketch) =>
+            Record("Rib", "Rib", thickness, reverseMaterial);
         public Feature InsertProtrusionBlend2(bool a, bool b, bool c, double d, short e, short f, double g, double h, bool i, bool j, bool k, int l, int m, short n, object o, bool p, bool q, int r) =>
             Record("Blend", "Loft");
         public Feature InsertProtrusionSwept4(bool a, bool b, int c, bool d, bool e, int f, int g, bool h, double i, int j, int k, int l, object m, bool n, bool o, int p, bool q, bool r, int s, int t) =>
             Record("Sweep", "Sweep");
 
+        // A plane at a distance from the selected plane, or at an angle to it about the selected axis.
         public object InsertRefPlane(int constraint1, double value1, int constraint2, object value2, int constraint3, object value3)
         {
             var reference = _part.Selected().OfType<FeatureImpl>().FirstOrDefault(f => f.Data.Type == "RefPlane");
+            var axis = _part.Selected().OfType<FeatureImpl>().FirstOrDefault(f => f.Data.Type == "RefAxis");
             PlaneData basePlane = reference?.Data.Plane ?? PlaneData.Standard("Front");
-            double offset = (constraint1 & (int)swRefPlaneReferenceConstraints_e.swRefPlaneReferenceConstraint_Distance) != 0 ? value1 : 0;
-            if ((constraint1 & (int)swRefPlaneReferenceConstraints_e.swRefPlaneReferenceConstraint_OptionFlip) != 0) offset = -offset;
-            var plane = new PlaneData { Origin = Vec.Add(basePlane.Origin, Vec.Mul(basePlane.Normal, offset)), XDir = basePlane.XDir, YDir = basePlane.YDir };
+            bool flip = (constraint1 & (int)swRefPlaneReferenceConstraints_e.swRefPlaneReferenceConstraint_OptionFlip) != 0;
+            PlaneData plane;
+            if ((constraint1 & (int)swRefPlaneReferenceConstraints_e.swRefPlaneReferenceConstraint_Angle) != 0 && axis != null)
+            {
+                double[] origin = PartDocument.Vector(axis.Data.Params["origin"]), along = PartDocument.Vector(axis.Data.Params["direction"]);
+                double angle = flip ? -value1 : value1;
+                plane = new PlaneData
+                {
+                    Origin = origin,
+                    XDir = PlaneData.Rotate(basePlane.XDir, along, angle),
+                    YDir = PlaneData.Rotate(basePlane.YDir, along, angle),
+                };
+            }
+            else
+            {
+                double offset = (constraint1 & (int)swRefPlaneReferenceConstraints_e.swRefPlaneReferenceConstraint_Distance) != 0 ? value1 : 0;
+                if (flip) offset = -offset;
+                plane = new PlaneData { Origin = Vec.Add(basePlane.Origin, Vec.Mul(basePlane.Normal, offset)), XDir = basePlane.XDir, YDir = basePlane.YDir };
+            }
             var data = _part.AddFeature(new FeatureData { Name = _part.NextName("Plane"), Type = "RefPlane", Plane = plane });
             _part.ClearSelection2(true);
             return _part.Wrap(data);
         }
+    }
+}
+
+namespace SolidWorks.StandIn
+{
+    public partial class SketchSlotImpl : SketchSlot
+    {
     }
 }

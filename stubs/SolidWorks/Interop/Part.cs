@@ -1,6 +1,7 @@
 // Stand-in for SolidWorks: part documents. The feature tree (standard planes, sketches, features)
-// is kept as data and replayed into a body; sketches are drawn through the sketch manager and
-// features added through the feature manager.
+// is kept as data and replayed into a body; sketches are drawn through the sketch manager (and
+// edited again, with relations), features added through the feature manager, reference axes
+// where two selected planes meet.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -9,11 +10,13 @@ using SolidWorks.Interop.sldworks;
 
 namespace SolidWorks.StandIn
 {
-    public partial class PartDocument : ModelDocBase, PartDoc
+    // IModelDoc2 is named again so that EditSketch can be given its part behaviour.
+    public partial class PartDocument : ModelDocBase, PartDoc, IModelDoc2
     {
         private static readonly string[] StandardPlanes = { "Front Plane", "Top Plane", "Right Plane" };
         private BodyGeometry _body;
         private SketchData _activeSketch;
+        private bool _editingSketch;
 
         public PartDocument(SldWorksApp app, string title, DocumentData data) : base(app, title, data)
         {
@@ -84,6 +87,18 @@ namespace SolidWorks.StandIn
                 return Body.Edges.OrderBy(e => DistanceToEdge(e, p)).FirstOrDefault(e => DistanceToEdge(e, p) < 1e-4);
             }
             string bare = name.Split('@')[0];
+            if (type == "SKETCHSEGMENT" || type == "SKETCHPOINT")
+            {
+                int at = name.IndexOf('@');
+                var sketch = at < 0 ? _activeSketch : Data.Sketches.FirstOrDefault(k => string.Equals(k.Name, name.Substring(at + 1), StringComparison.OrdinalIgnoreCase));
+                if (sketch == null) return null;
+                var segment = sketch.Segments.FirstOrDefault(g => string.Equals(SketchSegmentImpl.NameOf(sketch, g), bare, StringComparison.OrdinalIgnoreCase)
+                    && (g.Kind == "point") == (type == "SKETCHPOINT"));
+                if (segment == null) return null;
+                return segment.Kind == "point" ? (object)new SketchPointImpl(this, sketch, segment) : new SketchSegmentImpl(this, sketch, segment);
+            }
+            if (type == "SOLIDBODY")
+                return Body.IsEmpty || !string.Equals(bare, "Body1", StringComparison.OrdinalIgnoreCase) ? null : new BodyImpl(Body);
             var feature = Tree().FirstOrDefault(f => string.Equals(f.Name, bare, StringComparison.OrdinalIgnoreCase));
             return Wrap(feature);
         }
@@ -115,17 +130,56 @@ namespace SolidWorks.StandIn
             return Vec.Dist(p, Vec.Add(e.Start, Vec.Mul(ab, t)));
         }
 
+        /// <summary>Deletes the selected features; with swDelete_Absorbed also the sketches they
+        /// consumed (when nothing else uses them), with swDelete_Children also the features built
+        /// on a deleted sketch.</summary>
         public override bool DeleteSelection2(int options)
         {
-            var names = Selected().OfType<FeatureImpl>().Select(f => f.Data.Name).ToList();
+            var names = new HashSet<string>(Selected().OfType<FeatureImpl>().Select(f => f.Data.Name));
             if (names.Count == 0) return false;
             Remember();
-            Data.Features.RemoveAll(f => names.Contains(f.Name) || (options != 0 && names.Contains(f.Sketch)));
+            if ((options & (int)swDeleteSelectionOptions_e.swDelete_Children) != 0)
+                foreach (var f in Data.Features.Where(f => f.Sketch != null && f.Sketch != f.Name && names.Contains(f.Sketch)).ToList())
+                    names.Add(f.Name);
+            if ((options & (int)swDeleteSelectionOptions_e.swDelete_Absorbed) != 0)
+                foreach (var f in Data.Features.Where(f => names.Contains(f.Name) && f.Sketch != null && f.Sketch != f.Name).ToList())
+                    if (!Data.Features.Any(o => o.Sketch == f.Sketch && o.Name != f.Sketch && !names.Contains(o.Name)))
+                        names.Add(f.Sketch);
+            Data.Features.RemoveAll(f => names.Contains(f.Name));
             Data.Sketches.RemoveAll(s => names.Contains(s.Name));
             ClearSelection2(true);
             Changed();
             return true;
         }
+
+        /// <summary>The feature that consumed a sketch, or null.</summary>
+        public FeatureImpl OwnerOf(FeatureData sketch) => sketch.Type != "ProfileFeature" ? null
+            : Wrap(Data.Features.FirstOrDefault(f => f.Sketch == sketch.Name && f.Name != sketch.Name));
+
+        /// <summary>A reference axis where the two selected planes meet.</summary>
+        public override bool InsertAxis2(bool autoSize)
+        {
+            var planes = Selected().Select(o => o is FeatureImpl f && f.Data.Type == "RefPlane" ? f.Data.Plane
+                : o is FaceImpl face && face.Kind == "plane" ? PlaneOfFace(face) : null).Where(p => p != null).ToList();
+            if (planes.Count < 2) return false;
+            double[] n1 = planes[0].Normal, n2 = planes[1].Normal, along = Vec.Cross(n1, n2);
+            if (Vec.Len(along) < 1e-9) return false;
+            along = Vec.Unit(along);
+            // The point of the line nearest the origin: on both planes and perpendicular to the line.
+            double d1 = Vec.Dot(n1, planes[0].Origin), d2 = Vec.Dot(n2, planes[1].Origin);
+            double[] origin = Vec.Mul(Vec.Add(Vec.Mul(Vec.Cross(n2, along), d1), Vec.Mul(Vec.Cross(along, n1), d2)), 1.0 / Vec.Dot(Vec.Cross(n1, n2), along));
+            var data = new FeatureData { Name = NextName("Axis"), Type = "RefAxis" };
+            data.Params["origin"] = origin;
+            data.Params["direction"] = along;
+            AddFeature(data);
+            ClearSelection2(true);
+            return true;
+        }
+
+        public static double[] Vector(object value) =>
+            value is double[] d ? d : ((System.Collections.IEnumerable)value).Cast<object>().Select(Convert.ToDouble).ToArray();
+
+        public override object CreateMeasure() => new MeasureImpl(this);
 
         public override object GetActiveSketch2() => _activeSketch == null ? null : new SketchImpl(this, _activeSketch);
         public override SketchManager SketchManager => new SketchManagerImpl(this);
@@ -137,8 +191,11 @@ namespace SolidWorks.StandIn
         {
             if (_activeSketch != null)
             {
-                AddFeature(new FeatureData { Name = _activeSketch.Name, Type = "ProfileFeature", Sketch = _activeSketch.Name });
+                if (!_editingSketch)
+                    AddFeature(new FeatureData { Name = _activeSketch.Name, Type = "ProfileFeature", Sketch = _activeSketch.Name });
                 _activeSketch = null;
+                _editingSketch = false;
+                Changed();
                 return;
             }
             var selected = Selected().FirstOrDefault();
@@ -151,6 +208,30 @@ namespace SolidWorks.StandIn
             _activeSketch = new SketchData { Name = "Sketch" + n, Plane = plane };
             Data.Sketches.Add(_activeSketch);
             ClearSelection2(true);
+        }
+
+        /// <summary>Opens the selected sketch again for editing.</summary>
+        void IModelDoc2.EditSketch()
+        {
+            var feature = Selected().OfType<FeatureImpl>().FirstOrDefault(f => f.Data.Type == "ProfileFeature");
+            var sketch = feature == null ? null : Data.Sketches.FirstOrDefault(k => k.Name == feature.Data.Sketch);
+            if (sketch == null || _activeSketch != null) return;
+            Remember();
+            _activeSketch = sketch;
+            _editingSketch = true;
+            ClearSelection2(true);
+        }
+
+        /// <summary>Records a relation between the selected entities of the open sketch.</summary>
+        public override void SketchAddConstraints(string relation)
+        {
+            if (_activeSketch == null) return;
+            var entities = Selected().Select(o => o is SketchSegmentImpl g ? g.Data : (o as SketchPointImpl)?.Segment)
+                .Where(g => g != null && _activeSketch.Segments.Contains(g)).ToList();
+            int type = SketchRelationImpl.TypeOf(relation);
+            if (entities.Count == 0 || type == 0) return;
+            Remember();
+            _activeSketch.Relations.Add(new SketchRelationData { Type = type, Entities = entities.Select(g => _activeSketch.Segments.IndexOf(g)).ToList() });
         }
 
         private static PlaneData PlaneOfFace(FaceImpl face)
@@ -209,15 +290,23 @@ namespace SolidWorks.StandIn
             ? _part.Wrap(_part.Data.Features.FirstOrDefault(f => f.Name == Data.Sketch && f.Type == "ProfileFeature"))
             : null;
         public object GetNextSubFeature() => null;
-        public Feature GetOwnerFeature() => null;
-        public object GetFirstDisplayDimension() => null;
-        public object GetNextDisplayDimension(IDisplayDimension current) => null;
+        public Feature GetOwnerFeature() => _part.OwnerOf(Data);
+        public object GetFirstDisplayDimension() => _part.DimensionsOf(Data).FirstOrDefault()?.Display;
+
+        public object GetNextDisplayDimension(IDisplayDimension current)
+        {
+            var dims = _part.DimensionsOf(Data);
+            int i = dims.FindIndex(d => current is PartDisplayDimension p && p.Dimension.Name == d.Name);
+            return i >= 0 && i + 1 < dims.Count ? dims[i + 1].Display : null;
+        }
 
         public int GetErrorCode2(out bool isWarning)
         {
             var body = _part.Body;
             isWarning = false;
-            return Data.Error == null ? (int)swFeatureError_e.swFeatureErrorNone : 1;
+            if (Data.Error == null) return (int)swFeatureError_e.swFeatureErrorNone;
+            return Data.Error.Contains("does not intersect") ? (int)swFeatureError_e.swFeatureErrorNoIntersection
+                : (int)swFeatureError_e.swFeatureErrorProfileNotClosed;
         }
 
         public object GetFaces() => _part.Body.Faces.Where(f => ReferenceEquals((f.GetFeature() as FeatureImpl)?.Data, Data)).Cast<object>().ToArray();
@@ -260,11 +349,49 @@ namespace SolidWorks.StandIn
         public SketchImpl(PartDocument part, SketchData data) { _part = part; Data = data; }
         public SketchData Data { get; }
 
-        public int GetConstrainedStatus() => 2;
+        /// <summary>1 under, 2 fully, 3 over defined: the degrees of freedom of the sketch's
+        /// points, circle sizes and arc radii against its relations and dimensions.</summary>
+        public int GetConstrainedStatus()
+        {
+            var points = new List<double[]>();
+            int freedom = 0;
+            void Point(double x, double y)
+            {
+                if (!points.Any(p => Math.Abs(p[0] - x) < 1e-9 && Math.Abs(p[1] - y) < 1e-9)) { points.Add(new[] { x, y }); freedom += 2; }
+            }
+            foreach (var g in Data.Segments)
+            {
+                if (g.Kind == "circle") { Point(g.Cx, g.Cy); freedom += 1; continue; }
+                if (g.Kind == "point") { Point(g.X1, g.Y1); continue; }
+                Point(g.X1, g.Y1);
+                Point(g.X2, g.Y2);
+                if (g.Kind == "arc") Point(g.Cx, g.Cy);
+                else if (g.Kind != "line") freedom += 1;
+            }
+            // A point on the sketch origin is held by it.
+            if (points.Any(p => Math.Abs(p[0]) < 1e-9 && Math.Abs(p[1]) < 1e-9)) freedom -= 2;
+            int held = Data.Dimensions.Count + Data.Relations.Sum(r => SketchRelationImpl.Weight(r, Data));
+            return held < freedom ? 1 : held == freedom ? 2 : 3;
+        }
+
         public object GetSketchSegments() => Data.Segments.Where(s => s.Kind != "point").Select(s => (object)new SketchSegmentImpl(_part, Data, s)).ToArray();
-        public object GetSketchPoints2() => Data.Segments.Where(s => s.Kind == "point").Select(s => (object)new SketchPointImpl(s.X1, s.Y1)).ToArray();
+        public object GetSketchPoints2() => Data.Segments.Where(s => s.Kind == "point").Select(s => (object)new SketchPointImpl(_part, Data, s)).ToArray();
         public object GetSketchRegions() => BodyGeometry.Loops(Data.Segments).Select(l => (object)new SketchRegionImpl()).ToArray();
-        public SketchRelationManager RelationManager => new SketchRelationManagerImpl();
+        public SketchRelationManager RelationManager => new SketchRelationManagerImpl(_part, Data);
+
+        /// <summary>Model to sketch coordinates: onto the sketch plane's axes, from its origin.</summary>
+        public MathTransform ModelToSketchTransform
+        {
+            get
+            {
+                double[] x = Data.Plane.XDir, y = Data.Plane.YDir, n = Data.Plane.Normal, o = Data.Plane.Origin;
+                return new MathTransformImpl(new[]
+                {
+                    x[0], y[0], n[0], x[1], y[1], n[1], x[2], y[2], n[2],
+                    -Vec.Dot(o, x), -Vec.Dot(o, y), -Vec.Dot(o, n), 1, 0, 0, 0,
+                });
+            }
+        }
     }
 
     public partial class SketchRegionImpl : SketchRegion
@@ -274,7 +401,75 @@ namespace SolidWorks.StandIn
 
     public partial class SketchRelationManagerImpl : SketchRelationManager
     {
-        public object GetRelations(int filter) => new object[0];
+        private readonly PartDocument _part;
+        private readonly SketchData _sketch;
+        public SketchRelationManagerImpl(PartDocument part, SketchData sketch) { _part = part; _sketch = sketch; }
+
+        public object GetRelations(int filter) => _sketch.Relations.Select(r => (object)new SketchRelationImpl(_part, _sketch, r)).ToArray();
+    }
+
+    public partial class SketchRelationData
+    {
+        public int Type { get; set; }
+        public List<int> Entities { get; set; } = new List<int>();
+    }
+
+    public partial class SketchRelationImpl : SketchRelation
+    {
+        private readonly PartDocument _part;
+        private readonly SketchData _sketch;
+        private readonly SketchRelationData _data;
+
+        public SketchRelationImpl(PartDocument part, SketchData sketch, SketchRelationData data) { _part = part; _sketch = sketch; _data = data; }
+
+        public int GetRelationType() => _data.Type;
+
+        public object GetEntities() => _data.Entities.Where(i => i >= 0 && i < _sketch.Segments.Count).Select(i => _sketch.Segments[i])
+            .Select(g => g.Kind == "point" ? (object)new SketchPointImpl(_part, _sketch, g) : new SketchSegmentImpl(_part, _sketch, g)).ToArray();
+
+        /// <summary>The relation type for SolidWorks' constraint name (sgHORIZONTAL2D ...), 0 when unknown.</summary>
+        public static int TypeOf(string relation)
+        {
+            switch ((relation ?? "").ToUpperInvariant())
+            {
+                case "SGHORIZONTAL2D": return (int)swConstraintType_e.swConstraintType_HORIZONTAL;
+                case "SGVERTICAL2D": return (int)swConstraintType_e.swConstraintType_VERTICAL;
+                case "SGCOINCIDENT": return (int)swConstraintType_e.swConstraintType_COINCIDENT;
+                case "SGCONCENTRIC": return (int)swConstraintType_e.swConstraintType_CONCENTRIC;
+                case "SGTANGENT": return (int)swConstraintType_e.swConstraintType_TANGENT;
+                case "SGPARALLEL": return (int)swConstraintType_e.swConstraintType_PARALLEL;
+                case "SGPERPENDICULAR": return (int)swConstraintType_e.swConstraintType_PERPENDICULAR;
+                case "SGSAMELENGTH": return (int)swConstraintType_e.swConstraintType_SAMELENGTH;
+                case "SGCOLINEAR": return (int)swConstraintType_e.swConstraintType_COLINEAR;
+                case "SGATMIDDLE": return (int)swConstraintType_e.swConstraintType_ATMIDDLE;
+                case "SGSYMMETRIC": return (int)swConstraintType_e.swConstraintType_SYMMETRIC;
+                case "SGFIXED": return (int)swConstraintType_e.swConstraintType_FIXED;
+                case "SGCORADIAL": return (int)swConstraintType_e.swConstraintType_CORADIAL;
+                case "SGATINTERSECT": return (int)swConstraintType_e.swConstraintType_ATINTERSECT;
+                default: return 0;
+            }
+        }
+
+        /// <summary>How many degrees of freedom a relation takes away.</summary>
+        public static int Weight(SketchRelationData relation, SketchData sketch)
+        {
+            switch ((swConstraintType_e)relation.Type)
+            {
+                case swConstraintType_e.swConstraintType_COINCIDENT:
+                case swConstraintType_e.swConstraintType_CONCENTRIC:
+                case swConstraintType_e.swConstraintType_ATMIDDLE:
+                case swConstraintType_e.swConstraintType_SYMMETRIC:
+                case swConstraintType_e.swConstraintType_ATINTERSECT:
+                    return 2;
+                case swConstraintType_e.swConstraintType_CORADIAL:
+                    return 3;
+                case swConstraintType_e.swConstraintType_FIXED:
+                    return relation.Entities.Where(i => i >= 0 && i < sketch.Segments.Count).Sum(i =>
+                        sketch.Segments[i].Kind == "point" ? 2 : sketch.Segments[i].Kind == "line" ? 4 : sketch.Segments[i].Kind == "circle" ? 3 : 5);
+                default:
+                    return Math.Max(1, relation.Entities.Count - 1);
+            }
+        }
     }
 
     public partial class SketchSegmentImpl : SketchSegment, SketchLine, SketchArc
@@ -293,7 +488,17 @@ namespace SolidWorks.StandIn
 
         public bool ConstructionGeometry => Data.Construction;
         public double GetLength() => Data.Length();
-        public string GetName() => Data.Kind.Substring(0, 1).ToUpperInvariant() + Data.Kind.Substring(1) + (_sketch.Segments.IndexOf(Data) + 1);
+        public string GetName() => NameOf(_sketch, Data);
+
+        /// <summary>SolidWorks' names: Line1, Arc1 (circles too), Point1, ... numbered per kind.</summary>
+        public static string NameOf(SketchData sketch, SegmentData segment)
+        {
+            string Prefix(SegmentData g) => g.Kind == "circle" || g.Kind == "arc" ? "Arc"
+                : char.ToUpperInvariant(g.Kind[0]) + g.Kind.Substring(1);
+            string prefix = Prefix(segment);
+            int n = sketch.Segments.TakeWhile(g => g != segment).Count(g => Prefix(g) == prefix) + 1;
+            return prefix + n;
+        }
 
         int ISketchSegment.GetType()
         {
@@ -317,10 +522,22 @@ namespace SolidWorks.StandIn
 
     public partial class SketchPointImpl : SketchPoint
     {
+        private readonly PartDocument _part;
+
         public SketchPointImpl(double x, double y) { X = x; Y = y; }
+
+        /// <summary>A sketch point entity (type 1, user point), selectable in its part.</summary>
+        public SketchPointImpl(PartDocument part, SketchData sketch, SegmentData point) : this(point.X1, point.Y1)
+        {
+            _part = part;
+            Segment = point;
+            Type = 1;
+        }
+
+        public SegmentData Segment { get; }
         public double X { get; }
         public double Y { get; }
-        public int Type => 0;
-        public bool Select4(bool append, object data) => true;
+        public int Type { get; }
+        public bool Select4(bool append, object data) => _part == null || _part.Select(this, append, (data as SelectData)?.Mark ?? 0);
     }
 }

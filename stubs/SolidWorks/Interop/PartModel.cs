@@ -1,7 +1,7 @@
 // Stand-in for SolidWorks: the feature tree of a part as data (what the stand-in's files hold),
-// and its replay into geometry: extrusions of closed sketch profiles give planar and cylindrical
-// faces, line and circle edges, a box, a volume and an area. Other features are kept in the tree
-// with their parameters and leave the body unchanged.
+// and its replay into geometry: extrusions of closed sketch profiles (and hole-wizard holes at
+// sketch points) give planar and cylindrical faces, line and circle edges, a box, a volume and an
+// area. Other features are kept in the tree with their parameters and leave the body unchanged.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -23,6 +23,14 @@ namespace SolidWorks.StandIn
         {
             double[] d = Vec.Sub(p, Origin);
             return new[] { Vec.Dot(d, XDir), Vec.Dot(d, YDir) };
+        }
+
+        /// <summary>Rodrigues' rotation of a vector about a unit axis.</summary>
+        public static double[] Rotate(double[] v, double[] axis, double angle)
+        {
+            double[] k = Vec.Unit(axis);
+            double c = Math.Cos(angle), s = Math.Sin(angle);
+            return Vec.Add(Vec.Add(Vec.Mul(v, c), Vec.Mul(Vec.Cross(k, v), s)), Vec.Mul(k, Vec.Dot(k, v) * (1 - c)));
         }
 
         // The three standard planes, with SolidWorks' sketch orientation on each.
@@ -107,6 +115,7 @@ namespace SolidWorks.StandIn
         public bool ThroughAll { get; set; }
         public bool Flip { get; set; }
         public bool MidPlane { get; set; }
+        public bool BothDirections { get; set; }
         public bool Suppressed { get; set; }
         public PlaneData Plane { get; set; }           // reference planes
         public Dictionary<string, object> Params { get; set; } = new Dictionary<string, object>();
@@ -141,12 +150,13 @@ namespace SolidWorks.StandIn
             foreach (var f in features)
             {
                 f.Error = null;
-                if (f.Suppressed || (f.Type != "Extrusion" && f.Type != "Cut")) continue;
+                if (f.Suppressed || (f.Type != "Extrusion" && f.Type != "Cut" && f.Type != "HoleWzd")) continue;
                 var sketch = sketches.FirstOrDefault(s => s.Name == f.Sketch);
-                var loops = sketch == null ? new List<List<SegmentData>>() : Loops(sketch.Segments);
+                var loops = sketch == null ? new List<List<SegmentData>>()
+                    : f.Type == "HoleWzd" ? HoleLoops(sketch.Segments, f) : Loops(sketch.Segments);
                 if (loops.Count == 0)
                 {
-                    f.Error = "The sketch has no closed profile.";
+                    f.Error = f.Type == "HoleWzd" ? "The sketch has no points to drill." : "The sketch has no closed profile.";
                     continue;
                 }
                 body.Extrude(f, sketch.Plane, loops, featureObject(f));
@@ -187,6 +197,15 @@ namespace SolidWorks.StandIn
                 if (Near(sx, sy, ex, ey) && chain.Count > 1) loops.Add(chain);
             }
             return loops;
+        }
+
+        // One circle of the hole's diameter at each sketch point.
+        private static List<List<SegmentData>> HoleLoops(IEnumerable<SegmentData> segments, FeatureData hole)
+        {
+            double r = Convert.ToDouble(hole.Params.TryGetValue("diameter", out var d) ? d : 0.0) / 2;
+            return segments.Where(s => s.Kind == "point" && r > 0)
+                .Select(s => new List<SegmentData> { new SegmentData { Kind = "circle", Cx = s.X1, Cy = s.Y1, R = r } })
+                .ToList();
         }
 
         // Signed area of a loop from points sampled along it (chained in order).
@@ -239,19 +258,24 @@ namespace SolidWorks.StandIn
 
         private void Extrude(FeatureData f, PlaneData plane, List<List<SegmentData>> loops, object owner)
         {
-            bool cut = f.Type == "Cut";
+            bool cut = f.Type == "Cut" || f.Type == "HoleWzd";
             double[] n = plane.Normal;
-            // Bosses grow along the normal, cuts go into the material against it; Flip reverses either.
+            // Bosses grow along the normal, cuts go into the material against it; Flip reverses
+            // either, and both directions extrude the same way on the other side too.
             double dir = (cut ? -1 : 1) * (f.Flip ? -1 : 1);
-            double start = 0, end = dir * f.Depth;
+            double start = f.BothDirections ? -dir * f.Depth : 0, end = dir * f.Depth;
             if (f.MidPlane) { start = -f.Depth / 2; end = f.Depth / 2; }
             if (cut && (f.ThroughAll || f.Depth <= 0) && !IsEmpty)
             {
                 // Through all: as far as the body reaches along the direction of the cut.
-                double reach = 0;
+                double reach = 0, back = 0;
                 foreach (var corner in Corners())
+                {
                     reach = Math.Max(reach, dir * Vec.Dot(Vec.Sub(corner, plane.Origin), n));
+                    back = Math.Max(back, -dir * Vec.Dot(Vec.Sub(corner, plane.Origin), n));
+                }
                 end = dir * reach;
+                if (f.BothDirections) start = -dir * back;
             }
             double lo = Math.Min(start, end), hi = Math.Max(start, end);
             if (cut && !IsEmpty)
@@ -268,35 +292,43 @@ namespace SolidWorks.StandIn
             }
             double length = hi - lo;
 
-            // Outer loops add area; loops inside another loop are holes in it.
+            // Outer loops add area; loops inside another loop are holes in it. A cut removes only
+            // the share of its profile that lies over the body.
             double area = 0;
+            var holes = new HashSet<List<SegmentData>>();
             foreach (var loop in loops)
             {
                 var probe = loop[0].Kind == "circle" ? new[] { loop[0].Cx + loop[0].R, loop[0].Cy } : new[] { loop[0].X1, loop[0].Y1 };
                 bool isHole = loops.Any(other => other != loop && LoopArea(other) > LoopArea(loop) && Inside(probe, other));
-                area += (isHole ? -1 : 1) * LoopArea(loop);
+                if (isHole) holes.Add(loop);
+                area += (isHole ? -1 : 1) * LoopArea(loop) * (cut ? ShareOverBody(loop, plane, (lo + hi) / 2) : 1);
             }
+            if (cut && area <= 1e-12) { f.Error = "The cut does not intersect the body."; return; }
             Volume += (cut ? -1 : 1) * area * length;
 
             var capLo = cut ? null : new FaceImpl(this, owner, "plane") { Origin = Vec.Add(plane.Origin, Vec.Mul(n, lo)), Axis = Vec.Mul(n, -1), Area = area };
             var capHi = cut ? null : new FaceImpl(this, owner, "plane") { Origin = Vec.Add(plane.Origin, Vec.Mul(n, hi)), Axis = n, Area = area };
             if (capLo != null) { Faces.Add(capLo); Faces.Add(capHi); }
 
-            foreach (var s in loops.SelectMany(l => l))
+            foreach (var (loop, s) in loops.SelectMany(l => l.Select(g => (l, g))))
             {
                 double[] a3 = plane.ToModel(s.Kind == "circle" ? s.Cx + s.R : s.X1, s.Kind == "circle" ? s.Cy : s.Y1);
                 double[] b3 = plane.ToModel(s.X2, s.Y2);
+                // Side faces face out of the material: the body lies inside an outer loop, outside
+                // a hole, and outside the void a cut leaves.
+                bool materialInside = !cut && !holes.Contains(loop);
                 FaceImpl side;
                 if (s.Kind == "line")
                 {
-                    double[] along = Vec.Unit(Vec.Sub(b3, a3));
+                    double dx = s.X2 - s.X1, dy = s.Y2 - s.Y1, dl = Math.Sqrt(dx * dx + dy * dy);
+                    double mx = dy / dl, my = -dx / dl;
+                    if (Inside(new[] { (s.X1 + s.X2) / 2 + mx * 1e-6, (s.Y1 + s.Y2) / 2 + my * 1e-6 }, loop) == materialInside) { mx = -mx; my = -my; }
                     side = new FaceImpl(this, owner, "plane")
                     {
                         Origin = Vec.Add(a3, Vec.Mul(n, lo)),
-                        Axis = Vec.Unit(Vec.Cross(along, n)),
+                        Axis = Vec.Unit(Vec.Add(Vec.Mul(plane.XDir, mx), Vec.Mul(plane.YDir, my))),
                         Area = s.Length() * length,
                     };
-                    if (cut) side.Axis = Vec.Mul(side.Axis, -1);
                 }
                 else
                 {
@@ -306,6 +338,7 @@ namespace SolidWorks.StandIn
                         Axis = n,
                         Radius = s.R,
                         Area = s.Length() * length,
+                        Inward = Inside(new[] { s.Cx, s.Cy }, loop) != materialInside,
                     };
                 }
                 side.Extent = new[] { Vec.Add(a3, Vec.Mul(n, lo)), Vec.Add(a3, Vec.Mul(n, hi)), Vec.Add(b3, Vec.Mul(n, lo)), Vec.Add(b3, Vec.Mul(n, hi)) };
@@ -336,6 +369,25 @@ namespace SolidWorks.StandIn
                 }
             }
             if (cut) Volume = Math.Max(0, Volume);
+        }
+
+        // The share of a loop's area over the body's box, sampled on a grid at one depth.
+        private double ShareOverBody(List<SegmentData> loop, PlaneData plane, double depth)
+        {
+            var pts = LoopPoints(loop);
+            double x0 = pts.Min(p => p[0]), x1 = pts.Max(p => p[0]), y0 = pts.Min(p => p[1]), y1 = pts.Max(p => p[1]);
+            int inLoop = 0, over = 0;
+            const int n = 24;
+            for (int i = 0; i < n; i++)
+                for (int j = 0; j < n; j++)
+                {
+                    var q = new[] { x0 + (x1 - x0) * (i + 0.5) / n, y0 + (y1 - y0) * (j + 0.5) / n };
+                    if (!Inside(q, loop)) continue;
+                    inLoop++;
+                    var m = Vec.Add(plane.ToModel(q[0], q[1]), Vec.Mul(plane.Normal, depth));
+                    if (Enumerable.Range(0, 3).All(k => m[k] >= Min[k] - 1e-9 && m[k] <= Max[k] + 1e-9)) over++;
+                }
+            return inLoop == 0 ? 1 : (double)over / inLoop;
         }
 
         private IEnumerable<double[]> Corners()

@@ -1,4 +1,5 @@
-// Stand-in for SolidWorks: faces, edges, curves, surfaces, vertices and the body of a part.
+// Stand-in for SolidWorks: faces, edges, curves, surfaces, vertices and the body of a part, and
+// the measure tool: lengths, areas, radii, distances and angles of one or two selected entities.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -22,6 +23,7 @@ namespace SolidWorks.StandIn
         public double[] Origin { get; set; }
         public double[] Axis { get; set; }     // plane normal, or cylinder axis
         public double Radius { get; set; }
+        public bool Inward { get; set; }       // a cylinder whose material is outside it (a hole)
         public double Area { get; set; }
         public double[] [] Extent { get; set; }
         public List<EdgeImpl> Edges { get; } = new List<EdgeImpl>();
@@ -64,7 +66,19 @@ namespace SolidWorks.StandIn
         public object CylinderParams => IsCylinder() ? new[] { _face.Origin[0], _face.Origin[1], _face.Origin[2], _face.Axis[0], _face.Axis[1], _face.Axis[2], _face.Radius } : null;
         public object ConeParams => null;
 
-        public object Evaluate(double u, double v, int nu, int nv) => new[] { _face.Origin[0], _face.Origin[1], _face.Origin[2] };
+        // A point of the face with its normal (out of the material): for a cylinder the point at
+        // angle u around the axis, v along it.
+        public object Evaluate(double u, double v, int nu, int nv)
+        {
+            if (!IsCylinder()) return new[] { _face.Origin[0], _face.Origin[1], _face.Origin[2], _face.Axis[0], _face.Axis[1], _face.Axis[2] };
+            double[] a = Vec.Unit(_face.Axis);
+            double[] x = Vec.Unit(Vec.Cross(Math.Abs(a[0]) < 0.9 ? new double[] { 1, 0, 0 } : new double[] { 0, 1, 0 }, a));
+            double[] y = Vec.Cross(a, x);
+            double[] radial = Vec.Add(Vec.Mul(x, Math.Cos(u)), Vec.Mul(y, Math.Sin(u)));
+            double[] p = Vec.Add(_face.Origin, Vec.Add(Vec.Mul(radial, _face.Radius), Vec.Mul(a, v)));
+            double[] n = _face.Inward ? Vec.Mul(radial, -1) : radial;
+            return new[] { p[0], p[1], p[2], n[0], n[1], n[2] };
+        }
 
         public object EvaluateAtPoint(double x, double y, double z)
         {
@@ -74,6 +88,7 @@ namespace SolidWorks.StandIn
             {
                 double[] d = Vec.Sub(p, _face.Origin);
                 normal = Vec.Unit(Vec.Sub(d, Vec.Mul(_face.Axis, Vec.Dot(d, _face.Axis))));
+                if (_face.Inward) normal = Vec.Mul(normal, -1);
             }
             return new[] { x, y, z, normal[0], normal[1], normal[2] };
         }
@@ -167,5 +182,133 @@ namespace SolidWorks.StandIn
         public object GetBodyBox() => _body.Box;
         public object GetEdges() => _body.Edges.Cast<object>().ToArray();
         public object GetFaces() => _body.Faces.Cast<object>().ToArray();
+    }
+
+    /// <summary>The measure tool over the current selection (faces, edges, reference planes and
+    /// axes). Quantities that do not apply to the selection read as NaN.</summary>
+    public partial class MeasureImpl : Measure
+    {
+        private readonly ModelDocBase _doc;
+        private readonly Dictionary<string, double> _values = new Dictionary<string, double>();
+
+        public MeasureImpl(ModelDocBase doc) { _doc = doc; }
+
+        public int ArcOption { get; set; }
+        public bool IsParallel { get; private set; }
+        public bool IsIntersect { get; private set; }
+
+        private class Shape
+        {
+            public string Kind;                 // plane, cylinder, line, circle, axis
+            public double[] Point, Direction, Centre, Start, End;
+            public double Radius, Area = double.NaN, Length = double.NaN;
+        }
+
+        private static Shape ShapeOf(object entity)
+        {
+            switch (entity)
+            {
+                case FaceImpl f:
+                    var box = (double[])f.GetBox();
+                    var centre = new[] { (box[0] + box[3]) / 2, (box[1] + box[4]) / 2, (box[2] + box[5]) / 2 };
+                    return new Shape { Kind = f.Kind, Point = f.Origin, Direction = Vec.Unit(f.Axis), Radius = f.Radius, Area = f.Area, Centre = centre,
+                        Length = f.Kind == "plane" ? f.Edges.Sum(e => e.Length) : double.NaN };
+                case EdgeImpl e when e.IsCircle:
+                    return new Shape { Kind = "circle", Point = e.Center, Direction = Vec.Unit(e.Axis), Radius = e.Radius, Length = e.Length, Centre = e.Center };
+                case EdgeImpl e:
+                    return new Shape { Kind = "line", Point = e.Start, Start = e.Start, End = e.End, Direction = Vec.Unit(Vec.Sub(e.End, e.Start)), Length = e.Length,
+                        Centre = Vec.Mul(Vec.Add(e.Start, e.End), 0.5) };
+                case FeatureImpl r when r.Data.Type == "RefPlane" && r.Data.Plane != null:
+                    return new Shape { Kind = "plane", Point = r.Data.Plane.Origin, Direction = r.Data.Plane.Normal, Centre = r.Data.Plane.Origin };
+                case FeatureImpl a when a.Data.Type == "RefAxis":
+                    var o = PartDocument.Vector(a.Data.Params["origin"]);
+                    return new Shape { Kind = "axis", Point = o, Direction = PartDocument.Vector(a.Data.Params["direction"]), Centre = o };
+            }
+            return null;
+        }
+
+        public bool Calculate(object entities)
+        {
+            _values.Clear();
+            var shapes = _doc.Selected().Select(ShapeOf).ToList();
+            if (shapes.Count < 1 || shapes.Count > 2 || shapes.Any(x => x == null)) return false;
+            var a = shapes[0];
+            if (shapes.Count == 1)
+            {
+                Put("Area", a.Area);
+                Put("Length", a.Length);
+                Put(a.Kind == "plane" ? "Perimeter" : "none", a.Length);
+                if (a.Kind == "cylinder" || a.Kind == "circle") { Put("Radius", a.Radius); Put("Diameter", 2 * a.Radius); }
+                return true;
+            }
+
+            var b = shapes[1];
+            double cos = Math.Min(1, Math.Abs(Vec.Dot(a.Direction, b.Direction)));
+            bool aPlane = a.Kind == "plane", bPlane = b.Kind == "plane";
+            // Angle between planes by their normals, between a plane and an axis-like shape by the axis.
+            double angle = aPlane == bPlane ? Math.Acos(cos) : Math.Asin(cos);
+            Put("Angle", angle);
+            IsParallel = angle < 1e-6;
+            double[] delta = Vec.Sub(b.Centre, a.Centre);
+            Put("DeltaX", delta[0]); Put("DeltaY", delta[1]); Put("DeltaZ", delta[2]);
+            Put("CenterDistance", Vec.Len(delta));
+            Put("TotalArea", a.Area + b.Area);
+            Put("TotalLength", a.Length + b.Length);
+
+            double centre = double.NaN, radii = 0;
+            if (aPlane && bPlane)
+            {
+                if (IsParallel) { centre = Math.Abs(Vec.Dot(Vec.Sub(b.Point, a.Point), a.Direction)); Put("NormalDistance", centre); }
+                else { centre = 0; IsIntersect = true; }
+            }
+            else if (aPlane || bPlane)
+            {
+                var plane = aPlane ? a : b;
+                var other = aPlane ? b : a;
+                if (other.Kind == "line")
+                    centre = Math.Min(Math.Abs(Vec.Dot(Vec.Sub(other.Start, plane.Point), plane.Direction)), Math.Abs(Vec.Dot(Vec.Sub(other.End, plane.Point), plane.Direction)));
+                else if (Math.Abs(Vec.Dot(other.Direction, plane.Direction)) < 1e-6)
+                {
+                    centre = Math.Abs(Vec.Dot(Vec.Sub(other.Point, plane.Point), plane.Direction));
+                    radii = other.Radius;
+                }
+                else
+                    centre = Math.Abs(Vec.Dot(Vec.Sub(other.Centre, plane.Point), plane.Direction));
+            }
+            else if (IsParallel && a.Kind != "line" && b.Kind != "line")
+            {
+                double[] d = Vec.Sub(b.Point, a.Point);
+                centre = Vec.Len(Vec.Sub(d, Vec.Mul(a.Direction, Vec.Dot(d, a.Direction))));
+                radii = a.Radius + b.Radius;
+            }
+            else
+                centre = Vec.Len(delta);
+
+            double distance = ArcOption == 1 ? Math.Max(0, centre - radii) : ArcOption == 2 ? centre + radii : centre;
+            Put("Distance", distance);
+            return true;
+        }
+
+        private void Put(string key, double value)
+        {
+            if (!double.IsNaN(value)) _values[key] = value;
+        }
+
+        private double Get(string key) => _values.TryGetValue(key, out var v) ? v : double.NaN;
+
+        public double Angle => Get("Angle");
+        public double Area => Get("Area");
+        public double CenterDistance => Get("CenterDistance");
+        public double DeltaX => Get("DeltaX");
+        public double DeltaY => Get("DeltaY");
+        public double DeltaZ => Get("DeltaZ");
+        public double Diameter => Get("Diameter");
+        public double Distance => Get("Distance");
+        public double Length => Get("Length");
+        public double NormalDistance => Get("NormalDistance");
+        public double Perimeter => Get("Perimeter");
+        public double Radius => Get("Radius");
+        public double TotalArea => Get("TotalArea");
+        public double TotalLength => Get("TotalLength");
     }
 }

@@ -387,14 +387,18 @@ namespace SolidWorks.Interop.sldworks
         object FeatureFillet3(int p0, double p1, int p2, int p3, int p4, int p5, int p6, object p7, object p8, object p9, object p10, object p11, object p12, object p13);
         Feature FeatureLinearPattern4(int p0, double p1, int p2, double p3, bool p4, bool p5, string p6, string p7, bool p8, bool p9, bool p10, bool p11, bool p12, bool p13, bool p14, bool p15, bool p16, bool p17, int p18, int p19);
         Feature FeatureRevolve2(bool p0, bool p1, bool p2, bool p3, bool p4, bool p5, int p6, int p7, double p8, int p9, bool p10, bool p11, int p12, int p13, int p14, int p15, int p16, object p17, bool p18, bool p19);
+        Feature HoleWizard5(int p0, int p1, int p2, string p3, int p4, double p5, double p6, double p7, double p8, double p9, double p10, double p11, double p12, double p13, double p14, double p15, double p16, double p17, double p18, double p19, int p20, bool p21, bool p22, bool p23, bool p24, bool p25, bool p26);
         Feature InsertCosmeticThread3(int p0, string p1, string p2, double p3, int p4, double p5, string p6);
         Feature InsertCutBlend(bool p0, bool p1, bool p2, double p3, short p4, short p5, bool p6, int p7, int p8, short p9, bool p10, bool p11);
         Feature InsertCutSwept5(bool p0, bool p1, int p2, bool p3, bool p4, int p5, int p6, bool p7, int p8, int p9, int p10, int p11, bool p12, bool p13, int p14, bool p15, bool p16, bool p17, bool p18, bool p19, int p20, int p21);
         Feature InsertFeatureChamfer(int p0, int p1, double p2, double p3, int p4, int p5, int p6, int p7);
+        Feature InsertHelix(bool p0, bool p1, bool p2, bool p3, int p4, double p5, double p6, double p7, double p8, double p9);
         Feature InsertMirrorFeature2(bool p0, bool p1, bool p2, bool p3, int p4);
+        Feature InsertMultiFaceDraft(double p0, bool p1, bool p2, int p3, bool p4, bool p5);
         Feature InsertProtrusionBlend2(bool p0, bool p1, bool p2, double p3, short p4, short p5, double p6, double p7, bool p8, bool p9, bool p10, int p11, int p12, short p13, object p14, bool p15, bool p16, int p17);
         Feature InsertProtrusionSwept4(bool p0, bool p1, int p2, bool p3, bool p4, int p5, int p6, bool p7, double p8, int p9, int p10, int p11, object p12, bool p13, bool p14, int p15, bool p16, bool p17, int p18, int p19);
         object InsertRefPlane(int p0, double p1, int p2, object p3, int p4, object p5);
+        Feature InsertRib(bool p0, bool p1, double p2, int p3, bool p4, bool p5, bool p6, double p7, bool p8);
     }
 
     public interface IMeasure
@@ -444,6 +448,7 @@ namespace SolidWorks.Interop.sldworks
         object GetSketchPoints2();
         object GetSketchRegions();
         object GetSketchSegments();
+        MathTransform ModelToSketchTransform { get; }
         SketchRelationManager RelationManager { get; }
     }
 

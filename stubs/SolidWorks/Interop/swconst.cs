@@ -81,6 +81,20 @@ namespace SolidWorks.Interop.swconst
 
     public enum swConstraintType_e
     {
+        swConstraintType_HORIZONTAL = 4,
+        swConstraintType_VERTICAL = 5,
+        swConstraintType_TANGENT = 6,
+        swConstraintType_PARALLEL = 7,
+        swConstraintType_PERPENDICULAR = 8,
+        swConstraintType_COINCIDENT = 9,
+        swConstraintType_CONCENTRIC = 10,
+        swConstraintType_SYMMETRIC = 11,
+        swConstraintType_ATMIDDLE = 12,
+        swConstraintType_ATINTERSECT = 13,
+        swConstraintType_SAMELENGTH = 14,
+        swConstraintType_FIXED = 17,
+        swConstraintType_COLINEAR = 27,
+        swConstraintType_CORADIAL = 28,
     }
 
     public enum swCreateOrdDimError_e
@@ -182,6 +196,9 @@ namespace SolidWorks.Interop.swconst
     public enum swFeatureError_e
     {
         swFeatureErrorNone = 0,
+        swFeatureErrorProfileNotClosed = 1,
+        swFeatureErrorNoIntersection = 2,
+        swFeatureErrorMateOverDefined = 3,
     }
 
     public enum swGeoCharacteristic_e
@@ -296,6 +313,8 @@ namespace SolidWorks.Interop.swconst
     public enum swSetValueReturnStatus_e
     {
         swSetValue_Successful = 0,
+        swSetValue_InvalidValue = 2,
+        swSetValue_DrivenDimension = 3,
     }
 
     public enum swSketchSegments_e
@@ -398,6 +417,7 @@ namespace SolidWorks.Interop.swconst
     public enum swUserPreferenceStringValue_e
     {
         swDefaultTemplateAssembly = 1,
+        swDefaultTemplatePart = 8,
     }
 
     public enum swUserPreferenceToggle_e
@@ -420,4 +440,25 @@ namespace SolidWorks.Interop.swconst
         swViewEntityType_Vertex = 4,
     }
 
+    public enum swHelixDefinedBy_e
+    {
+        swHelixDefinedByPitchAndRevolution = 1,
+    }
+
+    public enum swWzdGeneralHoleTypes_e
+    {
+        swWzdCounterBore = 0,
+        swWzdCounterSink = 1,
+        swWzdHole = 2,
+        swWzdTap = 4,
+    }
+
+    public enum swWzdHoleStandards_e
+    {
+        swStandardAnsiInch = 0,
+        swStandardAnsiMetric = 1,
+        swStandardDIN = 3,
+        swStandardJIS = 4,
+        swStandardISO = 8,
+    }
 }
