@@ -207,6 +207,13 @@ namespace DrariLia.Copilot
         [JsonProperty("cy")]
         public double? Cy { get; set; }
 
+        /// <summary>A point entity writes its position as "x", "y".</summary>
+        [JsonProperty("x")]
+        private double? PointX { set => Cx = value; }
+
+        [JsonProperty("y")]
+        private double? PointY { set => Cy = value; }
+
         [JsonProperty("radius_mm")]
         public double? Radius { get; set; }
 

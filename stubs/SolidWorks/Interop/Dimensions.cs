@@ -31,7 +31,7 @@ namespace SolidWorks.StandIn
         {
             string[] parts = (name ?? "").Split('@');
             if (parts.Length < 2) return null;
-            var owner = Tree().FirstOrDefault(f => string.Equals(f.Name, parts[1], StringComparison.OrdinalIgnoreCase));
+            var owner = AllFeatures().FirstOrDefault(f => string.Equals(f.Name, parts[1], StringComparison.OrdinalIgnoreCase));
             return owner == null ? null : DimensionsOf(owner).FirstOrDefault(d => string.Equals(d.Name, parts[0], StringComparison.OrdinalIgnoreCase));
         }
 

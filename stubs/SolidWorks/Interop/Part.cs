@@ -42,14 +42,18 @@ namespace SolidWorks.StandIn
 
         public SketchData ActiveSketch => _activeSketch;
 
-        /// <summary>The tree as SolidWorks shows it: origin, the three planes, then the features.</summary>
+        /// <summary>The tree as SolidWorks shows it: origin, the three planes, then the features;
+        /// a sketch a feature consumed sits under that feature, not in the tree itself.</summary>
         public List<FeatureData> Tree()
         {
             var tree = new List<FeatureData> { new FeatureData { Name = "Origin", Type = "OriginProfileFeature" } };
             tree.AddRange(StandardPlanes.Select(p => new FeatureData { Name = p, Type = "RefPlane", Plane = PlaneData.Standard(p) }));
-            tree.AddRange(Data.Features);
+            tree.AddRange(Data.Features.Where(f => OwnerOf(f) == null));
             return tree;
         }
+
+        /// <summary>Every feature of the tree, consumed sketches too.</summary>
+        public IEnumerable<FeatureData> AllFeatures() => Tree().Concat(Data.Features.Where(f => OwnerOf(f) != null));
 
         public FeatureImpl Wrap(FeatureData data) => data == null ? null : new FeatureImpl(this, data);
 
@@ -99,7 +103,7 @@ namespace SolidWorks.StandIn
             }
             if (type == "SOLIDBODY")
                 return Body.IsEmpty || !string.Equals(bare, "Body1", StringComparison.OrdinalIgnoreCase) ? null : new BodyImpl(Body);
-            var feature = Tree().FirstOrDefault(f => string.Equals(f.Name, bare, StringComparison.OrdinalIgnoreCase));
+            var feature = AllFeatures().FirstOrDefault(f => string.Equals(f.Name, bare, StringComparison.OrdinalIgnoreCase));
             return Wrap(feature);
         }
 
@@ -150,6 +154,18 @@ namespace SolidWorks.StandIn
             ClearSelection2(true);
             Changed();
             return true;
+        }
+
+        /// <summary>A shell of the body: recorded with the faces it opens; the body is kept.</summary>
+        public override void InsertFeatureShell(double thickness, bool outward)
+        {
+            if (Body.IsEmpty || thickness <= 0) return;
+            var data = new FeatureData { Name = NextName("Shell"), Type = "Shell" };
+            data.Params["thickness"] = thickness;
+            data.Params["outward"] = outward;
+            data.Params["faces"] = Selected().OfType<FaceImpl>().Count();
+            AddFeature(data);
+            ClearSelection2(true);
         }
 
         /// <summary>The feature that consumed a sketch, or null.</summary>
@@ -245,7 +261,7 @@ namespace SolidWorks.StandIn
         // ---- IPartDoc
         public object GetBodies2(int type, bool visibleOnly) => Body.IsEmpty ? null : new object[] { new BodyImpl(Body) };
         public object GetPartBox(bool visibleOnly) => Body.Box;
-        public Feature IFeatureByName(string name) => Wrap(Tree().FirstOrDefault(f => f.Name == name));
+        public Feature IFeatureByName(string name) => Wrap(AllFeatures().FirstOrDefault(f => f.Name == name));
 
         public string GetMaterialPropertyName2(string configuration, out string database)
         {

@@ -310,6 +310,7 @@ namespace SolidWorks.StandIn
             var capHi = cut ? null : new FaceImpl(this, owner, "plane") { Origin = Vec.Add(plane.Origin, Vec.Mul(n, hi)), Axis = n, Area = area };
             if (capLo != null) { Faces.Add(capLo); Faces.Add(capHi); }
 
+            var sides = new Dictionary<SegmentData, FaceImpl>();
             foreach (var (loop, s) in loops.SelectMany(l => l.Select(g => (l, g))))
             {
                 double[] a3 = plane.ToModel(s.Kind == "circle" ? s.Cx + s.R : s.X1, s.Kind == "circle" ? s.Cy : s.Y1);
@@ -345,6 +346,7 @@ namespace SolidWorks.StandIn
                 if (s.Kind != "line")
                     side.Extent = s.Sample().SelectMany(p => new[] { Vec.Add(plane.ToModel(p[0], p[1]), Vec.Mul(n, lo)), Vec.Add(plane.ToModel(p[0], p[1]), Vec.Mul(n, hi)) }).ToArray();
                 Faces.Add(side);
+                sides[s] = side;
 
                 // The entity's edge at each end of the extrusion, shared with the cap (or the face it cuts through).
                 foreach (double t in new[] { lo, hi })
@@ -368,6 +370,19 @@ namespace SolidWorks.StandIn
                     foreach (var p in side.Extent) Grow(p);
                 }
             }
+            // Where two sides of a loop meet, an edge runs the length of the extrusion.
+            foreach (var loop in loops.Where(l => l.Count > 1))
+                foreach (var s in loop)
+                {
+                    var other = loop.FirstOrDefault(g => g != s && Math.Abs(g.X2 - s.X1) < 1e-6 && Math.Abs(g.Y2 - s.Y1) < 1e-6)
+                        ?? loop.FirstOrDefault(g => g != s && Math.Abs(g.X1 - s.X1) < 1e-6 && Math.Abs(g.Y1 - s.Y1) < 1e-6);
+                    double[] corner = plane.ToModel(s.X1, s.Y1);
+                    var edge = new EdgeImpl(this, Vec.Add(corner, Vec.Mul(n, lo)), Vec.Add(corner, Vec.Mul(n, hi)));
+                    edge.AdjacentFaces.Add(sides[s]);
+                    if (other != null) { edge.AdjacentFaces.Add(sides[other]); sides[other].Edges.Add(edge); }
+                    sides[s].Edges.Add(edge);
+                    Edges.Add(edge);
+                }
             if (cut) Volume = Math.Max(0, Volume);
         }
 

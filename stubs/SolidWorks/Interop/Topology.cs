@@ -34,7 +34,7 @@ namespace SolidWorks.StandIn
 
         public object GetBox()
         {
-            var pts = Extent ?? Edges.SelectMany(e => new[] { e.Start, e.End }).ToArray();
+            var pts = Extent ?? Edges.SelectMany(e => e.Points()).ToArray();
             if (pts.Length == 0) return new double[6];
             return new[] { pts.Min(p => p[0]), pts.Min(p => p[1]), pts.Min(p => p[2]), pts.Max(p => p[0]), pts.Max(p => p[1]), pts.Max(p => p[2]) };
         }
@@ -90,7 +90,8 @@ namespace SolidWorks.StandIn
                 normal = Vec.Unit(Vec.Sub(d, Vec.Mul(_face.Axis, Vec.Dot(d, _face.Axis))));
                 if (_face.Inward) normal = Vec.Mul(normal, -1);
             }
-            return new[] { x, y, z, normal[0], normal[1], normal[2] };
+            // The normal first, as SolidWorks returns it (then the principal directions and curvatures).
+            return new[] { normal[0], normal[1], normal[2], 0, 0, 0, 0, 0, 0, 0, 0 };
         }
     }
 
@@ -113,7 +114,27 @@ namespace SolidWorks.StandIn
             Length = segment.Length();
         }
 
+        /// <summary>A straight edge between two model points.</summary>
+        public EdgeImpl(BodyGeometry body, double[] start, double[] end)
+        {
+            _body = body;
+            Start = start;
+            End = end;
+            Center = Vec.Mul(Vec.Add(start, end), 0.5);
+            Axis = Vec.Unit(Vec.Sub(end, start));
+            Length = Vec.Dist(start, end);
+        }
+
         public bool IsCircle { get; }
+
+        /// <summary>Points along the edge: its ends, or points round a circle.</summary>
+        public IEnumerable<double[]> Points()
+        {
+            if (!IsCircle) return new[] { Start, End };
+            double[] a = Vec.Unit(Axis), x = Vec.Unit(Vec.Sub(Start, Center)), y = Vec.Cross(a, x);
+            return Enumerable.Range(0, 16).Select(i => Vec.Add(Center, Vec.Mul(Vec.Add(Vec.Mul(x, Math.Cos(i * Math.PI / 8)), Vec.Mul(y, Math.Sin(i * Math.PI / 8))), Radius)));
+        }
+
         public double[] Start { get; }
         public double[] End { get; }
         public double[] Center { get; }
@@ -122,9 +143,16 @@ namespace SolidWorks.StandIn
         public double Length { get; }
         public List<FaceImpl> AdjacentFaces { get; } = new List<FaceImpl>();
 
+        // The point at curve parameter t, which runs from 0 to the edge's length (GetCurveParams2).
         public object Evaluate(double t)
         {
-            double[] p = Vec.Add(Start, Vec.Mul(Vec.Sub(End, Start), t));
+            double[] p = Vec.Add(Start, Vec.Mul(Vec.Unit(Vec.Sub(End, Start)), t));
+            if (IsCircle)
+            {
+                double[] a = Vec.Unit(Axis), x = Vec.Unit(Vec.Sub(Start, Center)), y = Vec.Cross(a, x);
+                double angle = Radius > 0 ? t / Radius : 0;
+                p = Vec.Add(Center, Vec.Mul(Vec.Add(Vec.Mul(x, Math.Cos(angle)), Vec.Mul(y, Math.Sin(angle))), Radius));
+            }
             return new[] { p[0], p[1], p[2] };
         }
 
@@ -202,6 +230,7 @@ namespace SolidWorks.StandIn
             public string Kind;                 // plane, cylinder, line, circle, axis
             public double[] Point, Direction, Centre, Start, End;
             public double Radius, Area = double.NaN, Length = double.NaN;
+            public double[][] Extent;
         }
 
         private static Shape ShapeOf(object entity)
@@ -212,6 +241,7 @@ namespace SolidWorks.StandIn
                     var box = (double[])f.GetBox();
                     var centre = new[] { (box[0] + box[3]) / 2, (box[1] + box[4]) / 2, (box[2] + box[5]) / 2 };
                     return new Shape { Kind = f.Kind, Point = f.Origin, Direction = Vec.Unit(f.Axis), Radius = f.Radius, Area = f.Area, Centre = centre,
+                        Extent = Enumerable.Range(0, 8).Select(i => new[] { box[(i & 1) * 3], box[1 + (i & 2) / 2 * 3], box[2 + (i & 4) / 4 * 3] }).ToArray(),
                         Length = f.Kind == "plane" ? f.Edges.Sum(e => e.Length) : double.NaN };
                 case EdgeImpl e when e.IsCircle:
                     return new Shape { Kind = "circle", Point = e.Center, Direction = Vec.Unit(e.Axis), Radius = e.Radius, Length = e.Length, Centre = e.Center };
@@ -271,6 +301,13 @@ namespace SolidWorks.StandIn
                 {
                     centre = Math.Abs(Vec.Dot(Vec.Sub(other.Point, plane.Point), plane.Direction));
                     radii = other.Radius;
+                }
+                else if (other.Extent != null)
+                {
+                    // Crossing the plane, or standing on it, is no distance at all.
+                    var along = other.Extent.Select(p => Vec.Dot(Vec.Sub(p, plane.Point), plane.Direction)).ToList();
+                    centre = along.Min() <= 1e-9 && along.Max() >= -1e-9 ? 0 : along.Min(Math.Abs);
+                    IsIntersect = centre == 0;
                 }
                 else
                     centre = Math.Abs(Vec.Dot(Vec.Sub(other.Centre, plane.Point), plane.Direction));

@@ -231,7 +231,7 @@ namespace DrariLia.Copilot
 
         private static IFeature TryExtrude(IModelDoc2 model, int endCondition, double depth, bool reverse, bool bothDirections, double draft, bool draftOutward, bool merge, double startOffset = 0)
         {
-            return model.FeatureManager.FeatureExtrusion3(true, false, reverse, endCondition, bothDirections ? endCondition : (int)swEndConditions_e.swEndCondBlind, depth, bothDirections ? depth : 0, draft > 0, false, draftOutward, false, draft, 0, false, false, false, false, merge, true, true, StartCondition(startOffset), startOffset, false);
+            return model.FeatureManager.FeatureExtrusion3(!bothDirections, false, reverse, endCondition, bothDirections ? endCondition : (int)swEndConditions_e.swEndCondBlind, depth, bothDirections ? depth : 0, draft > 0, false, draftOutward, false, draft, 0, false, false, false, false, merge, true, true, StartCondition(startOffset), startOffset, false);
         }
 
         private static IFeature TryExtrudeThin(IModelDoc2 model, int endCondition, double depth, bool reverse, bool bothDirections, double draft, bool draftOutward, bool merge, double thickness, double startOffset = 0)
