@@ -19,11 +19,11 @@ namespace DrariLia.Copilot
         public string Part { get; set; } = "";
 
         /// <summary>Translation [x,y,z] in millimetres.</summary>
-        [JsonProperty("position")]
+        [JsonProperty("position", ObjectCreationHandling = ObjectCreationHandling.Replace)]
         public List<double> Position { get; set; } = new List<double> { 0, 0, 0 };
 
         /// <summary>Rotation [rx,ry,rz] in DEGREES. [0,0,0] is identity.</summary>
-        [JsonProperty("rotation")]
+        [JsonProperty("rotation", ObjectCreationHandling = ObjectCreationHandling.Replace)]
         public List<double> Rotation { get; set; } = new List<double> { 0, 0, 0 };
 
         [JsonProperty("fixed")]

@@ -301,7 +301,16 @@ namespace SolidWorks.StandIn
 
         public string GetTypeName2() => Data.Type;
         public bool IsSuppressed() => Data.Suppressed;
-        public object GetNextFeature() => _part.NextFeature(Data);
+        public object GetNextFeature()
+        {
+            var next = _part.NextFeature(Data);
+            if (next != null) next.Component = Component;
+            return next;
+        }
+
+        /// <summary>Set when the feature is seen through an assembly component: then it is
+        /// selected in the assembly and lies where the component puts it.</summary>
+        public ComponentImpl Component { get; set; }
         public object GetFirstSubFeature() => Data.Type != "ProfileFeature" && Data.Sketch != null
             ? _part.Wrap(_part.Data.Features.FirstOrDefault(f => f.Name == Data.Sketch && f.Type == "ProfileFeature"))
             : null;
@@ -338,10 +347,11 @@ namespace SolidWorks.StandIn
             return null;
         }
 
-        public bool Select2(bool append, int mark) => _part.Select(this, append, mark);
-        public object GetComponent() => null;
-        public bool Select4(bool append, SelectData data) => _part.Select(this, append, data?.Mark ?? 0);
-        public bool SelectByMark(bool append, int mark) => _part.Select(this, append, mark);
+        private ModelDocBase Owner => (ModelDocBase)Component?.Assembly ?? _part;
+        public bool Select2(bool append, int mark) => Owner.Select(this, append, mark);
+        public object GetComponent() => Component;
+        public bool Select4(bool append, SelectData data) => Owner.Select(this, append, data?.Mark ?? 0);
+        public bool SelectByMark(bool append, int mark) => Owner.Select(this, append, mark);
     }
 
     public partial class RefPlaneImpl : RefPlane

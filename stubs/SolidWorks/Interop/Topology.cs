@@ -45,9 +45,24 @@ namespace SolidWorks.StandIn
         public object GetUVBounds() => new double[] { 0, 1, 0, 1 };
         public object Normal => Kind == "plane" ? (double[])Axis.Clone() : new double[] { 0, 0, 0 };
 
-        public object GetComponent() => null;
+        /// <summary>Set on a copy of a part's face placed in an assembly by its component.</summary>
+        public ComponentImpl Component { get; set; }
+        public object GetComponent() => Component;
         public bool Select4(bool append, SelectData data) => Document?.Select(this, append, data?.Mark ?? 0) ?? false;
         public bool SelectByMark(bool append, int mark) => Document?.Select(this, append, mark) ?? false;
+
+        /// <summary>This face moved by a component's transform, belonging to the assembly body.</summary>
+        public FaceImpl Placed(BodyGeometry assemblyBody, ComponentImpl component, MathTransformImpl t) =>
+            new FaceImpl(assemblyBody, _feature, Kind)
+            {
+                Origin = t.ApplyPoint(Origin),
+                Axis = Vec.Unit(t.ApplyVector(Axis)),
+                Radius = Radius,
+                Inward = Inward,
+                Area = Area,
+                Extent = (Extent ?? Edges.SelectMany(e => e.Points()).ToArray()).Select(t.ApplyPoint).ToArray(),
+                Component = component,
+            };
     }
 
     public partial class SurfaceImpl : Surface

@@ -9,6 +9,8 @@ namespace SolidWorks.Interop.swconst
     public enum swAddMateError_e
     {
         swAddMateError_NoError = 0,
+        swAddMateError_IncorrectSelections = 4,
+        swAddMateError_OverDefinedAssembly = 5,
     }
 
     public enum swAnnotationType_e
