@@ -132,6 +132,8 @@ namespace DrariLia.Copilot
             if (captured != null)
             {
                 PluginLog.WriteLine("[Copilot] Marshaled CAD call failed: " + captured);
+                if (captured is BridgeCommandException)
+                    System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(captured).Throw();
                 throw new InvalidOperationException(captured.Message, captured);
             }
             return result;

@@ -293,6 +293,9 @@ namespace SolidWorks.StandIn
             get => Data.Name;
             set
             {
+                // Names are unique in a tree, as in SolidWorks.
+                if (value != Data.Name && _part.AllFeatures().Any(f => string.Equals(f.Name, value, StringComparison.OrdinalIgnoreCase)))
+                    throw new InvalidOperationException("The name '" + value + "' is already used in this part.");
                 foreach (var f in _part.Data.Features.Where(f => f.Sketch == Data.Name)) f.Sketch = value;
                 foreach (var s in _part.Data.Sketches.Where(s => s.Name == Data.Name)) s.Name = value;
                 Data.Name = value;

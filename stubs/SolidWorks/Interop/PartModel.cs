@@ -259,6 +259,7 @@ namespace SolidWorks.StandIn
         private void Extrude(FeatureData f, PlaneData plane, List<List<SegmentData>> loops, object owner)
         {
             bool cut = f.Type == "Cut" || f.Type == "HoleWzd";
+            if (cut && IsEmpty) { f.Error = "There is no body to cut."; return; }
             double[] n = plane.Normal;
             // Bosses grow along the normal, cuts go into the material against it; Flip reverses
             // either, and both directions extrude the same way on the other side too.
@@ -292,8 +293,8 @@ namespace SolidWorks.StandIn
             }
             double length = hi - lo;
 
-            // Outer loops add area; loops inside another loop are holes in it. A cut removes only
-            // the share of its profile that lies over the body.
+            // Outer loops add area; loops inside another loop are holes in it. The feature adds
+            // (or removes) only where the body had no material (or had it) before.
             double area = 0;
             var holes = new HashSet<List<SegmentData>>();
             foreach (var loop in loops)
@@ -301,11 +302,13 @@ namespace SolidWorks.StandIn
                 var probe = loop[0].Kind == "circle" ? new[] { loop[0].Cx + loop[0].R, loop[0].Cy } : new[] { loop[0].X1, loop[0].Y1 };
                 bool isHole = loops.Any(other => other != loop && LoopArea(other) > LoopArea(loop) && Inside(probe, other));
                 if (isHole) holes.Add(loop);
-                area += (isHole ? -1 : 1) * LoopArea(loop) * (cut ? ShareOverBody(loop, plane, (lo + hi) / 2) : 1);
+                area += (isHole ? -1 : 1) * LoopArea(loop);
             }
-            if (cut && area <= 1e-12) { f.Error = "The cut does not intersect the body."; return; }
-            Volume += (cut ? -1 : 1) * area * length;
-
+            var prism = new Prism { Plane = plane, Lo = lo, Hi = hi, Cut = cut, Outlines = loops.Select(LoopPoints).ToList() };
+            double share = Changing(prism);
+            if (cut && share <= 0) { f.Error = "The cut does not intersect the body."; return; }
+            _prisms.Add(prism);
+            Volume += (cut ? -1 : 1) * area * length * share;
             var capLo = cut ? null : new FaceImpl(this, owner, "plane") { Origin = Vec.Add(plane.Origin, Vec.Mul(n, lo)), Axis = Vec.Mul(n, -1), Area = area };
             var capHi = cut ? null : new FaceImpl(this, owner, "plane") { Origin = Vec.Add(plane.Origin, Vec.Mul(n, hi)), Axis = n, Area = area };
             if (capLo != null) { Faces.Add(capLo); Faces.Add(capHi); }
@@ -386,23 +389,83 @@ namespace SolidWorks.StandIn
             if (cut) Volume = Math.Max(0, Volume);
         }
 
-        // The share of a loop's area over the body's box, sampled on a grid at one depth.
-        private double ShareOverBody(List<SegmentData> loop, PlaneData plane, double depth)
+        // The solid as the prisms the features swept, in order: a point is material when the
+        // last prism holding it was a boss.
+        private class Prism
         {
-            var pts = LoopPoints(loop);
-            double x0 = pts.Min(p => p[0]), x1 = pts.Max(p => p[0]), y0 = pts.Min(p => p[1]), y1 = pts.Max(p => p[1]);
-            int inLoop = 0, over = 0;
+            public PlaneData Plane;
+            public double Lo, Hi;
+            public bool Cut;
+            public List<List<double[]>> Outlines;
+
+            public bool Holds(double[] m)
+            {
+                double t = Vec.Dot(Vec.Sub(m, Plane.Origin), Plane.Normal);
+                if (t < Lo - 1e-12 || t > Hi + 1e-12) return false;
+                var q = Plane.ToSketch(m);
+                return Outlines.Count(o => InsidePoints(q, o)) % 2 == 1;
+            }
+        }
+
+        private readonly List<Prism> _prisms = new List<Prism>();
+
+        private bool Material(double[] m)
+        {
+            bool inside = false;
+            foreach (var p in _prisms)
+                if (p.Holds(m)) inside = !p.Cut;
+            return inside;
+        }
+
+        // The share of a new prism where it changes the body: material a cut takes away, or empty
+        // space a boss fills. Sampled on a grid through the prism.
+        private double Changing(Prism prism)
+        {
+            if (_prisms.Count == 0) return prism.Cut ? 0 : 1;
+            var all = prism.Outlines.SelectMany(o => o).ToList();
+            double x0 = all.Min(p => p[0]), x1 = all.Max(p => p[0]), y0 = all.Min(p => p[1]), y1 = all.Max(p => p[1]);
+            // Depth slices end where the faces of earlier parallel prisms lie, so the share is
+            // exact along the depth for stacked features.
+            double[] n3 = prism.Plane.Normal;
+            double o3 = Vec.Dot(prism.Plane.Origin, n3);
+            var cuts = new List<double> { prism.Lo, prism.Hi };
+            for (int k = 1; k < 8; k++) cuts.Add(prism.Lo + (prism.Hi - prism.Lo) * k / 8);
+            foreach (var p in _prisms.Where(p => Math.Abs(Vec.Dot(p.Plane.Normal, n3)) > 0.999))
+                foreach (double t in new[] { p.Lo, p.Hi })
+                {
+                    double at = Vec.Dot(Vec.Add(p.Plane.Origin, Vec.Mul(p.Plane.Normal, t)), n3) - o3;
+                    if (at > prism.Lo && at < prism.Hi) cuts.Add(at);
+                }
+            cuts = cuts.Distinct().OrderBy(c => c).ToList();
+
+            double inside = 0, changing = 0;
             const int n = 24;
             for (int i = 0; i < n; i++)
                 for (int j = 0; j < n; j++)
                 {
                     var q = new[] { x0 + (x1 - x0) * (i + 0.5) / n, y0 + (y1 - y0) * (j + 0.5) / n };
-                    if (!Inside(q, loop)) continue;
-                    inLoop++;
-                    var m = Vec.Add(plane.ToModel(q[0], q[1]), Vec.Mul(plane.Normal, depth));
-                    if (Enumerable.Range(0, 3).All(k => m[k] >= Min[k] - 1e-9 && m[k] <= Max[k] + 1e-9)) over++;
+                    if (prism.Outlines.Count(o => InsidePoints(q, o)) % 2 == 0) continue;
+                    for (int k = 0; k + 1 < cuts.Count; k++)
+                    {
+                        double weight = cuts[k + 1] - cuts[k];
+                        var m = Vec.Add(prism.Plane.ToModel(q[0], q[1]), Vec.Mul(n3, (cuts[k] + cuts[k + 1]) / 2));
+                        inside += weight;
+                        if (Material(m) == prism.Cut) changing += weight;
+                    }
                 }
-            return inLoop == 0 ? 1 : (double)over / inLoop;
+            return inside <= 0 ? 0 : changing / inside;
+        }
+
+        private static bool InsidePoints(double[] p, List<double[]> pts)
+        {
+            bool inside = false;
+            for (int i = 0, j = pts.Count - 1; i < pts.Count; j = i++)
+            {
+                if ((pts[i][1] > p[1]) != (pts[j][1] > p[1]) &&
+                    p[0] < (pts[j][0] - pts[i][0]) * (p[1] - pts[i][1]) / (pts[j][1] - pts[i][1]) + pts[i][0])
+                    inside = !inside;
+            }
+            return inside;
         }
 
         private IEnumerable<double[]> Corners()
