@@ -424,18 +424,19 @@ namespace SolidWorks.StandIn
             if (_prisms.Count == 0) return prism.Cut ? 0 : 1;
             var all = prism.Outlines.SelectMany(o => o).ToList();
             double x0 = all.Min(p => p[0]), x1 = all.Max(p => p[0]), y0 = all.Min(p => p[1]), y1 = all.Max(p => p[1]);
-            // Depth slices end where the faces of earlier parallel prisms lie, so the share is
-            // exact along the depth for stacked features.
+            // Depth slices end where the faces and outline corners of earlier prisms lie, so the
+            // share is exact along the depth for features square to each other.
             double[] n3 = prism.Plane.Normal;
             double o3 = Vec.Dot(prism.Plane.Origin, n3);
             var cuts = new List<double> { prism.Lo, prism.Hi };
             for (int k = 1; k < 8; k++) cuts.Add(prism.Lo + (prism.Hi - prism.Lo) * k / 8);
-            foreach (var p in _prisms.Where(p => Math.Abs(Vec.Dot(p.Plane.Normal, n3)) > 0.999))
+            foreach (var p in _prisms)
                 foreach (double t in new[] { p.Lo, p.Hi })
-                {
-                    double at = Vec.Dot(Vec.Add(p.Plane.Origin, Vec.Mul(p.Plane.Normal, t)), n3) - o3;
-                    if (at > prism.Lo && at < prism.Hi) cuts.Add(at);
-                }
+                    foreach (var corner in p.Outlines.SelectMany(o => o))
+                    {
+                        double at = Vec.Dot(Vec.Add(p.Plane.ToModel(corner[0], corner[1]), Vec.Mul(p.Plane.Normal, t)), n3) - o3;
+                        if (at > prism.Lo && at < prism.Hi) cuts.Add(Math.Round(at, 9));
+                    }
             cuts = cuts.Distinct().OrderBy(c => c).ToList();
 
             double inside = 0, changing = 0;
