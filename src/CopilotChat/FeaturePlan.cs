@@ -207,10 +207,22 @@ namespace DrariLia.Copilot
         [JsonProperty("cy")]
         public double? Cy { get; set; }
 
+        /// <summary>A point entity writes its position as "x", "y".</summary>
+        [JsonProperty("x")]
+        private double? PointX { set => Cx = value; }
+
+        [JsonProperty("y")]
+        private double? PointY { set => Cy = value; }
+
         [JsonProperty("radius_mm")]
         public double? Radius { get; set; }
 
+        [JsonProperty("diameter_mm")]
         public double? Diameter { get; set; }
+
+        /// <summary>A pitch-circle entity writes its diameter as "diameter".</summary>
+        [JsonProperty("diameter")]
+        private double? PitchDiameter { set => Diameter = value; }
 
         [JsonProperty("start_angle")]
         public double? StartAngle { get; set; }

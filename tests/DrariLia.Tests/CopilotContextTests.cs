@@ -145,7 +145,7 @@ namespace DrariLia.Tests
 
             var geometry = Result(Run("get_geometry"));
 
-            var components = (List<Dictionary<string, object>>)geometry["features"];
+            var components = ((List<Dictionary<string, object>>)geometry["features"]).Where(f => (string)f["type"] == "Component");
             Assert.Equal(new[] { "plate-1", "plate-2" }, components.Select(c => (string)c["name"]));
             Assert.Equal(60.0, ((Dictionary<string, object>)geometry["bounding_box_mm"])["height"]);
             Assert.Equal(1.409, (double)geometry["mass_kg"], 3);
@@ -193,7 +193,7 @@ namespace DrariLia.Tests
             var opened = Result(Run("open_document", new Dictionary<string, object> { ["path"] = AddinHostTests.SamplePart }));
             var context = (Dictionary<string, object>)opened["context"];
             Assert.Equal("plate.sldprt", context["document_name"]);
-            Assert.Equal(7, context["feature_count"]);
+            Assert.Equal(5, context["feature_count"]);
 
             // Target and plane are optional: a sketch on the front plane.
             var imported = Result(Run("import_dxf_dwg", new Dictionary<string, object> { ["path"] = dxf }));

@@ -18,10 +18,4 @@ namespace SolidWorks.StandIn
         public ConfigurationImpl(string name) { Name = name; }
         public string Name { get; }
     }
-
-    public partial class FaceImpl
-    {
-        /// <summary>True when the face runs against its surface's normal: a cylinder with the material outside it.</summary>
-        public bool Reversed { get; set; }
-    }
 }
