@@ -66,19 +66,70 @@ namespace DrariLia.Core
             _lastPlacementView = view;
         }
 
+        // The view's visible edges, as the modifier reads them.
         private object[] GetViewEdges(IView view)
         {
-            throw new NotImplementedException("[drawing] DrawingExecutor.GetViewEdges");
+            return new DrawingModifier(_swApp, _drawDoc, _drawModel, _createdViews).GetViewEdges(view);
         }
 
+        // The circular edges the view sees edge-on (axis in the sheet plane): each is drawn as
+        // a line one diameter long through its centre, so Length carries the diameter.
         private List<EdgeInfo> CollectEdgeOnCircleEdges(object[] edges, double[] inPlaneRows)
         {
-            throw new NotImplementedException("[drawing] DrawingExecutor.CollectEdgeOnCircleEdges");
+            var result = new List<EdgeInfo>();
+            double[] normal = ViewNormalFromRows(inPlaneRows);
+            if (edges == null || normal == null) return result;
+            foreach (object o in edges)
+            {
+                if (!(o is IEdge edge)) continue;
+                try
+                {
+                    var curve = edge.GetCurve() as ICurve;
+                    if (curve == null || !curve.IsCircle()) continue;
+                    var cp = curve.CircleParams as double[];
+                    if (cp == null || cp.Length < 7 || cp[6] < 1e-9) continue;
+                    double alen = Math.Sqrt(cp[3] * cp[3] + cp[4] * cp[4] + cp[5] * cp[5]);
+                    if (alen < 1e-9) continue;
+                    double ax = cp[3] / alen, ay = cp[4] / alen, az = cp[5] / alen;
+                    if (Math.Abs(ax * normal[0] + ay * normal[1] + az * normal[2]) > 0.05) continue;
+                    double dx = ay * normal[2] - az * normal[1];
+                    double dy = az * normal[0] - ax * normal[2];
+                    double dz = ax * normal[1] - ay * normal[0];
+                    double dlen = Math.Sqrt(dx * dx + dy * dy + dz * dz);
+                    if (dlen < 1e-9) continue;
+                    dx /= dlen; dy /= dlen; dz /= dlen;
+                    double r = cp[6];
+                    result.Add(new EdgeInfo
+                    {
+                        Edge = edge,
+                        Start = new[] { cp[0] - dx * r, cp[1] - dy * r, cp[2] - dz * r },
+                        End = new[] { cp[0] + dx * r, cp[1] + dy * r, cp[2] + dz * r },
+                        DirX = dx, DirY = dy, DirZ = dz,
+                        MidX = cp[0], MidY = cp[1], MidZ = cp[2],
+                        Length = 2 * r,
+                        IsEdgeOnCircle = true
+                    });
+                }
+                catch { }
+            }
+            return result;
         }
 
+        // rows = [sheet x axis, sheet y axis] in model space, unit length, read from the
+        // rotation of the view's model-to-view transform. Null when unavailable.
         private double[] ViewInPlaneRows(IView view)
         {
-            throw new NotImplementedException("[drawing] DrawingExecutor.ViewInPlaneRows");
+            try
+            {
+                MathTransform xform = view?.ModelToViewTransform;
+                double[] d = xform != null ? xform.ArrayData as double[] : null;
+                if (d == null || d.Length < 9) return null;
+                double lx = Math.Sqrt(d[0] * d[0] + d[3] * d[3] + d[6] * d[6]);
+                double ly = Math.Sqrt(d[1] * d[1] + d[4] * d[4] + d[7] * d[7]);
+                if (lx < 1e-9 || ly < 1e-9) return null;
+                return new[] { d[0] / lx, d[3] / lx, d[6] / lx, d[1] / ly, d[4] / ly, d[7] / ly };
+            }
+            catch { return null; }
         }
 
         // rows = [sheet x axis, sheet y axis] in model space; the normal is their
@@ -96,27 +147,244 @@ namespace DrariLia.Core
 
         private bool SelectCircularEdgeByDiameter(IView view, double diameterMm)
         {
-            throw new NotImplementedException("[drawing] DrawingExecutor.SelectCircularEdgeByDiameter");
+            return new DrawingModifier(_swApp, _drawDoc, _drawModel, _createdViews).SelectCircularEdgeByDiameter(view, diameterMm);
         }
 
+        // The hole's circle: a circular edge the view sees round, of the point's diameter (any
+        // diameter when it carries none), whose centre lies nearest the model point and within
+        // 25 mm of it. markDimensionSelection adds it to the selection a dimension is being built
+        // from; otherwise it starts a new selection.
         private bool SelectCircularEdgeByPointRef(IView view, HolePointRef point, bool markDimensionSelection)
         {
-            throw new NotImplementedException("[drawing] DrawingExecutor.SelectCircularEdgeByPointRef");
+            if (point == null) return false;
+            try
+            {
+                double[] normal = ViewNormalFromRows(ViewInPlaneRows(view));
+                object[] edges = GetViewEdges(view);
+                if (edges == null) return false;
+                double px = point.X / 1000.0, py = point.Y / 1000.0, pz = point.Z / 1000.0;
+                IEdge best = null;
+                double bestDistance = 0.025;
+                foreach (object o in edges)
+                {
+                    if (!(o is IEdge edge)) continue;
+                    var curve = edge.GetCurve() as ICurve;
+                    if (curve == null || !curve.IsCircle()) continue;
+                    var cp = curve.CircleParams as double[];
+                    if (cp == null || cp.Length < 7) continue;
+                    if (point.Diameter > 0 && Math.Abs(cp[6] - point.Diameter / 2000.0) >= TOLERANCE_METERS) continue;
+                    double alen = Math.Sqrt(cp[3] * cp[3] + cp[4] * cp[4] + cp[5] * cp[5]);
+                    if (normal != null && alen > 1e-9
+                        && Math.Abs((cp[3] * normal[0] + cp[4] * normal[1] + cp[5] * normal[2]) / alen) <= 0.95) continue;
+                    double dx = cp[0] - px, dy = cp[1] - py, dz = cp[2] - pz;
+                    double distance = Math.Sqrt(dx * dx + dy * dy + dz * dz);
+                    if (distance <= bestDistance)
+                    {
+                        bestDistance = distance;
+                        best = edge;
+                    }
+                }
+                return best != null && ((IEntity)best).Select4(markDimensionSelection, null);
+            }
+            catch (Exception ex)
+            {
+                PluginLog.WriteLine("SelectCircularEdgeByPointRef failed: " + ex.Message);
+                return false;
+            }
         }
 
+        // The reference edge of a hole-location dimension: a straight edge drawn in this view
+        // that runs across the model axis ("x", "y" or "z") and sits distanceMm (+/-0.5mm) from
+        // refCoord along it; of several, the closest match, then the longest on the sheet.
         private bool SelectEdgeAtDistanceFromCoord(IView view, string axis, double refCoord, double distanceMm, bool append)
         {
-            throw new NotImplementedException("[drawing] DrawingExecutor.SelectEdgeAtDistanceFromCoord");
+            int k = axis == "x" ? 0 : axis == "y" ? 1 : axis == "z" ? 2 : -1;
+            double[] rows = ViewInPlaneRows(view);
+            if (k < 0 || rows == null) return false;
+            // An axis along the view direction has no extent on the sheet.
+            if (Math.Sqrt(rows[k] * rows[k] + rows[3 + k] * rows[3 + k]) < 0.05) return false;
+            try
+            {
+                object[] edges = GetViewEdges(view);
+                if (edges == null) return false;
+                IEdge best = null;
+                double bestError = double.MaxValue, bestLength = 0;
+                foreach (object o in edges)
+                {
+                    if (!(o is IEdge edge)) continue;
+                    var curve = edge.GetCurve() as ICurve;
+                    if (curve == null || !curve.IsLine()) continue;
+                    var p1 = ((IVertex)edge.GetStartVertex())?.GetPoint() as double[];
+                    var p2 = ((IVertex)edge.GetEndVertex())?.GetPoint() as double[];
+                    if (p1 == null || p2 == null || p1.Length < 3 || p2.Length < 3) continue;
+                    double dx = p2[0] - p1[0], dy = p2[1] - p1[1], dz = p2[2] - p1[2];
+                    double len = Math.Sqrt(dx * dx + dy * dy + dz * dz);
+                    if (len < 1e-9 || Math.Abs(new[] { dx, dy, dz }[k]) / len > 0.05) continue;
+                    double sx = dx * rows[0] + dy * rows[1] + dz * rows[2];
+                    double sy = dx * rows[3] + dy * rows[4] + dz * rows[5];
+                    double sheetLength = Math.Sqrt(sx * sx + sy * sy);
+                    if (sheetLength < TOLERANCE_METERS) continue;
+                    double coordMm = (p1[k] + p2[k]) / 2.0 * 1000.0;
+                    double error = Math.Abs(Math.Abs(coordMm - refCoord) - distanceMm);
+                    if (error > 0.5) continue;
+                    if (error < bestError - 1e-6 || (Math.Abs(error - bestError) <= 1e-6 && sheetLength > bestLength))
+                    {
+                        best = edge;
+                        bestError = error;
+                        bestLength = sheetLength;
+                    }
+                }
+                return best != null && ((IEntity)best).Select4(append, null);
+            }
+            catch (Exception ex)
+            {
+                PluginLog.WriteLine("SelectEdgeAtDistanceFromCoord failed: " + ex.Message);
+                return false;
+            }
         }
 
+        // Two edges parallel on the sheet whose distance in the view plane is the planned value
+        // (within PlanValueToleranceM): straight edges first; failing those, pairs with a circle
+        // seen edge-on, whose sheet midpoint and direction are then kept for the text placement.
         private bool SelectLinearEdgePairByDistance(IView view, double distanceMm)
         {
-            throw new NotImplementedException("[drawing] DrawingExecutor.SelectLinearEdgePairByDistance");
+            _lastEdgeOnPairSheetMid = null;
+            _lastEdgeOnPairHorizontal = false;
+            double[] rows = ViewInPlaneRows(view);
+            object[] edges = GetViewEdges(view);
+            if (rows == null || edges == null || edges.Length == 0) return false;
+            try
+            {
+                var lines = new List<EdgeInfo>();
+                foreach (object o in edges)
+                {
+                    if (!(o is IEdge edge)) continue;
+                    var curve = edge.GetCurve() as ICurve;
+                    if (curve == null || !curve.IsLine()) continue;
+                    var p1 = ((IVertex)edge.GetStartVertex())?.GetPoint() as double[];
+                    var p2 = ((IVertex)edge.GetEndVertex())?.GetPoint() as double[];
+                    if (p1 == null || p2 == null || p1.Length < 3 || p2.Length < 3) continue;
+                    double dx = p2[0] - p1[0], dy = p2[1] - p1[1], dz = p2[2] - p1[2];
+                    double len = Math.Sqrt(dx * dx + dy * dy + dz * dz);
+                    if (len < 1e-9) continue;
+                    var info = new EdgeInfo
+                    {
+                        Edge = edge, Start = p1, End = p2,
+                        DirX = dx / len, DirY = dy / len, DirZ = dz / len,
+                        MidX = (p1[0] + p2[0]) / 2, MidY = (p1[1] + p2[1]) / 2, MidZ = (p1[2] + p2[2]) / 2,
+                        Length = len
+                    };
+                    if (SheetDirection(info, rows, out _, out _)) lines.Add(info);
+                }
+
+                double target = distanceMm / 1000.0;
+                double tolerance = PlanValueToleranceM(distanceMm);
+                bool Best(List<EdgeInfo> pool, bool needCircle, out EdgeInfo first, out EdgeInfo second)
+                {
+                    first = second = default(EdgeInfo);
+                    double bestError = double.MaxValue;
+                    for (int i = 0; i < pool.Count - 1; i++)
+                    {
+                        for (int j = i + 1; j < pool.Count; j++)
+                        {
+                            if (needCircle && !pool[i].IsEdgeOnCircle && !pool[j].IsEdgeOnCircle) continue;
+                            if (!InPlaneParallel(pool[i], pool[j], rows)) continue;
+                            double error = Math.Abs(InPlanePerpendicularDistance(pool[i], pool[j], rows, out _) - target);
+                            if (error <= tolerance && error < bestError)
+                            {
+                                bestError = error;
+                                first = pool[i];
+                                second = pool[j];
+                            }
+                        }
+                    }
+                    return bestError < double.MaxValue;
+                }
+
+                bool edgeOn = false;
+                if (!Best(lines, false, out EdgeInfo a, out EdgeInfo b))
+                {
+                    var pool = new List<EdgeInfo>(lines);
+                    pool.AddRange(CollectEdgeOnCircleEdges(edges, rows));
+                    if (!Best(pool, true, out a, out b)) return false;
+                    edgeOn = true;
+                }
+
+                _drawModel.ClearSelection2(true);
+                if (!((IEntity)a.Edge).Select4(false, null) || !((IEntity)b.Edge).Select4(true, null)) return false;
+                if (edgeOn)
+                {
+                    _lastEdgeOnPairSheetMid = ModelPointToSheet(view, new[]
+                    {
+                        (a.MidX + b.MidX) / 2 * 1000.0, (a.MidY + b.MidY) / 2 * 1000.0, (a.MidZ + b.MidZ) / 2 * 1000.0
+                    });
+                    // Lines running up the sheet are a horizontal pair.
+                    if (SheetDirection(a, rows, out double ux, out double uy))
+                        _lastEdgeOnPairHorizontal = Math.Abs(uy) >= Math.Abs(ux);
+                }
+                return true;
+            }
+            catch (Exception ex)
+            {
+                PluginLog.WriteLine("SelectLinearEdgePairByDistance failed: " + ex.Message);
+                return false;
+            }
         }
 
+        // The value between the two hole tables' datum (dowel) holes: both circles selected, the
+        // dimension built in the sheet direction of the pair and kept only when it measures the
+        // planned value. Otherwise a note on the sheet and a review flag say what to add by hand.
         private void PlaceDatumOffsetDimension(DimensionPlan dimPlan, IView view)
         {
-            throw new NotImplementedException("[drawing] DrawingExecutor.PlaceDatumOffsetDimension");
+            try
+            {
+                if (dimPlan.PointA == null || dimPlan.PointB == null || !dimPlan.Value.HasValue || dimPlan.Value.Value <= 0)
+                {
+                    NoteDropReason("datum-offset dimension carried no point anchors or no positive value, so the two datum holes could not be identified");
+                    PluginLog.WriteLine("DatumOffset " + dimPlan.Id + ": missing anchors/value, skipping.");
+                    return;
+                }
+
+                _drawDoc.ActivateView(view.Name);
+                _drawModel.ClearSelection2(true);
+                if (!SelectCircularEdgeByPointRef(view, dimPlan.PointA, false))
+                {
+                    NoteDatumOffsetUnplaceable(dimPlan, view, "the first datum hole", dimPlan.PointA);
+                    return;
+                }
+                if (!SelectCircularEdgeByPointRef(view, dimPlan.PointB, true))
+                {
+                    _drawModel.ClearSelection2(true);
+                    NoteDatumOffsetUnplaceable(dimPlan, view, "the second datum hole", dimPlan.PointB);
+                    return;
+                }
+
+                ComputeDimensionPosition(view, dimPlan, out double x, out double y);
+                int direction = SheetDirectionOfPair(view, dimPlan.PointA, dimPlan.PointB, dimPlan.Value.Value);
+                IDisplayDimension dispDim = AddVerifiedDimensionDirectional(x, y, dimPlan.Value.Value,
+                    DATUM_OFFSET_VALUE_TOL_MM, "DatumOffset " + dimPlan.Id, direction, out double measured);
+                if (dispDim != null)
+                {
+                    ApplyDimensionPresentation(dispDim, dimPlan);
+                    PluginLog.WriteLine("DatumOffset " + dimPlan.Id + ": placed " +
+                        $"(value={dimPlan.Value}, measured={measured:F2}, axis={dimPlan.Axis})");
+                    return;
+                }
+
+                string why = measured > 0
+                    ? "both datum holes were selected in view '" + SafeViewName(view) + "' but the dimension read " +
+                      $"{measured:F2}mm, not the planned {dimPlan.Value.Value:F2}mm — deleted rather than shipped"
+                    : "both datum holes were selected in view '" + SafeViewName(view) + "' but AddDimension2 returned null";
+                NoteDropReason(why);
+                PlaceDatumOffsetFallbackNote(dimPlan, view);
+                FlagDatumOffsetForReview(dimPlan, view, why);
+                PluginLog.WriteLine("DatumOffset " + dimPlan.Id + ": not placed (" + why + ").");
+            }
+            catch (Exception ex)
+            {
+                NoteDropReason("PlaceDatumOffsetDimension threw: " + ex.Message);
+                PluginLog.WriteLine("PlaceDatumOffsetDimension " + dimPlan.Id + " failed: " + ex.Message);
+            }
         }
 
         // How far measured geometry may sit from a planned value (mm) and still be

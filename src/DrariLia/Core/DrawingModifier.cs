@@ -1149,7 +1149,7 @@ namespace DrariLia.Core
             return false;
         }
 
-        private object[] GetViewEdges(IView view)
+        internal object[] GetViewEdges(IView view)
         {
             object[] visibleEdges = null;
 
@@ -1872,7 +1872,7 @@ namespace DrariLia.Core
             return deleted;
         }
 
-        private bool SelectCircularEdgeByDiameter(IView view, double targetDiameterMm)
+        internal bool SelectCircularEdgeByDiameter(IView view, double targetDiameterMm)
         {
             try
             {

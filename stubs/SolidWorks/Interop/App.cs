@@ -25,6 +25,7 @@ namespace SolidWorks.StandIn
         public SldWorksApp()
         {
             Files = new DocumentFiles(this);
+            AddIns["SWDesignChecker.SWDesignCheck"] = new DesignCheckerImpl(this);
         }
 
         public DocumentFiles Files { get; }

@@ -704,7 +704,7 @@ namespace SolidWorks.Interop.sldworks
     public interface ModelDoc2 : IModelDoc2 { }
     public interface View : IView { }
     public interface Feature : IFeature { }
-    public interface DrawingDoc : IDrawingDoc { }
+    public interface DrawingDoc : IDrawingDoc, DDrawingDocEvents_Event { }
     public interface Annotation : IAnnotation { }
     public interface ModelDocExtension : IModelDocExtension { }
     public interface Entity : IEntity { }
@@ -770,4 +770,17 @@ namespace SolidWorks.Interop.sldworks
     public interface SketchSlot : ISketchSlot { }
     public interface WeldSymbol : IWeldSymbol { }
     public interface WeldmentCutListAnnotation : IWeldmentCutListAnnotation { }
+
+    public delegate int DDrawingDocEvents_FileSaveNotifyEventHandler(string FileName);
+    public delegate int DDrawingDocEvents_DestroyNotify2EventHandler(int DestroyType);
+    public delegate int DDrawingDocEvents_AddItemNotifyEventHandler(int EntityType, string itemName);
+    public delegate int DDrawingDocEvents_DeleteItemNotifyEventHandler(int EntityType, string itemName);
+
+    public interface DDrawingDocEvents_Event
+    {
+        event DDrawingDocEvents_FileSaveNotifyEventHandler FileSaveNotify;
+        event DDrawingDocEvents_DestroyNotify2EventHandler DestroyNotify2;
+        event DDrawingDocEvents_AddItemNotifyEventHandler AddItemNotify;
+        event DDrawingDocEvents_DeleteItemNotifyEventHandler DeleteItemNotify;
+    }
 }

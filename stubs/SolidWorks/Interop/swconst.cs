@@ -27,6 +27,7 @@ namespace SolidWorks.Interop.swconst
         swNote = 12,
         swSFSymbol = 13,
         swWeldSymbol = 14,
+        swTableAnnotation = 15,
     }
 
     public enum swBOMConfigurationAnchorType_e
@@ -135,6 +136,10 @@ namespace SolidWorks.Interop.swconst
         swHorOrdinateDimension = 1,
         swOrdinateDimension = 2,
         swVertOrdinateDimension = 3,
+        swLinearDimension = 4,
+        swAngularDimension = 5,
+        swRadialDimension = 6,
+        swDiameterDimension = 7,
     }
 
     public enum swDisplayMode_e
