@@ -157,9 +157,16 @@ namespace SwHost
 
             var file = new ToolStripMenuItem("&File");
             file.DropDownItems.Add("&Open...", null, (s, e) => OpenFile());
+            file.DropDownItems.Add("&Save As...", null, (s, e) => SaveFile());
             file.DropDownItems.Add("&Close Document", null, (s, e) => { if (_app.Active != null) _app.CloseDoc(_app.Active.Title); });
             file.DropDownItems.Add("E&xit", null, (s, e) => Close());
             _menu.Items.Add(file);
+
+            // The document's tree item selected, then deleted; a rebuild shows the tree anew.
+            var edit = new ToolStripMenuItem("&Edit");
+            edit.DropDownItems.Add(new ToolStripMenuItem("&Delete", null, (s, e) => DeleteSelected(), Keys.Delete));
+            edit.DropDownItems.Add(new ToolStripMenuItem("&Rebuild", null, (s, e) => { _app.Active?.EditRebuild3(); ShowDocument(); }, Keys.Control | Keys.B));
+            _menu.Items.Add(edit);
 
             foreach (var group in _app.CommandManagers.SelectMany(m => m.Groups).Where(g => g.HasMenu))
             {
@@ -199,6 +206,29 @@ namespace SwHost
             }
         }
 
+        private void SaveFile()
+        {
+            var doc = _app.Active;
+            if (doc == null) return;
+            string ext = doc.DocumentType == (int)SolidWorks.Interop.swconst.swDocumentTypes_e.swDocDRAWING ? ".slddrw"
+                : doc.DocumentType == (int)SolidWorks.Interop.swconst.swDocumentTypes_e.swDocASSEMBLY ? ".sldasm" : ".sldprt";
+            using (var dialog = new SaveFileDialog { FileName = Path.GetFileNameWithoutExtension(doc.Title) + ext, Filter = "SolidWorks documents|*" + ext })
+            {
+                if (dialog.ShowDialog(this) != DialogResult.OK) return;
+                int errors = 0, warnings = 0;
+                if (!doc.SaveAs4(dialog.FileName, 0, 1, ref errors, ref warnings))
+                    MessageBox.Show(this, "Could not save " + dialog.FileName, Text);
+                ShowDocument();
+            }
+        }
+
+        private void DeleteSelected()
+        {
+            if (!(_tree.SelectedNode?.Tag is IFeature feature) || _app.Active == null) return;
+            if (feature.Select2(false, 0)) _app.Active.EditDelete();
+            ShowDocument();
+        }
+
         private void ShowPanes()
         {
             _pane.Controls.Clear();
@@ -218,7 +248,12 @@ namespace SwHost
             if (doc == null) return;
             var root = _tree.Nodes.Add(doc.Title);
             for (var f = doc.FirstFeature() as IFeature; f != null; f = f.GetNextFeature() as IFeature)
-                root.Nodes.Add(f.Name + " (" + f.GetTypeName2() + ")");
+            {
+                var node = root.Nodes.Add(f.Name + " (" + f.GetTypeName2() + ")");
+                node.Tag = f;
+                for (var sub = f.GetFirstSubFeature() as IFeature; sub != null; sub = sub.GetNextSubFeature() as IFeature)
+                    node.Nodes.Add(sub.Name + " (" + sub.GetTypeName2() + ")").Tag = sub;
+            }
             foreach (var c in doc.Data.Components)
                 root.Nodes.Add(c.Name);
             var body = doc.Body;

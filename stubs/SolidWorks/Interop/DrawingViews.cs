@@ -223,7 +223,8 @@ namespace SolidWorks.StandIn
                 var faces = new Dictionary<FaceImpl, ViewFace>();
                 foreach (var face in body.Faces)
                 {
-                    bool facing = face.Kind == "cylinder" || Vec.Dot(V(face.Axis), n) > 1e-6;
+                    // Planar faces turned to the viewer; cylinders unless seen end-on.
+                    bool facing = face.Kind == "cylinder" ? Math.Abs(Vec.Dot(V(face.Axis), n)) < 0.99 : Vec.Dot(V(face.Axis), n) > 1e-6;
                     if (facing) faces[face] = new ViewFace(this, geometry.Faces.Count, face, component);
                     if (facing) geometry.Faces.Add(faces[face]);
                 }
@@ -241,7 +242,7 @@ namespace SolidWorks.StandIn
                         }
                     }
                     // An edge seen end-on is a point in this view.
-                    else if (Vec.Len(Vec.Sub(Project(edge.End), Project(edge.Start))) < 1e-7) return;
+                    else if (Dist2(Project(edge.End), Project(edge.Start)) < 1e-7) return;
                     if (!edge.IsCircle && lines.Any(l => (Vec.Dist(l.Start, edge.Start) < 1e-9 && Vec.Dist(l.End, edge.End) < 1e-9)
                         || (Vec.Dist(l.Start, edge.End) < 1e-9 && Vec.Dist(l.End, edge.Start) < 1e-9))) return;
                     if (!edge.IsCircle) lines.Add(edge);
