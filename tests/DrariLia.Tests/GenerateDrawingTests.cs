@@ -143,6 +143,7 @@ namespace DrariLia.Tests
             plan.Dimensions.Add(new DimensionPlan { Id = "width", Type = "linear", ViewId = "front", Target = "length", Value = 120 });
             plan.Dimensions.Add(new DimensionPlan { Id = "none", Type = "linear", ViewId = "front", Target = "step", Value = 55 });
             plan.Dimensions.Add(new DimensionPlan { Id = "edge", Type = "hole_location", ViewId = "top", Axis = "X", Value = 15, PointA = Hole(-45, 25) });
+            plan.Dimensions.Add(new DimensionPlan { Id = "edge2", Type = "hole_location", ViewId = "top", Axis = "X", Value = 15, PointA = Hole(45, -25) });
             plan.Dimensions.Add(new DimensionPlan { Id = "pitch", Type = "datum_offset", ViewId = "top", Axis = "X", Value = 90, PointA = Hole(-45, 25), PointB = Hole(45, 25) });
             plan.Dimensions.Add(new DimensionPlan { Id = "wrong", Type = "datum_offset", ViewId = "top", Axis = "X", Value = 91, PointA = Hole(-45, 25), PointB = Hole(45, 25) });
 
@@ -152,7 +153,9 @@ namespace DrariLia.Tests
             Assert.False(none.Created);
             Assert.Contains("could be selected for target=step value=55", none.Detail);
             var drawing = _app.Documents.OfType<DrawingDocument>().Single();
-            Assert.Equal(new[] { 15.0, 90.0, 120.0 }, DimensionsMm(drawing));
+            // Two dimensions of one value are two measurements, not duplicates.
+            Assert.Equal(0, new DrawingModifier(_app, drawing, drawing, new Dictionary<string, IView>()).DeleteAllDuplicateDimensions());
+            Assert.Equal(new[] { 15.0, 15.0, 90.0, 120.0 }, DimensionsMm(drawing));
             Assert.Contains(drawing.AllAnnotations, a => a.Kind == "note" && a.Text.StartsWith("[ADD DIM MANUALLY] 91.00 IN X"));
             Assert.Contains(executor.NeedsHumanReview, u => u.ItemId == "wrong");
         }
