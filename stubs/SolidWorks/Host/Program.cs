@@ -1,7 +1,8 @@
 // Stand-in for SolidWorks: the host program. It does the host's part and no more: registers an
 // add-in assembly the way regasm would, loads the add-ins SolidWorks would load at startup, calls
-// ConnectToSW, shows the task panes and command items they added, opens documents, runs the
-// Windows Forms message loop and calls DisconnectFromSW on exit.
+// ConnectToSW, shows the task panes and command items they added, opens and saves documents,
+// deletes the item picked in the document's tree, runs the Windows Forms message loop and calls
+// DisconnectFromSW on exit.
 //
 //   SwHost --addin <path to add-in dll> [--unregister] [document ...]
 using System;

@@ -1,7 +1,7 @@
 // Stand-in for SolidWorks: drawing sheets and views. A view shows its model's edges projected
-// along its orientation, at its scale, centred on its position; the edges, faces and vertices
-// it shows are selectable in the drawing, and the model-to-view transform maps model points onto
-// the sheet.
+// along its orientation, at its scale, centred on its position (hidden edges too; edges seen
+// end-on are left out); the edges, faces and vertices it shows are selectable in the drawing,
+// and the model-to-view transform maps model points onto the sheet.
 using System;
 using System.Collections.Generic;
 using System.Linq;
