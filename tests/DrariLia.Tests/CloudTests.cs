@@ -47,6 +47,10 @@ namespace DrariLia.Tests
             SynchronizationContext.SetSynchronizationContext(null);
             var prefs = new DrawingPreferences { SheetSize = "A2", DrawnBy = "A. Maker", KnowledgeBase = "ISO_machining",
                                                  VerifyAfterGenerate = true, StandardsFilePath = "/std/iso.sldstd" };
+            // Mono posts every WinForms continuation to the thread that made the first control
+            // of the process, which may be another test's thread: keep this test's own.
+            WindowsFormsSynchronizationContext.AutoInstall = false;
+            SynchronizationContext.SetSynchronizationContext(null);
             using (CloudService cloud = SignIn("company-key", prefs))
             {
                 var form = new SettingsForm(cloud);
