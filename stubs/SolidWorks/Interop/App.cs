@@ -58,7 +58,8 @@ namespace SolidWorks.StandIn
             if (string.IsNullOrEmpty(name)) return null;
             return _documents.FirstOrDefault(d => string.Equals(d.PathName, name, StringComparison.OrdinalIgnoreCase))
                 ?? _documents.FirstOrDefault(d => string.Equals(d.Title, name, StringComparison.OrdinalIgnoreCase))
-                ?? _documents.FirstOrDefault(d => string.Equals(Path.GetFileNameWithoutExtension(d.Title), Path.GetFileNameWithoutExtension(name), StringComparison.OrdinalIgnoreCase));
+                ?? _documents.FirstOrDefault(d => string.Equals(Path.GetFileNameWithoutExtension(d.Title), Path.GetFileNameWithoutExtension(name), StringComparison.OrdinalIgnoreCase)
+                    && (Path.GetExtension(d.Title) == "" || Path.GetExtension(name) == "" || string.Equals(Path.GetExtension(d.Title), Path.GetExtension(name), StringComparison.OrdinalIgnoreCase)));
         }
 
         public object NextDocument(ModelDocBase doc)

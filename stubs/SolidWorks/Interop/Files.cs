@@ -106,6 +106,8 @@ namespace SolidWorks.StandIn
             if (string.IsNullOrEmpty(path) || !File.Exists(path)) { errors = 2; return null; }
             string ext = Path.GetExtension(path).ToLowerInvariant();
             string title = Path.GetFileNameWithoutExtension(path);
+            if (options != null && options.Settings.TryGetValue("method", out object method) && Equals(method, 1)
+                && (ext == ".dxf" || ext == ".dwg")) return ImportDrawing(path, ref errors);
             var part = (PartDocument)_app.Create("part", title);
             if (ext == ".dxf")
             {

@@ -358,6 +358,7 @@ namespace SolidWorks.Interop.swconst
     public enum swTableAnnotationType_e
     {
         swTableAnnotation_HoleChart = 1,
+        swTableAnnotation_BillOfMaterials = 2,
     }
 
     public enum swTextJustification_e

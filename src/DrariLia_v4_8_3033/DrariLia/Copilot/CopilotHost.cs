@@ -397,6 +397,10 @@ namespace DrariLia.Copilot
             {
                 throw new BridgeCommandException("not_implemented", "The drawing pipeline is not wired into this build of the copilot host.");
             }
+            if (_isDrawingGenerationActive != null && _isDrawingGenerationActive())
+            {
+                throw new BridgeCommandException("busy", "A drawing generation is already running. Wait for it to finish.");
+            }
 
             _generateDrawingCallback();
             return new Dictionary<string, object>
