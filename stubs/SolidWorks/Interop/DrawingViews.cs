@@ -453,7 +453,7 @@ namespace SolidWorks.StandIn
         public bool ImportAnnotations(bool design, bool dimensions, bool notes, bool threads, bool hidden) => Data != null;
     }
 
-    public partial class ViewEdge : Edge, Entity, ISheetEntity
+    public partial class ViewEdge : Edge, Entity, ISheetEntity, ICurveSource
     {
         private readonly ViewImpl _view;
 
@@ -493,8 +493,8 @@ namespace SolidWorks.StandIn
         }
 
         public Body2 GetBody() => Source?.GetBody();
-        public object GetCurve() => new ViewCurve(this);
-        public Curve IGetCurve() => new ViewCurve(this);
+        public object GetCurve() => new CurveImpl(this);
+        public Curve IGetCurve() => new CurveImpl(this);
         public object GetCurveParams2() => new[] { Start[0], Start[1], Start[2], End[0], End[1], End[2], 0.0, Length, 0.0, 0.0, 0.0 };
         public object GetStartVertex() => new VertexImpl(Start);
         public object GetEndVertex() => new VertexImpl(End);
@@ -505,28 +505,6 @@ namespace SolidWorks.StandIn
         public object GetComponent() => Component;
         public bool Select4(bool append, SelectData data) => _view.Document.Select(this, append, data?.Mark ?? 0);
         public bool SelectByMark(bool append, int mark) => _view.Document.Select(this, append, mark);
-    }
-
-    public partial class ViewCurve : Curve
-    {
-        private readonly ViewEdge _edge;
-        public ViewCurve(ViewEdge edge) { _edge = edge; }
-
-        public bool IsCircle() => _edge.IsCircle;
-        public bool IsLine() => !_edge.IsCircle;
-        public bool IsEllipse() => false;
-        public double GetLength2(double start, double end) => _edge.Length;
-
-        public object LineParams
-        {
-            get
-            {
-                double[] s = _edge.Start, d = Vec.Unit(Vec.Sub(_edge.End, _edge.Start));
-                return new[] { s[0], s[1], s[2], d[0], d[1], d[2] };
-            }
-        }
-
-        public object CircleParams => new[] { _edge.Center[0], _edge.Center[1], _edge.Center[2], _edge.Axis[0], _edge.Axis[1], _edge.Axis[2], _edge.Radius };
     }
 
     public partial class ViewFace : Face2, Entity

@@ -110,7 +110,7 @@ namespace SolidWorks.StandIn
         }
     }
 
-    public partial class EdgeImpl : Edge, Entity
+    public partial class EdgeImpl : Edge, Entity, ICurveSource
     {
         private readonly BodyGeometry _body;
 
@@ -186,10 +186,22 @@ namespace SolidWorks.StandIn
         public bool SelectByMark(bool append, int mark) => _body.Document?.Select(this, append, mark) ?? false;
     }
 
+    /// <summary>What a curve is read from: a body's edge or an edge seen in a drawing view.</summary>
+    public interface ICurveSource
+    {
+        bool IsCircle { get; }
+        double[] Start { get; }
+        double[] End { get; }
+        double[] Center { get; }
+        double[] Axis { get; }
+        double Radius { get; }
+        double Length { get; }
+    }
+
     public partial class CurveImpl : Curve
     {
-        private readonly EdgeImpl _edge;
-        public CurveImpl(EdgeImpl edge) { _edge = edge; }
+        private readonly ICurveSource _edge;
+        public CurveImpl(ICurveSource edge) { _edge = edge; }
 
         public bool IsCircle() => _edge.IsCircle;
         public bool IsLine() => !_edge.IsCircle;
