@@ -1,6 +1,10 @@
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
 using System.Linq;
 using DrariLia;
+using DrariLia.Copilot;
 using DrariLia.UI;
 using SolidWorks.Interop.sldworks;
 using SolidWorks.StandIn;
@@ -13,6 +17,22 @@ namespace DrariLia.Tests
     public class AddinHostTests
     {
         public static string SamplePart => Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "Samples", "plate.sldprt");
+
+        // The bridge router inside a connected add-in, as the bridge server calls it.
+        public static CopilotCommandRouter Router(SwAddin addin)
+        {
+            var host = typeof(SwAddin).GetField("_copilotHost", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(addin);
+            return (CopilotCommandRouter)typeof(CopilotHost).GetField("_router", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(host);
+        }
+
+        public static int FreePort()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
+        }
 
         [Fact]
         public void ConnectAddsCommandsAndTaskPaneAndDisconnectRemovesThem()

@@ -37,15 +37,11 @@ namespace DrariLia.Tests
             SynchronizationContext.SetSynchronizationContext(null);
             Directory.CreateDirectory(_dir);
             File.Copy(AddinHostTests.SamplePart, Path.Combine(_dir, "plate.sldprt"));
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int port = AddinHostTests.FreePort();
             _cloud = new CloudServer(port, Path.Combine(_dir, "cloud")).Start();
             new PluginConfig { ApiBaseUrl = "http://127.0.0.1:" + port, ApiKey = "company-key" }.Save();
             Assert.True(_addin.ConnectToSW(_app, 1));
-            var host = typeof(SwAddin).GetField("_copilotHost", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_addin);
-            _router = (CopilotCommandRouter)typeof(CopilotHost).GetField("_router", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(host);
+            _router = AddinHostTests.Router(_addin);
         }
 
         public void Dispose()

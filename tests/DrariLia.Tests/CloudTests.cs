@@ -27,7 +27,7 @@ namespace DrariLia.Tests
         {
             Directory.CreateDirectory(Path.Combine(_data, "knowledge_bases"));
             File.WriteAllText(Path.Combine(_data, "knowledge_bases", "ISO_machining.md"), "ISO 2768-m");
-            int port = FreePort();
+            int port = AddinHostTests.FreePort();
             _url = "http://127.0.0.1:" + port;
             _server = new CloudServer(port, _data).Start();
         }
@@ -60,7 +60,7 @@ namespace DrariLia.Tests
                 Assert.Equal("Company API key (machine credential)", Field<Label>(form, "_accountLabel").Text);
                 Assert.Equal("Connected!", TestConnection(form));
 
-                string closed = "http://127.0.0.1:" + FreePort();
+                string closed = "http://127.0.0.1:" + AddinHostTests.FreePort();
                 Field<TextBox>(form, "_apiUrlTextBox").Text = closed + "/";
                 Field<TextBox>(form, "_drawnByTextBox").Text = "C. Drafter";
                 Handler(form, "Save_Click");
@@ -187,13 +187,5 @@ namespace DrariLia.Tests
             }
         }
 
-        private static int FreePort()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            return port;
-        }
     }
 }

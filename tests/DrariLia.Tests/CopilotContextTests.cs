@@ -27,8 +27,7 @@ namespace DrariLia.Tests
         public CopilotContextTests()
         {
             Assert.True(_addin.ConnectToSW(_app, 1));
-            var host = Field(_addin, "_copilotHost");
-            _router = (CopilotCommandRouter)Field(host, "_router");
+            _router = AddinHostTests.Router(_addin);
         }
 
         private readonly List<string> _tempDirs = new List<string>();

@@ -34,10 +34,7 @@ namespace DrariLia.Tests
             string standards = Path.Combine(_data, "drawing.swstd");
             File.WriteAllText(standards, "<Standards><Check Type=\"MinimumDimensions\" Value=\"3\" />" +
                 "<Check Type=\"RequiredProperty\" Value=\"CheckedBy\" Description=\"The drawing names its checker\" /></Standards>");
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int port = AddinHostTests.FreePort();
             _cloud = new CloudServer(port, _data).Start();
             new PluginConfig
             {

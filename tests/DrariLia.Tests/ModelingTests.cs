@@ -25,8 +25,7 @@ namespace DrariLia.Tests
         public ModelingTests()
         {
             Assert.True(_addin.ConnectToSW(_app, 1));
-            object host = typeof(SwAddin).GetField("_copilotHost", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_addin);
-            _router = (CopilotCommandRouter)host.GetType().GetField("_router", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(host);
+            _router = AddinHostTests.Router(_addin);
         }
 
         public void Dispose() => _addin.DisconnectFromSW();

@@ -29,8 +29,7 @@ namespace DrariLia.Tests
                 File.Copy(AddinHostTests.SamplePart, Path.Combine(Folder, "plate.sldprt"));
                 File.Copy(AddinHostTests.SamplePart, Path.Combine(Folder, "bracket.sldprt"));
                 Assert.True(_addin.ConnectToSW(App, 1));
-                var host = typeof(SwAddin).GetField("_copilotHost", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_addin);
-                _router = (CopilotCommandRouter)typeof(CopilotHost).GetField("_router", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(host);
+                _router = AddinHostTests.Router(_addin);
                 int errors = 0, warnings = 0;
                 App.OpenDoc6(Path.Combine(Folder, "plate.sldprt"), 1, 0, "", ref errors, ref warnings);
             }
