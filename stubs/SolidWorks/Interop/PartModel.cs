@@ -243,18 +243,7 @@ namespace SolidWorks.StandIn
             return pts;
         }
 
-        private static bool Inside(double[] p, List<SegmentData> loop)
-        {
-            var pts = LoopPoints(loop);
-            bool inside = false;
-            for (int i = 0, j = pts.Count - 1; i < pts.Count; j = i++)
-            {
-                if ((pts[i][1] > p[1]) != (pts[j][1] > p[1]) &&
-                    p[0] < (pts[j][0] - pts[i][0]) * (p[1] - pts[i][1]) / (pts[j][1] - pts[i][1]) + pts[i][0])
-                    inside = !inside;
-            }
-            return inside;
-        }
+        private static bool Inside(double[] p, List<SegmentData> loop) => InsidePoints(p, LoopPoints(loop));
 
         private void Extrude(FeatureData f, PlaneData plane, List<List<SegmentData>> loops, object owner)
         {
