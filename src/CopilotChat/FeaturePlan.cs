@@ -36,7 +36,7 @@ namespace DrariLia.Copilot
         public double StartOffset { get; set; }
 
         [JsonProperty("merge")]
-        public bool Merge { get; set; }
+        public bool Merge { get; set; } = true;
 
         [JsonProperty("thickness_mm")]
         public double? Thickness { get; set; }
@@ -97,8 +97,10 @@ namespace DrariLia.Copilot
         [JsonProperty("neutral_face")]
         public FaceRefPlan NeutralFace { get; set; }
 
+        [JsonProperty("open_face")]
         public string OpenFace { get; set; }
 
+        [JsonProperty("follow_path")]
         public bool FollowPath { get; set; }
 
         [JsonProperty("pitch_mm")]
@@ -173,6 +175,7 @@ namespace DrariLia.Copilot
         [JsonProperty("angle_axis")]
         public string PlaneAngleAxis { get; set; }
 
+        [JsonProperty("on_face")]
         public FaceRefPlan OnFace { get; set; }
 
         public object ExplicitFace { get; set; }

@@ -70,18 +70,22 @@ namespace DrariLia.Tests
                     {
                         new { id = "base", plane = "top", entities = new[] { Rect(-50, -30, 50, 30) } },
                         new { id = "holes", plane = "top", entities = new[] { Circle(-35, 0, 10), Circle(35, 0, 10) } },
+                        new { id = "pocket", plane = "top", offset_mm = 8, entities = new[] { Rect(-3, -3, 3, 3) } },
                     },
                     features = new object[]
                     {
                         new { id = "plate", type = "extrude", sketch = "base", depth_mm = 10 },
                         new { id = "holes", type = "cut", sketch = "holes", end_condition = "through_all" },
+                        new { id = "pocket", type = "cut", sketch = "pocket", depth_mm = 4, direction = "forward" },
                     },
                 },
             });
 
             Assert.True((bool)result["ok"]);
             Assert.Equal("Cut-Extrude1", (string)result["feature_names"]["holes"]);
-            Assert.Equal(100 * 60 * 10 - 2 * Math.PI * 25 * 10, (double)result["census"]["volume_mm3"], 0);
+            // The pocket cuts forward (+Y) from Y 8: only the 2 mm up to the top face.
+            Assert.Equal(-6 * 6 * 2, (double)result["outcomes"][2]["volume_delta_mm3"], 0);
+            Assert.Equal(100 * 60 * 10 - 2 * Math.PI * 25 * 10 - 72, (double)result["census"]["volume_mm3"], 0);
             Assert.Equal(new[] { -50.0, 0, -30 }, result["bbox_min_mm"].ToObject<double[]>());
             Assert.Equal(new[] { 50.0, 10, 30 }, result["bbox_max_mm"].ToObject<double[]>());
             Assert.Equal(2, (int)result["census"]["cylinders"][0]["count"]);
@@ -97,14 +101,15 @@ namespace DrariLia.Tests
                 document = "plate",
                 graph = new
                 {
-                    sketches = new[] { new { id = "boss", plane = "top", offset_mm = 10, entities = new[] { Circle(0, 0, 30) } } },
+                    sketches = new[] { new { id = "boss", on_face = new { side = "top" }, entities = new[] { Circle(0, 0, 30) } } },
                     features = new[] { new { id = "boss", type = "extrude", sketch = "boss", depth_mm = 5 } },
                 },
             });
 
             Assert.Equal("Boss-Extrude2", (string)result["feature_names"]["boss"]);
-            Assert.Equal(Math.PI * 15 * 15 * 5, (double)result["outcomes"][0]["VolumeDeltaMm3"], 0);
-            Assert.Equal(15.0, (double)result["bbox_max_mm"][1]);
+            Assert.Equal(Math.PI * 15 * 15 * 5, (double)result["outcomes"][0]["volume_delta_mm3"], 0);
+            Assert.Equal(new[] { -60.0, 0, -40 }, result["bbox_min_mm"].ToObject<double[]>());
+            Assert.Equal(new[] { 60.0, 15, 40 }, result["bbox_max_mm"].ToObject<double[]>());
             Assert.Contains(result["features"], f => (string)f["name"] == "Cut-Extrude1");
         }
 

@@ -1392,23 +1392,13 @@ namespace DrariLia.Copilot
         {
             try
             {
-                double[]? p = (face.GetSurface() as ISurface)?.CylinderParams as double[];
+                ISurface? surface = face.GetSurface() as ISurface;
+                double[]? p = surface?.CylinderParams as double[];
                 if (p == null || p.Length < 7)
                 {
                     return false;
                 }
-                double[]? box = face.GetBox() as double[];
-                double[] centre = Centre(box);
-                double[]? normal = face.Normal as double[];
-                if (normal == null)
-                {
-                    return false;
-                }
-                double[] axis = new[] { p[0], p[1], p[2] };
-                // Vector from the face centre toward the axis point.
-                double[] toward = new[] { axis[0] - centre[0], axis[1] - centre[1], axis[2] - centre[2] };
-                double dot = Dot(normal, toward);
-                return (dot > 0) ^ face.FaceInSurfaceSense(); // orientation-aware: flip under FaceSense
+                return CadCommandExecutor.ClassifyRoundFace(face, surface, p) == "hole";
             }
             catch
             {
