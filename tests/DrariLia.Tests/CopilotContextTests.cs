@@ -185,7 +185,8 @@ namespace DrariLia.Tests
         {
             string dxf = TempFile("outline.dxf", string.Join("\n", "0", "SECTION", "2", "ENTITIES",
                 "0", "LINE", "10", "0", "20", "0", "11", "100", "21", "0", "0", "LINE", "10", "100", "20", "0", "11", "100", "21", "50",
-                "0", "LINE", "10", "100", "20", "50", "11", "0", "21", "50", "0", "LINE", "10", "0", "20", "50", "11", "0", "21", "0",
+                "0", "LINE", "10", "100", "20", "50", "11", "60", "21", "50", "0", "ARC", "10", "50", "20", "50", "40", "10", "50", "0", "51", "180",
+                "0", "LINE", "10", "40", "20", "50", "11", "0", "21", "50", "0", "LINE", "10", "0", "20", "50", "11", "0", "21", "0",
                 "0", "CIRCLE", "10", "25", "20", "25", "40", "5", "0", "ENDSEC", "0", "EOF"));
             string step = TempFile("bracket.step", "ISO-10303-21;\nEND-ISO-10303-21;\n");
 
@@ -198,8 +199,8 @@ namespace DrariLia.Tests
             var imported = Result(Run("import_dxf_dwg", new Dictionary<string, object> { ["path"] = dxf }));
             var sketch = ((List<Dictionary<string, object>>)imported["sketches"]).Single();
             Assert.Equal("front", sketch["plane"]);
-            Assert.Equal(5, sketch["segment_count"]);
-            Assert.Equal(new[] { 0.0, 0.0, 100.0, 50.0 }, (double[])sketch["bbox_mm"]);
+            Assert.Equal(7, sketch["segment_count"]);
+            Assert.Equal(new[] { 0.0, 0.0, 100.0, 60.0 }, (double[])sketch["bbox_mm"]);
             Assert.Equal("outline", _app.Active.GetTitle());
 
             var neutral = Result(Run("import_cad_file", new Dictionary<string, object> { ["path"] = step }));

@@ -69,11 +69,13 @@ namespace DrariLia.Tests
                     sketches = new object[]
                     {
                         new { id = "base", plane = "top", entities = new[] { Rect(-50, -30, 50, 30) } },
+                        new { id = "boss", plane = "top", offset_mm = 10, entities = new[] { Rect(-10, -10, 10, 10) } },
                         new { id = "holes", plane = "top", entities = new[] { Circle(-35, 0, 10), Circle(35, 0, 10) } },
                     },
                     features = new object[]
                     {
                         new { id = "plate", type = "extrude", sketch = "base", depth_mm = 10 },
+                        new { id = "boss", type = "extrude", sketch = "boss", depth_mm = 10 },
                         new { id = "holes", type = "cut", sketch = "holes", end_condition = "through_all" },
                     },
                 },
@@ -81,10 +83,13 @@ namespace DrariLia.Tests
 
             Assert.True((bool)result["ok"]);
             Assert.Equal("Cut-Extrude1", (string)result["feature_names"]["holes"]);
-            Assert.Equal(100 * 60 * 10 - 2 * Math.PI * 25 * 10, (double)result["census"]["volume_mm3"], 0);
+            Assert.Equal(100 * 60 * 10 + 20 * 20 * 10 - 2 * Math.PI * 25 * 10, (double)result["census"]["volume_mm3"], 0);
             Assert.Equal(new[] { -50.0, 0, -30 }, result["bbox_min_mm"].ToObject<double[]>());
-            Assert.Equal(new[] { 50.0, 10, 30 }, result["bbox_max_mm"].ToObject<double[]>());
+            Assert.Equal(new[] { 50.0, 20, 30 }, result["bbox_max_mm"].ToObject<double[]>());
             Assert.Equal(2, (int)result["census"]["cylinders"][0]["count"]);
+            // Beside the 20 mm boss the holes still run through the 10 mm plate, and the mass sits low in it.
+            Assert.All(result["census"]["cylinder_faces"], h => Assert.Equal(("hole", 10.0), ((string)h["kind"], (double)h["length_mm"])));
+            Assert.Equal(new[] { 0, 5.64, 0 }, result["census"]["centre_of_mass_mm"].ToObject<double[]>());
             Assert.Equal("AISI 1020", (string)result["material"]);
         }
 

@@ -115,6 +115,7 @@ public class Macro
             {
                 Directory.CreateDirectory(Path.Combine(sw.Folder, "sub"));
                 File.Copy(AddinHostTests.SamplePart, Path.Combine(sw.Folder, "sub", "deep.sldprt"));
+                File.Copy(AddinHostTests.SamplePart, Path.Combine(sw.Folder, "sub", "plate.sldprt"));
                 File.Copy(AddinHostTests.SamplePart, Path.Combine(sw.Folder, "~$plate.sldprt"));
                 File.WriteAllText(Path.Combine(sw.Folder, "frame.sldasm"), "{\"Type\":\"assembly\"}");
 
@@ -122,6 +123,8 @@ public class Macro
 
                 Assert.Equal(new[] { "bracket.sldprt", "plate.sldprt", "deep.sldprt" }, parts["results"].Select(r => (string)r["document"]));
                 Assert.Equal("PL-100", (string)parts["results"][2]["properties"]["PartNo"]);
+                // A file named as the open plate, from another folder, is refused rather than read from the open one.
+                Assert.Contains("error code 65536", (string)parts["failures"].Single()["error"]);
                 Assert.Equal(new[] { "plate.sldprt" }, sw.App.Documents.Select(d => d.Title));
                 Assert.Equal(3, (int)sw.Result("list_documents", new { folder = sw.Folder })["count"]);
             }

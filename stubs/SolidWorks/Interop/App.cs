@@ -133,9 +133,12 @@ namespace SolidWorks.StandIn
             return Add(doc);
         }
 
+        // The open document when it is this file; refused (swFileWithSameTitleAlreadyOpen) when an
+        // open document of the same title comes from another folder.
         public ModelDoc2 OpenDoc6(string path, int type, int options, string configuration, ref int errors, ref int warnings)
         {
             var open = Find(path);
+            if (open != null && !string.Equals(open.PathName, Path.GetFullPath(path), StringComparison.OrdinalIgnoreCase)) { errors = 65536; return null; }
             if (open != null) { Activate(open); return open; }
             var doc = Files.Open(path, ref errors);
             return doc == null ? null : Add(doc);

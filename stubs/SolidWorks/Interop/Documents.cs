@@ -283,8 +283,8 @@ namespace SolidWorks.StandIn
             get
             {
                 var b = _doc.Body;
-                if (b == null || b.IsEmpty) return new double[3];
-                return new[] { (b.Min[0] + b.Max[0]) / 2, (b.Min[1] + b.Max[1]) / 2, (b.Min[2] + b.Max[2]) / 2 };
+                if (b == null || b.IsEmpty || b.Volume <= 0) return new double[3];
+                return Vec.Mul(b.Moment, 1 / b.Volume);
             }
         }
     }

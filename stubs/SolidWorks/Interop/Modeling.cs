@@ -24,7 +24,7 @@ namespace SolidWorks.StandIn
             var sketch = _part.ActiveSketch;
             if (sketch == null) return null;
             sketch.Segments.Add(segment);
-            return new SketchSegmentImpl(_part, sketch, segment);
+            return SketchSegmentImpl.Of(_part, sketch, segment);
         }
 
         public SketchSegment CreateLine(double x1, double y1, int z1, double x2, double y2, int z2) =>

@@ -99,7 +99,7 @@ namespace SolidWorks.StandIn
                 var segment = sketch.Segments.FirstOrDefault(g => string.Equals(SketchSegmentImpl.NameOf(sketch, g), bare, StringComparison.OrdinalIgnoreCase)
                     && (g.Kind == "point") == (type == "SKETCHPOINT"));
                 if (segment == null) return null;
-                return segment.Kind == "point" ? (object)new SketchPointImpl(this, sketch, segment) : new SketchSegmentImpl(this, sketch, segment);
+                return segment.Kind == "point" ? (object)new SketchPointImpl(this, sketch, segment) : SketchSegmentImpl.Of(this, sketch, segment);
             }
             if (type == "SOLIDBODY")
                 return Body.IsEmpty || !string.Equals(bare, "Body1", StringComparison.OrdinalIgnoreCase) ? null : new BodyImpl(Body);
@@ -107,7 +107,7 @@ namespace SolidWorks.StandIn
             return Wrap(feature);
         }
 
-        private static double DistanceToFace(FaceImpl f, double[] p)
+        public static double DistanceToFace(FaceImpl f, double[] p)
         {
             double[] d = Vec.Sub(p, f.Origin);
             if (f.Kind == "plane")
@@ -403,7 +403,7 @@ namespace SolidWorks.StandIn
             return held < freedom ? 1 : held == freedom ? 2 : 3;
         }
 
-        public object GetSketchSegments() => Data.Segments.Where(s => s.Kind != "point").Select(s => (object)new SketchSegmentImpl(_part, Data, s)).ToArray();
+        public object GetSketchSegments() => Data.Segments.Where(s => s.Kind != "point").Select(s => (object)SketchSegmentImpl.Of(_part, Data, s)).ToArray();
         public object GetSketchPoints2() => Data.Segments.Where(s => s.Kind == "point").Select(s => (object)new SketchPointImpl(_part, Data, s)).ToArray();
         public object GetSketchRegions() => BodyGeometry.Loops(Data.Segments).Select(l => (object)new SketchRegionImpl()).ToArray();
         public SketchRelationManager RelationManager => new SketchRelationManagerImpl(_part, Data);
@@ -454,7 +454,7 @@ namespace SolidWorks.StandIn
         public int GetRelationType() => _data.Type;
 
         public object GetEntities() => _data.Entities.Where(i => i >= 0 && i < _sketch.Segments.Count).Select(i => _sketch.Segments[i])
-            .Select(g => g.Kind == "point" ? (object)new SketchPointImpl(_part, _sketch, g) : new SketchSegmentImpl(_part, _sketch, g)).ToArray();
+            .Select(g => g.Kind == "point" ? (object)new SketchPointImpl(_part, _sketch, g) : SketchSegmentImpl.Of(_part, _sketch, g)).ToArray();
 
         /// <summary>The relation type for SolidWorks' constraint name (sgHORIZONTAL2D ...), 0 when unknown.</summary>
         public static int TypeOf(string relation)
@@ -501,7 +501,7 @@ namespace SolidWorks.StandIn
         }
     }
 
-    public partial class SketchSegmentImpl : SketchSegment, SketchLine, SketchArc
+    public partial class SketchSegmentImpl : SketchSegment
     {
         private readonly PartDocument _part;
         private readonly SketchData _sketch;
@@ -514,6 +514,12 @@ namespace SolidWorks.StandIn
         }
 
         public SegmentData Data { get; }
+
+        /// <summary>The entity as SolidWorks hands it out: a line, an arc (circles too), or another kind of segment.</summary>
+        public static SketchSegmentImpl Of(PartDocument part, SketchData sketch, SegmentData data) =>
+            data.Kind == "line" ? new SketchLineImpl(part, sketch, data)
+            : data.Kind == "arc" || data.Kind == "circle" ? new SketchArcImpl(part, sketch, data)
+            : new SketchSegmentImpl(part, sketch, data);
 
         public bool ConstructionGeometry => Data.Construction;
         public double GetLength() => Data.Length();
@@ -542,6 +548,20 @@ namespace SolidWorks.StandIn
         }
 
         public bool Select4(bool append, SelectData data) => _part.Select(this, append, data?.Mark ?? 0);
+    }
+
+    public partial class SketchLineImpl : SketchSegmentImpl, SketchLine
+    {
+        public SketchLineImpl(PartDocument part, SketchData sketch, SegmentData data) : base(part, sketch, data) { }
+
+        public object GetStartPoint2() => new SketchPointImpl(Data.X1, Data.Y1);
+        public object GetEndPoint2() => new SketchPointImpl(Data.X2, Data.Y2);
+    }
+
+    public partial class SketchArcImpl : SketchSegmentImpl, SketchArc
+    {
+        public SketchArcImpl(PartDocument part, SketchData sketch, SegmentData data) : base(part, sketch, data) { }
+
         public object GetStartPoint2() => new SketchPointImpl(Data.Kind == "circle" ? Data.Cx + Data.R : Data.X1, Data.Kind == "circle" ? Data.Cy : Data.Y1);
         public object GetEndPoint2() => new SketchPointImpl(Data.Kind == "circle" ? Data.Cx + Data.R : Data.X2, Data.Kind == "circle" ? Data.Cy : Data.Y2);
         public object GetCenterPoint2() => new SketchPointImpl(Data.Cx, Data.Cy);

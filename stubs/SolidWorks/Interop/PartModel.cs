@@ -1,7 +1,8 @@
 // Stand-in for SolidWorks: the feature tree of a part as data (what the stand-in's files hold),
 // and its replay into geometry: extrusions of closed sketch profiles (and hole-wizard holes at
-// sketch points) give planar and cylindrical faces, line and circle edges, a box, a volume and an
-// area. Other features are kept in the tree with their parameters and leave the body unchanged.
+// sketch points) give planar and cylindrical faces, line and circle edges, a box, a volume, its
+// centre and an area. Other features are kept in the tree with their parameters and leave the
+// body unchanged.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -129,6 +130,7 @@ namespace SolidWorks.StandIn
         public List<FaceImpl> Faces { get; } = new List<FaceImpl>();
         public List<EdgeImpl> Edges { get; } = new List<EdgeImpl>();
         public double Volume { get; set; }
+        public double[] Moment { get; set; } = new double[3];   // the volume's first moment about the origin
         public double[] Min { get; set; }
         public double[] Max { get; set; }
         public bool IsEmpty => Min == null;
@@ -208,18 +210,25 @@ namespace SolidWorks.StandIn
                 .ToList();
         }
 
-        // Signed area of a loop from points sampled along it (chained in order).
-        public static double LoopArea(List<SegmentData> loop)
+        // Area of a loop from points sampled along it (chained in order).
+        public static double LoopArea(List<SegmentData> loop) =>
+            loop.Count == 1 && loop[0].Kind == "circle" ? Math.PI * loop[0].R * loop[0].R : Math.Abs(Shoelace(LoopPoints(loop))[0]);
+
+        // The centre of a loop's area.
+        private static double[] LoopCentre(List<SegmentData> loop) =>
+            loop.Count == 1 && loop[0].Kind == "circle" ? new[] { loop[0].Cx, loop[0].Cy } : Shoelace(LoopPoints(loop)).Skip(1).ToArray();
+
+        // Signed area and centre of a polygon.
+        private static double[] Shoelace(List<double[]> pts)
         {
-            if (loop.Count == 1 && loop[0].Kind == "circle") return Math.PI * loop[0].R * loop[0].R;
-            var pts = LoopPoints(loop);
-            double a = 0;
+            double a = 0, x = 0, y = 0;
             for (int i = 0; i < pts.Count; i++)
             {
                 var p = pts[i]; var q = pts[(i + 1) % pts.Count];
-                a += p[0] * q[1] - q[0] * p[1];
+                double c = p[0] * q[1] - q[0] * p[1];
+                a += c; x += (p[0] + q[0]) * c; y += (p[1] + q[1]) * c;
             }
-            return Math.Abs(a / 2);
+            return new[] { a / 2, x / (3 * a), y / (3 * a) };
         }
 
         private static List<double[]> LoopPoints(List<SegmentData> loop)
@@ -284,25 +293,41 @@ namespace SolidWorks.StandIn
 
             // Outer loops add area; loops inside another loop are holes in it. The feature adds
             // (or removes) only where the body had no material (or had it) before.
-            double area = 0;
+            double area = 0, atX = 0, atY = 0;
             var holes = new HashSet<List<SegmentData>>();
             foreach (var loop in loops)
             {
                 var probe = loop[0].Kind == "circle" ? new[] { loop[0].Cx + loop[0].R, loop[0].Cy } : new[] { loop[0].X1, loop[0].Y1 };
                 bool isHole = loops.Any(other => other != loop && LoopArea(other) > LoopArea(loop) && Inside(probe, other));
                 if (isHole) holes.Add(loop);
-                area += (isHole ? -1 : 1) * LoopArea(loop);
+                double signed = (isHole ? -1 : 1) * LoopArea(loop);
+                var c = LoopCentre(loop);
+                area += signed; atX += signed * c[0]; atY += signed * c[1];
             }
             var prism = new Prism { Plane = plane, Lo = lo, Hi = hi, Cut = cut, Outlines = loops.Select(LoopPoints).ToList() };
-            double share = Changing(prism);
+            double share = Changing(prism, out double[] kept);
             if (cut && share <= 0) { f.Error = "The cut does not intersect the body."; return; }
-            _prisms.Add(prism);
-            Volume += (cut ? -1 : 1) * area * length * share;
+            double whole = (cut ? -1 : 1) * area * length;
+            Volume += whole * share;
+            // The prism's centre, less what stays as it was.
+            double[] centre = Vec.Add(plane.ToModel(atX / area, atY / area), Vec.Mul(n, (lo + hi) / 2));
+            Moment = Vec.Add(Moment, Vec.Mul(Vec.Sub(centre, Vec.Mul(kept, 1 - share)), whole));
             var capLo = cut ? null : new FaceImpl(this, owner, "plane") { Origin = Vec.Add(plane.Origin, Vec.Mul(n, lo)), Axis = Vec.Mul(n, -1), Area = area };
             var capHi = cut ? null : new FaceImpl(this, owner, "plane") { Origin = Vec.Add(plane.Origin, Vec.Mul(n, hi)), Axis = n, Area = area };
             if (capLo != null) { Faces.Add(capLo); Faces.Add(capHi); }
+            // A cut that ends inside the material leaves a floor there, facing back into the cut.
+            var floors = new Dictionary<(List<SegmentData>, double), FaceImpl>();
+            foreach (var loop in loops.Where(l => cut && !holes.Contains(l)))
+                foreach (double t in new[] { lo, hi })
+                {
+                    double beyond = Beyond(prism, LoopPoints(loop), t == lo ? lo - 1e-6 : hi + 1e-6);
+                    if (beyond > 0)
+                        Faces.Add(floors[(loop, t)] = new FaceImpl(this, owner, "plane") { Origin = Vec.Add(plane.Origin, Vec.Mul(n, t)), Axis = Vec.Mul(n, t == lo ? 1 : -1), Area = LoopArea(loop) * beyond });
+                }
 
             var sides = new Dictionary<SegmentData, FaceImpl>();
+            var spans = new Dictionary<SegmentData, double[]>();
+            var pierced = new HashSet<(List<SegmentData>, FaceImpl)>();
             foreach (var (loop, s) in loops.SelectMany(l => l.Select(g => (l, g))))
             {
                 double[] a3 = plane.ToModel(s.Kind == "circle" ? s.Cx + s.R : s.X1, s.Kind == "circle" ? s.Cy : s.Y1);
@@ -310,48 +335,61 @@ namespace SolidWorks.StandIn
                 // Side faces face out of the material: the body lies inside an outer loop, outside
                 // a hole, and outside the void a cut leaves.
                 bool materialInside = !cut && !holes.Contains(loop);
+                bool line = s.Kind == "line";
+                double dx = s.X2 - s.X1, dy = s.Y2 - s.Y1, dl = Math.Sqrt(dx * dx + dy * dy);
+                double mx = line ? dy / dl : 0, my = line ? -dx / dl : 0;
+                if (line && Inside(new[] { (s.X1 + s.X2) / 2 + mx * 1e-6, (s.Y1 + s.Y2) / 2 + my * 1e-6 }, loop) == materialInside) { mx = -mx; my = -my; }
+                bool inward = !line && Inside(new[] { s.Cx, s.Cy }, loop) != materialInside;
+                // Sketch points just on the material's side of the entity, a share u along it.
+                double a1 = s.Kind == "circle" ? 0 : Math.Atan2(s.Y1 - s.Cy, s.X1 - s.Cx), sweep = s.Kind == "circle" ? 2 * Math.PI : s.Sweep() * s.Dir;
+                double r = s.R + (inward ? 1e-6 : -1e-6);
+                Func<double, double[]> beside = u => line ? new[] { s.X1 + dx * u - mx * 1e-6, s.Y1 + dy * u - my * 1e-6 }
+                    : new[] { s.Cx + r * Math.Cos(a1 + sweep * u), s.Cy + r * Math.Sin(a1 + sweep * u) };
+                // A cut's side spans only the material it passes through.
+                double[] span = cut ? Span(prism, beside) : new[] { lo, hi, length };
+                if (span == null) continue;
+                double from = span[0], to = span[1];
                 FaceImpl side;
-                if (s.Kind == "line")
+                if (line)
                 {
-                    double dx = s.X2 - s.X1, dy = s.Y2 - s.Y1, dl = Math.Sqrt(dx * dx + dy * dy);
-                    double mx = dy / dl, my = -dx / dl;
-                    if (Inside(new[] { (s.X1 + s.X2) / 2 + mx * 1e-6, (s.Y1 + s.Y2) / 2 + my * 1e-6 }, loop) == materialInside) { mx = -mx; my = -my; }
                     side = new FaceImpl(this, owner, "plane")
                     {
-                        Origin = Vec.Add(a3, Vec.Mul(n, lo)),
+                        Origin = Vec.Add(a3, Vec.Mul(n, from)),
                         Axis = Vec.Unit(Vec.Add(Vec.Mul(plane.XDir, mx), Vec.Mul(plane.YDir, my))),
-                        Area = s.Length() * length,
+                        Area = s.Length() * span[2],
                     };
                 }
                 else
                 {
                     side = new FaceImpl(this, owner, "cylinder")
                     {
-                        Origin = Vec.Add(plane.ToModel(s.Cx, s.Cy), Vec.Mul(n, lo)),
+                        Origin = Vec.Add(plane.ToModel(s.Cx, s.Cy), Vec.Mul(n, from)),
                         Axis = n,
                         Radius = s.R,
-                        Area = s.Length() * length,
-                        Inward = Inside(new[] { s.Cx, s.Cy }, loop) != materialInside,
+                        Area = s.Length() * span[2],
+                        Inward = inward,
                     };
                 }
-                side.Extent = new[] { Vec.Add(a3, Vec.Mul(n, lo)), Vec.Add(a3, Vec.Mul(n, hi)), Vec.Add(b3, Vec.Mul(n, lo)), Vec.Add(b3, Vec.Mul(n, hi)) };
-                if (s.Kind != "line")
-                    side.Extent = s.Sample().SelectMany(p => new[] { Vec.Add(plane.ToModel(p[0], p[1]), Vec.Mul(n, lo)), Vec.Add(plane.ToModel(p[0], p[1]), Vec.Mul(n, hi)) }).ToArray();
+                side.Extent = new[] { Vec.Add(a3, Vec.Mul(n, from)), Vec.Add(a3, Vec.Mul(n, to)), Vec.Add(b3, Vec.Mul(n, from)), Vec.Add(b3, Vec.Mul(n, to)) };
+                if (!line)
+                    side.Extent = s.Sample().SelectMany(p => new[] { Vec.Add(plane.ToModel(p[0], p[1]), Vec.Mul(n, from)), Vec.Add(plane.ToModel(p[0], p[1]), Vec.Mul(n, to)) }).ToArray();
                 Faces.Add(side);
                 sides[s] = side;
+                spans[s] = span;
 
-                // The entity's edge at each end of the extrusion, shared with the cap (or the face it cuts through).
-                foreach (double t in new[] { lo, hi })
+                // The entity's edge at each end of the side, shared with the cap, the floor, or the
+                // face of the body it cuts through there.
+                foreach (double t in new[] { from, to })
                 {
                     var edge = new EdgeImpl(this, s, plane, t);
                     edge.AdjacentFaces.Add(side);
-                    var cap = t == lo ? capLo : capHi;
-                    if (cap == null)
-                        cap = Faces.Where(x => x.Kind == "plane" && x != side && Math.Abs(Vec.Dot(Vec.Sub(edge.Start, x.Origin), x.Axis)) < 1e-7).FirstOrDefault();
+                    FaceImpl floor = null;
+                    var cap = !cut ? (t == lo ? capLo : capHi) : floors.TryGetValue((loop, t), out floor) ? floor
+                        : Faces.FirstOrDefault(x => x.Kind == "plane" && x.GetFeature() != owner && PartDocument.DistanceToFace(x, edge.Start) < 1e-7);
                     if (cap != null)
                     {
                         edge.AdjacentFaces.Add(cap);
-                        if (cut && s.Kind == "circle") cap.Area -= Math.PI * s.R * s.R;
+                        if (cut && floor == null) pierced.Add((loop, cap));
                     }
                     Edges.Add(edge);
                     side.Edges.Add(edge);
@@ -362,19 +400,21 @@ namespace SolidWorks.StandIn
                     foreach (var p in side.Extent) Grow(p);
                 }
             }
-            // Where two sides of a loop meet, an edge runs the length of the extrusion.
+            foreach (var (loop, face) in pierced) face.Area -= (holes.Contains(loop) ? -1 : 1) * LoopArea(loop);
+            // Where two sides of a loop meet, an edge runs the length of the side.
             foreach (var loop in loops.Where(l => l.Count > 1))
-                foreach (var s in loop)
+                foreach (var s in loop.Where(sides.ContainsKey))
                 {
                     var other = loop.FirstOrDefault(g => g != s && Math.Abs(g.X2 - s.X1) < 1e-6 && Math.Abs(g.Y2 - s.Y1) < 1e-6)
                         ?? loop.FirstOrDefault(g => g != s && Math.Abs(g.X1 - s.X1) < 1e-6 && Math.Abs(g.Y1 - s.Y1) < 1e-6);
                     double[] corner = plane.ToModel(s.X1, s.Y1);
-                    var edge = new EdgeImpl(this, Vec.Add(corner, Vec.Mul(n, lo)), Vec.Add(corner, Vec.Mul(n, hi)));
+                    var edge = new EdgeImpl(this, Vec.Add(corner, Vec.Mul(n, spans[s][0])), Vec.Add(corner, Vec.Mul(n, spans[s][1])));
                     edge.AdjacentFaces.Add(sides[s]);
-                    if (other != null) { edge.AdjacentFaces.Add(sides[other]); sides[other].Edges.Add(edge); }
+                    if (other != null && sides.ContainsKey(other)) { edge.AdjacentFaces.Add(sides[other]); sides[other].Edges.Add(edge); }
                     sides[s].Edges.Add(edge);
                     Edges.Add(edge);
                 }
+            _prisms.Add(prism);
             if (cut) Volume = Math.Max(0, Volume);
         }
 
@@ -407,14 +447,70 @@ namespace SolidWorks.StandIn
         }
 
         // The share of a new prism where it changes the body: material a cut takes away, or empty
-        // space a boss fills. Sampled on a grid through the prism.
-        private double Changing(Prism prism)
+        // space a boss fills, and the centre of the rest. Sampled on a grid through the prism.
+        private double Changing(Prism prism, out double[] kept)
         {
-            if (_prisms.Count == 0) return prism.Cut ? 0 : 1;
-            var all = prism.Outlines.SelectMany(o => o).ToList();
+            var cuts = Slices(prism);
+            double[] n3 = prism.Plane.Normal, sum = new double[3];
+            double inside = 0, changing = 0;
+            foreach (var q in Grid(prism, prism.Outlines.SelectMany(o => o).ToList()))
+                for (int k = 0; k + 1 < cuts.Count; k++)
+                {
+                    double weight = cuts[k + 1] - cuts[k];
+                    var m = Vec.Add(prism.Plane.ToModel(q[0], q[1]), Vec.Mul(n3, (cuts[k] + cuts[k + 1]) / 2));
+                    inside += weight;
+                    if (Material(m) == prism.Cut) changing += weight;
+                    else sum = Vec.Add(sum, Vec.Mul(m, weight));
+                }
+            kept = inside > changing ? Vec.Mul(sum, 1 / (inside - changing)) : sum;
+            return inside <= 0 ? 0 : changing / inside;
+        }
+
+        // Points of a grid over the box of the given points that lie inside the prism's outlines.
+        private static IEnumerable<double[]> Grid(Prism prism, List<double[]> all)
+        {
             double x0 = all.Min(p => p[0]), x1 = all.Max(p => p[0]), y0 = all.Min(p => p[1]), y1 = all.Max(p => p[1]);
-            // Depth slices end where the faces and outline corners of earlier prisms lie, so the
-            // share is exact along the depth for features square to each other.
+            const int n = 24;
+            for (int i = 0; i < n; i++)
+                for (int j = 0; j < n; j++)
+                {
+                    var q = new[] { x0 + (x1 - x0) * (i + 0.5) / n, y0 + (y1 - y0) * (j + 0.5) / n };
+                    if (prism.Outlines.Count(o => InsidePoints(q, o)) % 2 == 1) yield return q;
+                }
+        }
+
+        // Where the side of a cut meets material, from sketch points just beside it: its ends along
+        // the depth and the depth it covers on average; null where it meets none.
+        private double[] Span(Prism prism, Func<double, double[]> beside)
+        {
+            var cuts = Slices(prism);
+            double from = double.MaxValue, to = double.MinValue, covered = 0;
+            const int n = 24;
+            for (int i = 0; i < n; i++)
+            {
+                var q = beside((i + 0.5) / n);
+                for (int k = 0; k + 1 < cuts.Count; k++)
+                    if (Material(Vec.Add(prism.Plane.ToModel(q[0], q[1]), Vec.Mul(prism.Plane.Normal, (cuts[k] + cuts[k + 1]) / 2))))
+                    {
+                        covered += (cuts[k + 1] - cuts[k]) / n;
+                        from = Math.Min(from, cuts[k]);
+                        to = Math.Max(to, cuts[k + 1]);
+                    }
+            }
+            return covered > 0 ? new[] { from, to, covered } : null;
+        }
+
+        // The share of an outline of the prism with material at depth t.
+        private double Beyond(Prism prism, List<double[]> outline, double t)
+        {
+            var points = Grid(prism, outline).Where(q => InsidePoints(q, outline)).ToList();
+            return points.Count == 0 ? 0 : points.Count(q => Material(Vec.Add(prism.Plane.ToModel(q[0], q[1]), Vec.Mul(prism.Plane.Normal, t)))) / (double)points.Count;
+        }
+
+        // Depth slices of a prism, ending where the faces and outline corners of earlier prisms
+        // lie, so that sums along the depth are exact for features square to each other.
+        private List<double> Slices(Prism prism)
+        {
             double[] n3 = prism.Plane.Normal;
             double o3 = Vec.Dot(prism.Plane.Origin, n3);
             var cuts = new List<double> { prism.Lo, prism.Hi };
@@ -426,24 +522,7 @@ namespace SolidWorks.StandIn
                         double at = Vec.Dot(Vec.Add(p.Plane.ToModel(corner[0], corner[1]), Vec.Mul(p.Plane.Normal, t)), n3) - o3;
                         if (at > prism.Lo && at < prism.Hi) cuts.Add(Math.Round(at, 9));
                     }
-            cuts = cuts.Distinct().OrderBy(c => c).ToList();
-
-            double inside = 0, changing = 0;
-            const int n = 24;
-            for (int i = 0; i < n; i++)
-                for (int j = 0; j < n; j++)
-                {
-                    var q = new[] { x0 + (x1 - x0) * (i + 0.5) / n, y0 + (y1 - y0) * (j + 0.5) / n };
-                    if (prism.Outlines.Count(o => InsidePoints(q, o)) % 2 == 0) continue;
-                    for (int k = 0; k + 1 < cuts.Count; k++)
-                    {
-                        double weight = cuts[k + 1] - cuts[k];
-                        var m = Vec.Add(prism.Plane.ToModel(q[0], q[1]), Vec.Mul(n3, (cuts[k] + cuts[k + 1]) / 2));
-                        inside += weight;
-                        if (Material(m) == prism.Cut) changing += weight;
-                    }
-                }
-            return inside <= 0 ? 0 : changing / inside;
+            return cuts.Distinct().OrderBy(c => c).ToList();
         }
 
         private static bool InsidePoints(double[] p, List<double[]> pts)

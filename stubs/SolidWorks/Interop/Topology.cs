@@ -81,8 +81,8 @@ namespace SolidWorks.StandIn
         public object CylinderParams => IsCylinder() ? new[] { _face.Origin[0], _face.Origin[1], _face.Origin[2], _face.Axis[0], _face.Axis[1], _face.Axis[2], _face.Radius } : null;
         public object ConeParams => null;
 
-        // A point of the face with its normal (out of the material): for a cylinder the point at
-        // angle u around the axis, v along it.
+        // A point of the face with its surface normal: for a cylinder the point at angle u around
+        // the axis, v along it, with the normal away from the axis whichever way the face looks.
         public object Evaluate(double u, double v, int nu, int nv)
         {
             if (!IsCylinder()) return new[] { _face.Origin[0], _face.Origin[1], _face.Origin[2], _face.Axis[0], _face.Axis[1], _face.Axis[2] };
@@ -91,8 +91,7 @@ namespace SolidWorks.StandIn
             double[] y = Vec.Cross(a, x);
             double[] radial = Vec.Add(Vec.Mul(x, Math.Cos(u)), Vec.Mul(y, Math.Sin(u)));
             double[] p = Vec.Add(_face.Origin, Vec.Add(Vec.Mul(radial, _face.Radius), Vec.Mul(a, v)));
-            double[] n = _face.Inward ? Vec.Mul(radial, -1) : radial;
-            return new[] { p[0], p[1], p[2], n[0], n[1], n[2] };
+            return new[] { p[0], p[1], p[2], radial[0], radial[1], radial[2] };
         }
 
         public object EvaluateAtPoint(double x, double y, double z)
@@ -103,7 +102,6 @@ namespace SolidWorks.StandIn
             {
                 double[] d = Vec.Sub(p, _face.Origin);
                 normal = Vec.Unit(Vec.Sub(d, Vec.Mul(_face.Axis, Vec.Dot(d, _face.Axis))));
-                if (_face.Inward) normal = Vec.Mul(normal, -1);
             }
             // The normal first, as SolidWorks returns it (then the principal directions and curvatures).
             return new[] { normal[0], normal[1], normal[2], 0, 0, 0, 0, 0, 0, 0, 0 };
