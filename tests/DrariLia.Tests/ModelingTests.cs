@@ -69,12 +69,14 @@ namespace DrariLia.Tests
                     sketches = new object[]
                     {
                         new { id = "base", plane = "top", entities = new[] { Rect(-50, -30, 50, 30) } },
+                        new { id = "boss", plane = "top", offset_mm = 10, entities = new[] { Rect(-10, -10, 10, 10) } },
                         new { id = "holes", plane = "top", entities = new[] { Circle(-35, 0, 10), Circle(35, 0, 10) } },
-                        new { id = "pocket", plane = "top", offset_mm = 8, entities = new[] { Rect(-3, -3, 3, 3) } },
+                        new { id = "pocket", plane = "top", offset_mm = 8, entities = new[] { Rect(17, -3, 23, 3) } },
                     },
                     features = new object[]
                     {
                         new { id = "plate", type = "extrude", sketch = "base", depth_mm = 10 },
+                        new { id = "boss", type = "extrude", sketch = "boss", depth_mm = 10 },
                         new { id = "holes", type = "cut", sketch = "holes", end_condition = "through_all" },
                         new { id = "pocket", type = "cut", sketch = "pocket", depth_mm = 4, direction = "forward" },
                     },
@@ -84,11 +86,14 @@ namespace DrariLia.Tests
             Assert.True((bool)result["ok"]);
             Assert.Equal("Cut-Extrude1", (string)result["feature_names"]["holes"]);
             // The pocket cuts forward (+Y) from Y 8: only the 2 mm up to the top face.
-            Assert.Equal(-6 * 6 * 2, (double)result["outcomes"][2]["volume_delta_mm3"], 0);
-            Assert.Equal(100 * 60 * 10 - 2 * Math.PI * 25 * 10 - 72, (double)result["census"]["volume_mm3"], 0);
+            Assert.Equal(-6 * 6 * 2, (double)result["outcomes"][3]["volume_delta_mm3"], 0);
+            Assert.Equal(100 * 60 * 10 + 20 * 20 * 10 - 2 * Math.PI * 25 * 10 - 72, (double)result["census"]["volume_mm3"], 0);
             Assert.Equal(new[] { -50.0, 0, -30 }, result["bbox_min_mm"].ToObject<double[]>());
-            Assert.Equal(new[] { 50.0, 10, 30 }, result["bbox_max_mm"].ToObject<double[]>());
+            Assert.Equal(new[] { 50.0, 20, 30 }, result["bbox_max_mm"].ToObject<double[]>());
             Assert.Equal(2, (int)result["census"]["cylinders"][0]["count"]);
+            // Beside the 20 mm boss the holes still run through the 10 mm plate, and the mass sits low in it.
+            Assert.All(result["census"]["cylinder_faces"], h => Assert.Equal(("hole", 10.0), ((string)h["kind"], (double)h["length_mm"])));
+            Assert.Equal(new[] { -0.02, 5.64, 0 }, result["census"]["centre_of_mass_mm"].ToObject<double[]>());
             Assert.Equal("AISI 1020", (string)result["material"]);
         }
 
