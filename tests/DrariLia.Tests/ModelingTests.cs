@@ -191,7 +191,7 @@ namespace DrariLia.Tests
                 Ok("cad_verb", new { calls = new object[]
                 {
                     new { name = "part.new_part", @params = new { name = "Plate" } },
-                    new { name = "sketch.draw", @params = new { id = "p", plane = "top", entities = new[] { Rect(-30, -30, 30, 30), Circle(0, 0, 10) } } },
+                    new { name = "sketch.draw", @params = new { id = "p", plane = "top", entities = new[] { Rect(-30, -30, 30, 30), Circle(0, 0, 10), Circle(50, 0, 10) } } },
                     new { name = "part.extrude", @params = new { sketch = "p", depth_mm = 10, id = "plate" } },
                     new { name = "part.save", @params = new { path = Path.Combine(dir, "plate.SLDPRT") } },
                     new { name = "part.new_part", @params = new { name = "Pin" } },
@@ -210,13 +210,15 @@ namespace DrariLia.Tests
                     },
                     mates = new object[]
                     {
-                        new { id = "axis", type = "concentric", a = new { component = "plate", kind = "cylinder", of = "plate" }, b = new { component = "pin", kind = "cylinder", of = "pin" } },
+                        new { id = "axis", type = "concentric", a = new { component = "plate", kind = "cylinder", of = "plate", @internal = true }, b = new { component = "pin", kind = "cylinder", of = "pin" } },
                         new { id = "seat", type = "coincident", a = new { component = "plate", side = "bottom" }, b = new { component = "pin", side = "bottom" } },
                     },
                 });
                 Assert.Equal(2, (int)assembly["mates_applied"]);
                 Assert.Equal(new[] { "pin" }, assembly["under_constrained"].ToObject<string[]>());
-                Assert.Equal(new[] { 30.0, 30, 30 }, assembly["bbox_max_mm"].ToObject<double[]>());
+                Assert.Equal(new[] { 55.0, 30, 30 }, assembly["bbox_max_mm"].ToObject<double[]>());
+                // The plate's feature has a hole at the origin and a boss at x 50: the pin goes into the hole.
+                Assert.Equal(new[] { 0.0, 0, 0 }, Verb((string)assembly["document"], "asm.components", new { })["components"][1]["position_mm"].ToObject<double[]>());
 
                 var dof = Verb((string)assembly["document"], "asm.free_dof", new { component = "Pin-1" });
                 Assert.Empty(dof["free_translations"]);
