@@ -122,6 +122,8 @@ namespace GarteVel.Cloud
                 planned += sizes.Count;
                 if (prefs.IncludeHoleTable && view.Count() >= 5)
                 {
+                    // The table's X0/Y0 is its datum: the smallest hole, the one nearest the corner of several.
+                    Hole datum = view.OrderBy(x => Math.Round(x.Diameter, 2)).ThenBy(x => x.U + x.V).First();
                     plan.Annotations.Add(new AnnotationPlan
                     {
                         Id = "hole_table_" + view.Key,
@@ -129,7 +131,14 @@ namespace GarteVel.Cloud
                         ViewId = view.Key,
                         Title = "HOLE TABLE",
                         ExpectedHoleCount = view.Count(),
-                        ExpectedHoles = view.Select(x => new TableHolePosition { X = Math.Round(x.U, 2), Y = Math.Round(x.V, 2) }).ToList(),
+                        DatumHole = new DatumHolePlan
+                        {
+                            Axis = view.Key == "front" ? "Z" : view.Key == "top" ? "Y" : "X",
+                            AxisSign = 1,
+                            Diameter = datum.Diameter,
+                            PointRef = new HolePointRef { X = datum.Center.X, Y = datum.Center.Y, Z = datum.Center.Z, Diameter = datum.Diameter }
+                        },
+                        ExpectedHoles = view.Select(x => new TableHolePosition { X = Math.Round(x.U - datum.U, 2), Y = Math.Round(x.V - datum.V, 2) }).ToList(),
                         EntityNames = view.SelectMany(x => x.Entities).ToList(),
                         PositionX = Margin + 5,
                         PositionY = sheetH - Margin - 5

@@ -93,6 +93,30 @@ namespace DrariLia.Tests
             Assert.All(holes, h => Assert.True((bool)h["is_internal"]));
             Assert.All(holes, h => Assert.Equal("Cut-Extrude1", h["parent"]));
             Assert.Contains(((List<Dictionary<string, object>>)geometry["features"]), f => (string)f["name"] == "Boss-Extrude1");
+
+            // Sub-types and instance counts come from each feature's definition.
+            Result(Run("modify_feature_graph", new Dictionary<string, object>
+            {
+                ["document"] = "plate",
+                ["graph"] = new
+                {
+                    sketches = new object[]
+                    {
+                        new { id = "cb", plane = "top", offset_mm = 10, entities = new[] { new { type = "point", x = -20, y = 0 } } },
+                        new { id = "pocket", plane = "top", offset_mm = 10, entities = new[] { new { type = "circle", cx = 20, cy = 0, diameter_mm = 4 } } },
+                    },
+                    features = new object[]
+                    {
+                        new { id = "cb", type = "hole_wizard", sketch = "cb", hole_type = "counterbore", size = "M6" },
+                        new { id = "pocket", type = "cut", sketch = "pocket", end_condition = "blind", depth_mm = 3 },
+                        new { id = "row", type = "linear_pattern", seed = "pocket", count = 4, spacing_mm = 8 },
+                    },
+                },
+            }));
+            var features = ((List<Dictionary<string, object>>)Result(Run("get_context"))["features"])
+                .Where(f => f["sub_type"] != null || (int)f["instances"] != 1);
+            Assert.Equal(new[] { "Cut-Extrude1 through_all 1", "Hole1 counterbore 1", "Cut-Extrude2 blind 1", "LPattern1  4" },
+                features.Select(f => f["name"] + " " + f["sub_type"] + " " + f["instances"]));
         }
 
         [Fact]

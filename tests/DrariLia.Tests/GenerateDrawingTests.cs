@@ -8,6 +8,7 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
+using DrariLia.Copilot;
 using DrariLia.Core;
 using DrariLia.Models;
 using DrariLia.UI;
@@ -83,6 +84,13 @@ namespace DrariLia.Tests
         [Fact]
         public void GenerateDrawingPlacesThePlannedViewsWithMeasuredDimensions()
         {
+            var chamfer = AddinHostTests.Router(_addin).Execute(new BridgeRequest
+            {
+                Command = "cad_verb",
+                Args = new Dictionary<string, object> { ["document"] = "plate", ["name"] = "part.chamfer", ["params"] = JObject.FromObject(new { distance_mm = 1.5, selector = "vertical_edges" }) },
+            });
+            Assert.True(chamfer.Ok, chamfer.Error);
+
             var drawing = Generate();
 
             Assert.Equal(new[] { "*Front", "*Top", "*Right", "*Isometric" }, drawing.AllViews.Select(v => v.Orientation));
@@ -92,6 +100,11 @@ namespace DrariLia.Tests
             Assert.Equal("Generation Complete", Pane("_resultLabel"));
             Assert.Equal("Views: 4  |  Dimensions: 3", Pane("_viewCountLabel"));
             Assert.Contains("Standards violation: The drawing names its checker: custom property 'CheckedBy' is missing", Pane("_logBox"));
+            // The table's rows are where the plan put its holes, from the planned datum hole; the two
+            // hole sizes the table gives and the chamfer have no dimension.
+            string log = File.ReadAllText(PluginLog.LogPath);
+            Assert.Contains("Hole table audit on '" + table.View + "': table matches the plan.", log);
+            Assert.Contains("Completeness check found 3 missing dimensions", log);
         }
 
         [Fact]

@@ -59,13 +59,13 @@ namespace DrariLia.Core
                 if (type == "SheetMetal") data.IsSheetMetal = true;
                 if (PlumbingTypes.Contains(type)) continue;
 
-                data.Features.Add(new FeatureData
+                data.Features.Add(Definition(feature.GetDefinition(), type, new FeatureData
                 {
                     Id = "F" + (data.Features.Count + 1),
                     Name = feature.Name,
                     Type = type,
                     Suppressed = feature.IsSuppressed(),
-                });
+                }));
                 hash.Append(type).Append(feature.IsSuppressed() ? " suppressed" : "").Append('\n');
             }
 
@@ -225,6 +225,40 @@ namespace DrariLia.Core
         {
             return model.Extension.CreateMassProperty()?.Mass ?? 0;
         }
+
+        /// <summary>
+        /// What a feature's definition adds: a hole's or a cut's kind, a pattern's
+        /// instance count, a chamfer's distance (mm).
+        /// </summary>
+        private static FeatureData Definition(object definition, string type, FeatureData feature)
+        {
+            switch (definition)
+            {
+                case IWizardHoleFeatureData2 hole:
+                    feature.SubType = hole.Type == (int)swWzdGeneralHoleTypes_e.swWzdCounterBore ? "counterbore"
+                        : hole.Type == (int)swWzdGeneralHoleTypes_e.swWzdCounterSink ? "countersink"
+                        : hole.Type == (int)swWzdGeneralHoleTypes_e.swWzdTap ? "threaded"
+                        : EndCondition(hole.EndCondition);
+                    break;
+                case IExtrudeFeatureData2 cut when type == "Cut":
+                    feature.SubType = EndCondition(cut.GetEndCondition(true));
+                    break;
+                case ILinearPatternFeatureData linear:
+                    feature.InstanceCount = linear.D1TotalInstances * linear.D2TotalInstances;
+                    break;
+                case ICircularPatternFeatureData circular:
+                    feature.InstanceCount = circular.TotalInstances;
+                    break;
+                case IChamferFeatureData2 chamfer:
+                    feature.Parameters["distance"] = Mm(chamfer.GetEdgeChamferDistance(0));
+                    break;
+            }
+            return feature;
+        }
+
+        private static string EndCondition(int endCondition) =>
+            endCondition == (int)swEndConditions_e.swEndCondThroughAll ? "through_all"
+            : endCondition == (int)swEndConditions_e.swEndCondBlind ? "blind" : null;
 
         private static BoundingBoxData Box(double[] box)
         {

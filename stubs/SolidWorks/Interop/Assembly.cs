@@ -481,6 +481,7 @@ namespace SolidWorks.StandIn
 
         public Feature GetOwnerFeature() => null;
         public object GetSpecificFeature2() => this;
+        public object GetDefinition() => null;
         public bool IsSuppressed() => false;
         public bool Select2(bool append, int mark) => _assembly.Select(this, append, mark);
     }
@@ -554,6 +555,7 @@ namespace SolidWorks.StandIn
         public object GetNextDisplayDimension(IDisplayDimension current) => null;
         public Feature GetOwnerFeature() => null;
         public object GetSpecificFeature2() => _index >= 1 && _index <= 3 ? new RefPlaneImpl(PlaneData.Standard(Names[_index])) : null;
+        public object GetDefinition() => null;
         public bool IsSuppressed() => false;
         public bool Select2(bool append, int mark) => _assembly.Select(this, append, mark);
         public object GetComponent() => null;

@@ -524,6 +524,7 @@ namespace SolidWorks.StandIn
         public object GetFirstSubFeature() => _doc.SubFeatures(Name).FirstOrDefault();
         public object GetNextSubFeature() => _parent == null ? null : Next();
         public object GetSpecificFeature2() => Target;
+        public object GetDefinition() => null;
         public bool Select2(bool append, int mark) => Target != null && _doc.Select(this, append, mark);
         public int GetErrorCode2(out bool isWarning) { isWarning = false; return 0; }
         public object GetFaces() => null;

@@ -83,6 +83,7 @@ namespace SolidWorks.Interop.sldworks
 
     public interface IFeature
     {
+        object GetDefinition();
         int GetErrorCode2(out bool p0);
         object GetFaces();
         object GetFirstDisplayDimension();
@@ -704,6 +705,33 @@ namespace SolidWorks.Interop.sldworks
 
     public interface IWeldmentCutListAnnotation
     {
+    }
+
+    public interface IWizardHoleFeatureData2
+    {
+        int Type { get; }
+        int EndCondition { get; }
+    }
+
+    public interface IExtrudeFeatureData2
+    {
+        int GetEndCondition(bool p0);
+    }
+
+    public interface ILinearPatternFeatureData
+    {
+        int D1TotalInstances { get; }
+        int D2TotalInstances { get; }
+    }
+
+    public interface ICircularPatternFeatureData
+    {
+        int TotalInstances { get; }
+    }
+
+    public interface IChamferFeatureData2
+    {
+        double GetEdgeChamferDistance(int p0);
     }
 
     public interface ModelDoc2 : IModelDoc2 { }
