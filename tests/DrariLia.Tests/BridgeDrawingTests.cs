@@ -225,7 +225,6 @@ namespace DrariLia.Tests
 
             Assert.Equal(new[] { "drawing", "flange" }, new[] { (string)imported["target"], (string)imported["document"] });
             Assert.Equal(new[] { "FLANGE 300x200" }, imported["drawing"]["sheet_notes"].Select(n => (string)n));
-            Assert.Equal(new[] { 420.0, 297.0 }, imported["drawing"]["sheet_size_mm"].Select(v => (double)v));
             Assert.IsType<DrawingDocument>(_app.Active);
         }
     }

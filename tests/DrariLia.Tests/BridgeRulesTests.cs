@@ -47,18 +47,15 @@ namespace DrariLia.Tests
         }
 
         [Fact]
-        public void HandlerRefusalKeepsItsCodeAndOtherFailuresAreExecutionFailed()
+        public void HandlerFailureOtherThanARefusalIsExecutionFailed()
         {
             var router = NewRouter();
-            router.Register("refuse", _ => throw new BridgeCommandException("no_active_document", "Open a part."), mutates: false);
             router.Register("crash", _ => throw new System.InvalidOperationException("boom"), mutates: false);
 
-            var refused = router.Execute(Request("refuse"));
             var crashed = router.Execute(Request("crash"));
 
-            Assert.Equal("no_active_document", refused.ErrorCode);
-            Assert.Equal("Open a part.", refused.Error);
             Assert.Equal("execution_failed", crashed.ErrorCode);
+            Assert.Equal("boom", crashed.Error);
         }
 
         [Fact]

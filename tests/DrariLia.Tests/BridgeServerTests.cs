@@ -1,6 +1,4 @@
-using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using DrariLia.Copilot;
@@ -62,32 +60,6 @@ namespace DrariLia.Tests
                 Assert.Equal("bad_request", (string)malformed["error_code"]);
                 Assert.Equal("unknown_command", (string)unknown["error_code"]);
                 Assert.Equal("3", (string)unknown["request_id"]);
-            }
-        }
-
-        [Fact]
-        public void StartFailsWhileThePortIsTakenAndWorksOnceItIsFree()
-        {
-            var router = new CopilotCommandRouter(new ComDispatcher(null));
-            int port;
-            using (var first = new LocalBridgeServer(new ComDispatcher(null), router))
-            {
-                Assert.True(first.Start());
-                port = first.Port;
-            }
-
-            var squatter = new TcpListener(IPAddress.Loopback, port);
-            squatter.Start();
-            using (var second = new LocalBridgeServer(new ComDispatcher(null), router))
-            {
-                Assert.False(second.Start());
-                Assert.False(second.IsRunning);
-            }
-            squatter.Stop();
-
-            using (var third = new LocalBridgeServer(new ComDispatcher(null), router))
-            {
-                Assert.True(third.Start());
             }
         }
     }

@@ -10,6 +10,7 @@ using System.Threading;
 using System.Windows.Forms;
 using DrariLia.Core;
 using DrariLia.Models;
+using DrariLia.Services;
 using DrariLia.UI;
 using GarteVel.Cloud;
 using Newtonsoft.Json.Linq;
@@ -113,6 +114,24 @@ namespace DrariLia.Tests
             Assert.Equal(2, (int)report["final_state"]["dimension_count"]);
         }
 
+        [Fact]
+        public void AReviewPassKeepsTheCorrectionsThatComeFirst()
+        {
+            // Six planned values no edge measures and the side view dragged off the sheet: the
+            // review asks for the six dimensions, then the move; a pass runs five, the move first.
+            var plan = Plan(View("front", "front", 120, 120), View("right", "right", 250, 120));
+            for (int i = 1; i <= 6; i++)
+                plan.Dimensions.Add(new DimensionPlan { Id = "d" + i, Type = "linear", ViewId = "front", Target = "step", Value = 50 + i });
+            var executor = Execute(plan);
+            var drawing = _app.Documents.OfType<DrawingDocument>().Single();
+            drawing.FindView("Drawing View2").X = 0.41;
+
+            SynchronizationContext.SetSynchronizationContext(null);
+            executor.RunReviewLoopAsync(plan, 1, new CloudService(PluginConfig.Load().ApiBaseUrl, "company-key")).Wait();
+
+            Assert.InRange(((double[])((IView)drawing.View("Drawing View2")).GetOutline())[2], 0, 0.42);
+        }
+
         // ---- the placement rules generation rests on, with plans made here
 
         private DrawingExecutor Execute(DrawingPlan plan)
@@ -155,6 +174,23 @@ namespace DrariLia.Tests
             Assert.Equal(new[] { 15.0, 15.0, 90.0, 120.0 }, DimensionsMm(drawing));
             Assert.Contains(drawing.AllAnnotations, a => a.Kind == "note" && a.Text.StartsWith("[ADD DIM MANUALLY] 91.00 IN X"));
             Assert.Contains(executor.NeedsHumanReview, u => u.ItemId == "wrong");
+        }
+
+        [Fact]
+        public void EdgePairsAndHolesSeenEdgeOnAreReadOnTheSheet()
+        {
+            // In the front view: the thickness between two edges parallel on the sheet, and the
+            // 20 mm hole, seen there edge-on, called out beside the view level with the hole.
+            var plan = Plan(View("front", "front", 120, 120));
+            plan.Dimensions.Add(new DimensionPlan { Id = "t", Type = "linear", ViewId = "front", Target = "step", Value = 10 });
+            plan.Dimensions.Add(new DimensionPlan { Id = "d", Type = "diameter", ViewId = "front", Target = "hole", Value = 20 });
+
+            Execute(plan);
+
+            var drawing = _app.Documents.OfType<DrawingDocument>().Single();
+            Assert.Equal(new[] { 10.0, 20.0 }, DimensionsMm(drawing));
+            var dia = drawing.AllAnnotations.Single(a => a.Kind == "dimension" && a.Value > 0.015);
+            Assert.True(dia.X > 0.06 && Math.Abs(dia.Y) < 0.006);   // the view spans x ±0.06, y ±0.005 about its centre
         }
 
         [Fact]

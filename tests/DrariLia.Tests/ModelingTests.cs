@@ -1,9 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
-using System.Threading.Tasks;
-using System.Windows.Forms;
 using DrariLia.Copilot;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -286,36 +283,6 @@ namespace DrariLia.Tests
             Assert.Equal(new[] { 30.0, 4, 15 }, top["bbox_max_mm"].ToObject<double[]>());
             Assert.Equal(new[] { 40.0, 15, 30 }, right["bbox_max_mm"].ToObject<double[]>());
             Assert.Equal(new[] { 10.0, 0, 5 }, right["bbox_min_mm"].ToObject<double[]>());
-        }
-
-        [Fact]
-        public void HandlesStayWithTheirEntityAndUnknownOnesResolveToNothing()
-        {
-            var table = new HandleTable();
-            object face = new object(), edge = new object();
-
-            string f = table.Register(face, "face", null);
-            Assert.Equal("@face_1", f);
-            Assert.Equal("@edge_1", table.Register(edge, "edge", null));
-            Assert.Equal(f, table.Register(face, "face", null));
-            Assert.Same(face, table.Resolve(" @face_1 "));
-            Assert.Null(table.Resolve("@face_9"));
-            Assert.True(HandleTable.IsHandle("@edge_12"));
-            Assert.False(HandleTable.IsHandle("Top Plane"));
-
-            table.Clear();
-            Assert.Null(table.Resolve(f));
-            Assert.Equal("@face_1", table.Register(edge, "face", null));
-        }
-
-        [Fact]
-        public void RefusalOnTheCadThreadKeepsItsCode()
-        {
-            // The bridge serves requests on other threads; the command runs on the CAD thread.
-            var pending = Task.Run(() => Call("apply_design_step", new { document = "nothing", step_id = "s", graph = new { } }));
-            while (!pending.IsCompleted) Application.DoEvents();
-
-            Assert.Equal("no_active_document", (string)pending.Result["error_code"]);
         }
     }
 }

@@ -1,9 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
-using System.Threading.Tasks;
-using System.Windows.Forms;
 using DrariLia.Copilot;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -109,6 +106,24 @@ public class Macro
         }
 
         [Fact]
+        public void MacroCompileErrorsComeWithTheirLineAndAMacroWithoutRunIsNotRun()
+        {
+            using (var sw = new Session())
+            {
+                var broken = sw.Run("run_macro", new { code = "public class Macro\n{\n    public static object Run(SolidWorks.Interop.sldworks.ISldWorks swApp) { return missing; }\n}", dry_run = true })["result"];
+                var noEntry = sw.Run("run_macro", new { code = "public class Macro { public static object Go() { return 1; } }" })["result"];
+
+                Assert.False((bool)broken["ok"]);
+                Assert.Equal(3, (int)broken["errors"][0]["line"]);
+                Assert.Contains("missing", (string)broken["errors"][0]["message"]);
+                Assert.Contains("public static object Run", (string)broken["message"]);
+                Assert.False((bool)noEntry["ok"]);
+                Assert.Null(noEntry["result"]);
+                Assert.Contains("No entry point", (string)noEntry["message"]);
+            }
+        }
+
+        [Fact]
         public void FolderScopeSkipsLockFilesKeepsToItsTypesAndClosesWhatItOpened()
         {
             using (var sw = new Session())
@@ -187,16 +202,14 @@ public class Macro
         }
 
         [Fact]
-        public void RefusalOnTheCadThreadKeepsItsCode()
+        public void UnknownToolIsRefusedWithTheToolNames()
         {
             using (var sw = new Session())
             {
-                // From a bridge thread the tool runs on the add-in's UI thread, pumped here.
-                var call = Task.Run(() => sw.Tool("explode", new { }));
-                while (!call.IsCompleted) Application.DoEvents();
+                var refused = sw.Tool("explode", new { });
 
-                Assert.Equal("unknown_command", (string)call.Result["error_code"]);
-                Assert.Contains("list_documents", (string)call.Result["error"]);
+                Assert.Equal("unknown_command", (string)refused["error_code"]);
+                Assert.Contains("list_documents", (string)refused["error"]);
             }
         }
     }

@@ -21,13 +21,11 @@ namespace DrariLia.Copilot
     {
         private const int DefaultPort = 17463;
 
-        private readonly ComDispatcher _dispatcher;
         private readonly CopilotCommandRouter _router;
         private HttpListener _listener;
 
         public LocalBridgeServer(ComDispatcher dispatcher, CopilotCommandRouter router)
         {
-            _dispatcher = dispatcher;
             _router = router;
         }
 
