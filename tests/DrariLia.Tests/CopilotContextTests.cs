@@ -172,6 +172,9 @@ namespace DrariLia.Tests
             Assert.Equal(60.0, ((Dictionary<string, object>)geometry["bounding_box_mm"])["height"]);
             Assert.Equal(1.409, (double)geometry["mass_kg"], 3);
             Assert.Equal(10, ((List<Dictionary<string, object>>)geometry["cylindrical_faces"]).Count);
+            // The components' edges are placed with their faces: 12 straight and 10 round edges each.
+            Assert.Equal(new object[] { 44, 20 }, new[] { geometry["edge_count"], geometry["circular_edge_count"] });
+            Assert.All((List<Dictionary<string, object>>)geometry["cylindrical_faces"], c => Assert.Equal(10.0, c["length"]));
             Assert.Equal("AISI 1020", geometry["material"]);
         }
 

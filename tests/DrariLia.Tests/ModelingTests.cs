@@ -91,6 +91,9 @@ namespace DrariLia.Tests
             // Beside the 20 mm boss the holes still run through the 10 mm plate, and the mass sits low in it.
             Assert.All(result["census"]["cylinder_faces"], h => Assert.Equal(("hole", 10.0), ((string)h["kind"], (double)h["length_mm"])));
             Assert.Equal(new[] { -0.02, 5.64, 0 }, result["census"]["centre_of_mass_mm"].ToObject<double[]>());
+            // The boss merges: its base is inside the body and the plate's top loses its footprint.
+            Assert.Equal(16, (int)result["census"]["faces"]["planar"]);
+            Assert.Equal(Math.Round(100 * 60 - 20 * 20 - 2 * Math.PI * 25 - 36, 1), (double)result["census"]["planar_faces"][1]["area_mm2"]);
             Assert.Equal("AISI 1020", (string)result["material"]);
         }
 
@@ -241,6 +244,15 @@ namespace DrariLia.Tests
             var dims = Verb("plate.sldprt", "inspect.dimensions", new { })["dimensions"];
             Assert.Contains(dims, d => (string)d["name"] == "D1@Boss-Extrude1" && (double)d["value_mm"] == 10);
             Assert.Equal(120 * 80 * 10 - Math.PI * 10 * (4 * 25 + 100), (double)Verb("plate.sldprt", "inspect.mass", new { })["volume_mm3"], 0);
+
+            // A slot cut through all across the bottom splits the bottom face in two, each with its holes.
+            Ok("cad_verb", new { calls = new object[]
+            {
+                new { name = "sketch.draw", @params = new { id = "slot", plane = "front", offset_mm = 40, entities = new[] { Rect(20, 0, 30, 3) } } },
+                new { name = "part.cut", @params = new { sketch = "slot", end_condition = "through_all" } },
+            } });
+            var bottom = Verb("plate.sldprt", "inspect.faces", new { })["faces"].Where(f => (string)f["side"] == "bottom" && (string)f["feature"] == "Boss-Extrude1");
+            Assert.Equal(new[] { 80 * 80 - Math.PI * (2 * 25 + 100), 30 * 80 - Math.PI * 2 * 25 }.Select(a => Math.Round(a, 1)), bottom.Select(f => (double)f["area_mm2"]));
         }
 
         [Fact]

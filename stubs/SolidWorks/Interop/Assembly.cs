@@ -375,7 +375,8 @@ namespace SolidWorks.StandIn
             if (body == null || body.IsEmpty) return null;
             var placed = new BodyGeometry { Document = _assembly, Volume = body.Volume };
             var t = new MathTransformImpl(Data.Transform);
-            foreach (var f in body.Faces) placed.Faces.Add(f.Placed(placed, this, t));
+            var edges = new Dictionary<EdgeImpl, EdgeImpl>();
+            foreach (var f in body.Faces) placed.Faces.Add(f.Placed(placed, this, t, edges));
             foreach (var p in placed.Faces.SelectMany(f => f.Extent)) placed.Grow(p);
             return new object[] { new BodyImpl(placed) };
         }

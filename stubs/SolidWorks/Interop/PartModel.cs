@@ -314,7 +314,19 @@ namespace SolidWorks.StandIn
             Moment = Vec.Add(Moment, Vec.Mul(Vec.Sub(centre, Vec.Mul(kept, 1 - share)), whole));
             var capLo = cut ? null : new FaceImpl(this, owner, "plane") { Origin = Vec.Add(plane.Origin, Vec.Mul(n, lo)), Axis = Vec.Mul(n, -1), Area = area };
             var capHi = cut ? null : new FaceImpl(this, owner, "plane") { Origin = Vec.Add(plane.Origin, Vec.Mul(n, hi)), Axis = n, Area = area };
-            if (capLo != null) { Faces.Add(capLo); Faces.Add(capHi); }
+            if (capLo != null)
+                foreach (var (cap, t) in new[] { (capLo, lo - 1e-6), (capHi, hi + 1e-6) })
+                {
+                    // Where a boss's end stands on material it merges: that share of its cap, and of
+                    // the face it stands on, is inside the body.
+                    double buried = area * Beyond(prism, null, t);
+                    var under = Faces.FirstOrDefault(x => x.Kind == "plane" && Vec.Dot(x.Axis, cap.Axis) < -1 + 1e-9
+                        && PartDocument.DistanceToFace(x, Vec.Add(plane.ToModel(atX / area, atY / area), Vec.Mul(n, t))) < 1e-5);
+                    if (under != null) under.Area -= buried;
+                    cap.Area -= buried;
+                    if (cap.Area > 1e-12) Faces.Add(cap);
+                }
+            if (cut) CutAcross(prism, owner);
             // A cut that ends inside the material leaves a floor there, facing back into the cut.
             var floors = new Dictionary<(List<SegmentData>, double), FaceImpl>();
             foreach (var loop in loops.Where(l => cut && !holes.Contains(l)))
@@ -384,8 +396,8 @@ namespace SolidWorks.StandIn
                     var edge = new EdgeImpl(this, s, plane, t);
                     edge.AdjacentFaces.Add(side);
                     FaceImpl floor = null;
-                    var cap = !cut ? (t == lo ? capLo : capHi) : floors.TryGetValue((loop, t), out floor) ? floor
-                        : Faces.FirstOrDefault(x => x.Kind == "plane" && x.GetFeature() != owner && PartDocument.DistanceToFace(x, edge.Start) < 1e-7);
+                    var cap = !cut && Faces.Contains(t == lo ? capLo : capHi) ? (t == lo ? capLo : capHi) : floors.TryGetValue((loop, t), out floor) ? floor
+                        : Faces.FirstOrDefault(x => x.Kind == "plane" && x.GetFeature() != owner && Math.Abs(Vec.Dot(x.Axis, n)) > 1 - 1e-9 && PartDocument.DistanceToFace(x, edge.Start) < 1e-7);
                     if (cap != null)
                     {
                         edge.AdjacentFaces.Add(cap);
@@ -401,17 +413,21 @@ namespace SolidWorks.StandIn
                 }
             }
             foreach (var (loop, face) in pierced) face.Area -= (holes.Contains(loop) ? -1 : 1) * LoopArea(loop);
-            // Where two sides of a loop meet, an edge runs the length of the side.
+            // Where two sides of a loop meet, an edge runs the length of the side; where a side meets
+            // an entity that lies on a face of the body, the edge runs between the side and that face.
             foreach (var loop in loops.Where(l => l.Count > 1))
-                foreach (var s in loop.Where(sides.ContainsKey))
+                foreach (var s in loop)
                 {
                     var other = loop.FirstOrDefault(g => g != s && Math.Abs(g.X2 - s.X1) < 1e-6 && Math.Abs(g.Y2 - s.Y1) < 1e-6)
                         ?? loop.FirstOrDefault(g => g != s && Math.Abs(g.X1 - s.X1) < 1e-6 && Math.Abs(g.Y1 - s.Y1) < 1e-6);
+                    var span = sides.ContainsKey(s) ? spans[s] : other != null && sides.ContainsKey(other) ? spans[other] : null;
+                    if (span == null) continue;
                     double[] corner = plane.ToModel(s.X1, s.Y1);
-                    var edge = new EdgeImpl(this, Vec.Add(corner, Vec.Mul(n, spans[s][0])), Vec.Add(corner, Vec.Mul(n, spans[s][1])));
-                    edge.AdjacentFaces.Add(sides[s]);
-                    if (other != null && sides.ContainsKey(other)) { edge.AdjacentFaces.Add(sides[other]); sides[other].Edges.Add(edge); }
-                    sides[s].Edges.Add(edge);
+                    var edge = new EdgeImpl(this, Vec.Add(corner, Vec.Mul(n, span[0])), Vec.Add(corner, Vec.Mul(n, span[1])));
+                    var faces = new[] { s, other }.Where(g => g != null).Select(g => sides.TryGetValue(g, out var side) ? side
+                        : Faces.FirstOrDefault(x => x.Kind == "plane" && x.GetFeature() != owner && Math.Abs(Vec.Dot(x.Axis, n)) < 1e-9 && PartDocument.DistanceToFace(x, edge.Center) < 1e-7)).ToList();
+                    if (faces.Contains(null)) continue;
+                    foreach (var face in faces) { edge.AdjacentFaces.Add(face); face.Edges.Add(edge); }
                     Edges.Add(edge);
                 }
             _prisms.Add(prism);
@@ -500,11 +516,86 @@ namespace SolidWorks.StandIn
             return covered > 0 ? new[] { from, to, covered } : null;
         }
 
-        // The share of an outline of the prism with material at depth t.
+        // The share of an outline of the prism (or of all of it) with material at depth t.
         private double Beyond(Prism prism, List<double[]> outline, double t)
         {
-            var points = Grid(prism, outline).Where(q => InsidePoints(q, outline)).ToList();
+            var points = Grid(prism, outline ?? prism.Outlines.SelectMany(o => o).ToList()).Where(q => outline == null || InsidePoints(q, outline)).ToList();
             return points.Count == 0 ? 0 : points.Count(q => Material(Vec.Add(prism.Plane.ToModel(q[0], q[1]), Vec.Mul(prism.Plane.Normal, t)))) / (double)points.Count;
+        }
+
+        // The faces of the body that run along a cut lose the strip its outlines take across them,
+        // and where the cut runs the whole width of a face, the face falls into the pieces beside it.
+        private void CutAcross(Prism prism, object owner)
+        {
+            double[] n = prism.Plane.Normal;
+            foreach (var face in Faces.Where(x => x.Kind == "plane" && x.GetFeature() != owner && Math.Abs(Vec.Dot(x.Axis, n)) < 1e-9).ToList())
+            {
+                // The face's line in the sketch, just inside the material, and where the outlines cross it.
+                double nx = Vec.Dot(face.Axis, prism.Plane.XDir), ny = Vec.Dot(face.Axis, prism.Plane.YDir);
+                double c = Vec.Dot(Vec.Sub(face.Origin, prism.Plane.Origin), face.Axis) - 1e-6;
+                double[] along = Vec.Add(Vec.Mul(prism.Plane.XDir, -ny), Vec.Mul(prism.Plane.YDir, nx));
+                var crossings = new List<double>();
+                foreach (var o in prism.Outlines)
+                    for (int i = 0, j = o.Count - 1; i < o.Count; j = i++)
+                    {
+                        double gi = nx * o[i][0] + ny * o[i][1] - c, gj = nx * o[j][0] + ny * o[j][1] - c, u = gi / (gi - gj);
+                        if ((gi > 0) != (gj > 0)) crossings.Add(-ny * (o[i][0] + (o[j][0] - o[i][0]) * u) + nx * (o[i][1] + (o[j][1] - o[i][1]) * u));
+                    }
+                crossings.Sort();
+                var pts = face.Extent ?? face.Edges.SelectMany(e => e.Points()).ToArray();
+                if (pts.Length == 0) continue;
+                Func<double[], double> s = p => Vec.Dot(Vec.Sub(p, prism.Plane.Origin), along), t = p => Vec.Dot(Vec.Sub(p, prism.Plane.Origin), n);
+                double s0 = pts.Min(s), s1 = pts.Max(s), depth = Math.Min(prism.Hi, pts.Max(t)) - Math.Max(prism.Lo, pts.Min(t));
+                bool across = depth >= pts.Max(t) - pts.Min(t) - 1e-9;
+                var pieces = new List<double[]>();
+                double removed = 0, from = s0;
+                for (int k = 0; k + 1 < crossings.Count && depth > 0; k += 2)
+                {
+                    double a = Math.Max(s0, crossings[k]), b = Math.Min(s1, crossings[k + 1]);
+                    if (b <= a) continue;
+                    removed += (b - a) * depth;
+                    if (across && a > from + 1e-9) pieces.Add(new[] { from, a });
+                    from = Math.Max(from, b);
+                }
+                if (removed <= 0) continue;
+                face.Area -= removed;
+                if (!across) continue;
+                if (s1 > from + 1e-9) pieces.Add(new[] { from, s1 });
+                // Each piece takes its share of the face: its width across the face, less the holes in it.
+                var inner = face.Edges.Where(e => e.IsCircle && !(Material(Vec.Sub(e.Center, Vec.Mul(face.Axis, 1e-6))) && !Material(Vec.Add(e.Center, Vec.Mul(face.Axis, 1e-6))))).ToList();
+                Func<double[], double> share = r => (r[1] - r[0]) * (pts.Max(t) - pts.Min(t)) - inner.Where(e => s(e.Center) >= r[0] && s(e.Center) <= r[1]).Sum(e => Math.PI * e.Radius * e.Radius);
+                double area = face.Area, whole = pieces.Sum(share);
+                Func<double[], double[], double[]> clip = (p, range) => Vec.Add(p, Vec.Mul(along, Math.Min(Math.Max(s(p), range[0]), range[1]) - s(p)));
+                var faces = new List<FaceImpl>();
+                for (int i = 0; i < pieces.Count; i++)
+                {
+                    var piece = i == 0 ? face : new FaceImpl(this, face.GetFeature(), "plane") { Origin = face.Origin, Axis = face.Axis };
+                    piece.Area = area * share(pieces[i]) / whole;
+                    piece.Extent = pts.Select(p => clip(p, pieces[i])).ToArray();
+                    if (i > 0) Faces.Add(piece);
+                    faces.Add(piece);
+                }
+                // The face's edges go with the pieces they lie on, cut where they run across the gap.
+                foreach (var e in face.Edges.ToList())
+                {
+                    face.Edges.Remove(e);
+                    e.AdjacentFaces.Remove(face);
+                    var ends = e.IsCircle ? new[] { e.Center } : new[] { e.Start, e.End };
+                    double e0 = ends.Min(s), e1 = ends.Max(s);
+                    bool kept = false;
+                    for (int i = 0; i < pieces.Count; i++)
+                    {
+                        double a = Math.Max(pieces[i][0], e0), b = Math.Min(pieces[i][1], e1);
+                        if (b - a < (e1 - e0 < 1e-9 ? -1e-9 : 1e-9)) continue;
+                        var part = a <= e0 + 1e-9 && b >= e1 - 1e-9 ? e : new EdgeImpl(this, clip(e.Start, pieces[i]), clip(e.End, pieces[i]));
+                        if (part != e) { part.AdjacentFaces.AddRange(e.AdjacentFaces); e.AdjacentFaces.ForEach(f => f.Edges.Add(part)); Edges.Add(part); }
+                        part.AdjacentFaces.Add(faces[i]);
+                        faces[i].Edges.Add(part);
+                        kept |= part == e;
+                    }
+                    if (!kept) { Edges.Remove(e); e.AdjacentFaces.ForEach(f => f.Edges.Remove(e)); }
+                }
+            }
         }
 
         // Depth slices of a prism, ending where the faces and outline corners of earlier prisms

@@ -51,9 +51,11 @@ namespace SolidWorks.StandIn
         public bool Select4(bool append, SelectData data) => Document?.Select(this, append, data?.Mark ?? 0) ?? false;
         public bool SelectByMark(bool append, int mark) => Document?.Select(this, append, mark) ?? false;
 
-        /// <summary>This face moved by a component's transform, belonging to the assembly body.</summary>
-        public FaceImpl Placed(BodyGeometry assemblyBody, ComponentImpl component, MathTransformImpl t) =>
-            new FaceImpl(assemblyBody, _feature, Kind)
+        /// <summary>This face moved by a component's transform, belonging to the assembly body, with
+        /// its edges placed once for all the faces that share them.</summary>
+        public FaceImpl Placed(BodyGeometry assemblyBody, ComponentImpl component, MathTransformImpl t, Dictionary<EdgeImpl, EdgeImpl> placedEdges = null)
+        {
+            var face = new FaceImpl(assemblyBody, _feature, Kind)
             {
                 Origin = t.ApplyPoint(Origin),
                 Axis = Vec.Unit(t.ApplyVector(Axis)),
@@ -63,6 +65,15 @@ namespace SolidWorks.StandIn
                 Extent = (Extent ?? Edges.SelectMany(e => e.Points()).ToArray()).Select(t.ApplyPoint).ToArray(),
                 Component = component,
             };
+            placedEdges = placedEdges ?? new Dictionary<EdgeImpl, EdgeImpl>();
+            foreach (var e in Edges)
+            {
+                if (!placedEdges.TryGetValue(e, out var placed)) assemblyBody.Edges.Add(placedEdges[e] = placed = e.Placed(assemblyBody, t));
+                placed.AdjacentFaces.Add(face);
+                face.Edges.Add(placed);
+            }
+            return face;
+        }
     }
 
     public partial class SurfaceImpl : Surface
@@ -138,7 +149,14 @@ namespace SolidWorks.StandIn
             Length = Vec.Dist(start, end);
         }
 
-        public bool IsCircle { get; }
+        /// <summary>This edge moved by a component's transform, belonging to the assembly body.</summary>
+        public EdgeImpl Placed(BodyGeometry assemblyBody, MathTransformImpl t) =>
+            new EdgeImpl(assemblyBody, t.ApplyPoint(Start), t.ApplyPoint(End))
+            {
+                IsCircle = IsCircle, Center = t.ApplyPoint(Center), Axis = Vec.Unit(t.ApplyVector(Axis)), Radius = Radius, Length = Length,
+            };
+
+        public bool IsCircle { get; private set; }
 
         /// <summary>Points along the edge: its ends, or points round a circle.</summary>
         public IEnumerable<double[]> Points()
@@ -150,10 +168,10 @@ namespace SolidWorks.StandIn
 
         public double[] Start { get; }
         public double[] End { get; }
-        public double[] Center { get; }
-        public double[] Axis { get; }
-        public double Radius { get; }
-        public double Length { get; }
+        public double[] Center { get; private set; }
+        public double[] Axis { get; private set; }
+        public double Radius { get; private set; }
+        public double Length { get; private set; }
         public List<FaceImpl> AdjacentFaces { get; } = new List<FaceImpl>();
 
         // The point at curve parameter t, which runs from 0 to the edge's length (GetCurveParams2).
