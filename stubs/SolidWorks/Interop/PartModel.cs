@@ -320,8 +320,7 @@ namespace SolidWorks.StandIn
                     // Where a boss's end stands on material it merges: that share of its cap, and of
                     // the face it stands on, is inside the body.
                     double buried = area * Beyond(prism, null, t);
-                    var under = Faces.FirstOrDefault(x => x.Kind == "plane" && Vec.Dot(x.Axis, cap.Axis) < -1 + 1e-9
-                        && PartDocument.DistanceToFace(x, Vec.Add(plane.ToModel(atX / area, atY / area), Vec.Mul(n, t))) < 1e-5);
+                    var under = PlaneAt(Vec.Add(plane.ToModel(atX / area, atY / area), Vec.Mul(n, t)), owner, a => Vec.Dot(a, cap.Axis) < -1 + 1e-9, 1e-5);
                     if (under != null) under.Area -= buried;
                     cap.Area -= buried;
                     if (cap.Area > 1e-12) Faces.Add(cap);
@@ -395,9 +394,9 @@ namespace SolidWorks.StandIn
                 {
                     var edge = new EdgeImpl(this, s, plane, t);
                     edge.AdjacentFaces.Add(side);
-                    FaceImpl floor = null;
-                    var cap = !cut && Faces.Contains(t == lo ? capLo : capHi) ? (t == lo ? capLo : capHi) : floors.TryGetValue((loop, t), out floor) ? floor
-                        : Faces.FirstOrDefault(x => x.Kind == "plane" && x.GetFeature() != owner && Math.Abs(Vec.Dot(x.Axis, n)) > 1 - 1e-9 && PartDocument.DistanceToFace(x, edge.Start) < 1e-7);
+                    FaceImpl floor = null, ownCap = t == lo ? capLo : capHi;
+                    var cap = !cut && Faces.Contains(ownCap) ? ownCap : floors.TryGetValue((loop, t), out floor) ? floor
+                        : PlaneAt(edge.Start, owner, a => Math.Abs(Vec.Dot(a, n)) > 1 - 1e-9);
                     if (cap != null)
                     {
                         edge.AdjacentFaces.Add(cap);
@@ -425,7 +424,7 @@ namespace SolidWorks.StandIn
                     double[] corner = plane.ToModel(s.X1, s.Y1);
                     var edge = new EdgeImpl(this, Vec.Add(corner, Vec.Mul(n, span[0])), Vec.Add(corner, Vec.Mul(n, span[1])));
                     var faces = new[] { s, other }.Where(g => g != null).Select(g => sides.TryGetValue(g, out var side) ? side
-                        : Faces.FirstOrDefault(x => x.Kind == "plane" && x.GetFeature() != owner && Math.Abs(Vec.Dot(x.Axis, n)) < 1e-9 && PartDocument.DistanceToFace(x, edge.Center) < 1e-7)).ToList();
+                        : PlaneAt(edge.Center, owner, a => Math.Abs(Vec.Dot(a, n)) < 1e-9)).ToList();
                     if (faces.Contains(null)) continue;
                     foreach (var face in faces) { edge.AdjacentFaces.Add(face); face.Edges.Add(edge); }
                     Edges.Add(edge);
@@ -516,6 +515,10 @@ namespace SolidWorks.StandIn
             return covered > 0 ? new[] { from, to, covered } : null;
         }
 
+        // The body's planar face, of another feature, through a point and with its normal as asked.
+        private FaceImpl PlaneAt(double[] p, object owner, Func<double[], bool> normal, double tolerance = 1e-7) =>
+            Faces.FirstOrDefault(x => x.Kind == "plane" && x.GetFeature() != owner && normal(x.Axis) && PartDocument.DistanceToFace(x, p) < tolerance);
+
         // The share of an outline of the prism (or of all of it) with material at depth t.
         private double Beyond(Prism prism, List<double[]> outline, double t)
         {
@@ -545,8 +548,8 @@ namespace SolidWorks.StandIn
                 var pts = face.Extent ?? face.Edges.SelectMany(e => e.Points()).ToArray();
                 if (pts.Length == 0) continue;
                 Func<double[], double> s = p => Vec.Dot(Vec.Sub(p, prism.Plane.Origin), along), t = p => Vec.Dot(Vec.Sub(p, prism.Plane.Origin), n);
-                double s0 = pts.Min(s), s1 = pts.Max(s), depth = Math.Min(prism.Hi, pts.Max(t)) - Math.Max(prism.Lo, pts.Min(t));
-                bool across = depth >= pts.Max(t) - pts.Min(t) - 1e-9;
+                double s0 = pts.Min(s), s1 = pts.Max(s), t0 = pts.Min(t), t1 = pts.Max(t), depth = Math.Min(prism.Hi, t1) - Math.Max(prism.Lo, t0);
+                bool across = depth >= t1 - t0 - 1e-9;
                 var pieces = new List<double[]>();
                 double removed = 0, from = s0;
                 for (int k = 0; k + 1 < crossings.Count && depth > 0; k += 2)
@@ -563,7 +566,7 @@ namespace SolidWorks.StandIn
                 if (s1 > from + 1e-9) pieces.Add(new[] { from, s1 });
                 // Each piece takes its share of the face: its width across the face, less the holes in it.
                 var inner = face.Edges.Where(e => e.IsCircle && !(Material(Vec.Sub(e.Center, Vec.Mul(face.Axis, 1e-6))) && !Material(Vec.Add(e.Center, Vec.Mul(face.Axis, 1e-6))))).ToList();
-                Func<double[], double> share = r => (r[1] - r[0]) * (pts.Max(t) - pts.Min(t)) - inner.Where(e => s(e.Center) >= r[0] && s(e.Center) <= r[1]).Sum(e => Math.PI * e.Radius * e.Radius);
+                Func<double[], double> share = r => (r[1] - r[0]) * (t1 - t0) - inner.Where(e => s(e.Center) >= r[0] && s(e.Center) <= r[1]).Sum(e => Math.PI * e.Radius * e.Radius);
                 double area = face.Area, whole = pieces.Sum(share);
                 Func<double[], double[], double[]> clip = (p, range) => Vec.Add(p, Vec.Mul(along, Math.Min(Math.Max(s(p), range[0]), range[1]) - s(p)));
                 var faces = new List<FaceImpl>();
