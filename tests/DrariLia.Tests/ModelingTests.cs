@@ -251,8 +251,23 @@ namespace DrariLia.Tests
                 new { name = "sketch.draw", @params = new { id = "slot", plane = "front", offset_mm = 40, entities = new[] { Rect(20, 0, 30, 3) } } },
                 new { name = "part.cut", @params = new { sketch = "slot", end_condition = "through_all" } },
             } });
-            var bottom = Verb("plate.sldprt", "inspect.faces", new { })["faces"].Where(f => (string)f["side"] == "bottom" && (string)f["feature"] == "Boss-Extrude1");
-            Assert.Equal(new[] { 80 * 80 - Math.PI * (2 * 25 + 100), 30 * 80 - Math.PI * 2 * 25 }.Select(a => Math.Round(a, 1)), bottom.Select(f => (double)f["area_mm2"]));
+            double[] Bottom() => Verb("plate.sldprt", "inspect.faces", new { })["faces"]
+                .Where(f => (string)f["side"] == "bottom" && (string)f["feature"] == "Boss-Extrude1").Select(f => (double)f["area_mm2"]).ToArray();
+            Assert.Equal(new[] { 80 * 80 - Math.PI * (2 * 25 + 100), 30 * 80 - Math.PI * 2 * 25 }.Select(a => Math.Round(a, 1)), Bottom());
+
+            // A notch through all under the right-hand holes leaves them only above it, and the pieces
+            // beside it whole; a pocket round the middle hole leaves it below the pocket's floor.
+            Ok("cad_verb", new { calls = new object[]
+            {
+                new { name = "sketch.draw", @params = new { id = "notch", plane = "front", offset_mm = 40, entities = new[] { Rect(39, 0, 51, 4) } } },
+                new { name = "part.cut", @params = new { sketch = "notch", end_condition = "through_all" } },
+                new { name = "sketch.draw", @params = new { id = "pocket", plane = "top", offset_mm = 10, entities = new[] { Rect(-15, -15, 15, 15) } } },
+                new { name = "part.cut", @params = new { sketch = "pocket", depth_mm = 3 } },
+            } });
+            var floor = Verb("plate.sldprt", "inspect.faces", new { })["faces"].Single(f => (string)f["feature"] == "Cut-Extrude4" && (string)f["side"] == "top");
+            Assert.Equal(Math.Round(30 * 30 - Math.PI * 100, 1), (double)floor["area_mm2"]);
+            Assert.Equal(new[] { 10.0, 10, 6, 6, 7 }, Ok("get_geometry", new { })["cylindrical_faces"].Select(c => (double)c["length"]));
+            Assert.Equal(new[] { Math.Round(80 * 80 - Math.PI * (2 * 25 + 100), 1), 720, 720 }, Bottom());
         }
 
         [Fact]

@@ -325,13 +325,17 @@ namespace SolidWorks.StandIn
                     cap.Area -= buried;
                     if (cap.Area > 1e-12) Faces.Add(cap);
                 }
+            // Holes the cut shortens count as material where the cut's faces are measured, each
+            // of which loses the hole's area exactly where the hole ends on it.
+            var trimmed = cut ? Trim(prism) : new List<EdgeImpl>();
+            var filled = trimmed.Select(e => e.AdjacentFaces[0]).ToList();
             if (cut) CutAcross(prism, owner);
             // A cut that ends inside the material leaves a floor there, facing back into the cut.
             var floors = new Dictionary<(List<SegmentData>, double), FaceImpl>();
             foreach (var loop in loops.Where(l => cut && !holes.Contains(l)))
                 foreach (double t in new[] { lo, hi })
                 {
-                    double beyond = Beyond(prism, LoopPoints(loop), t == lo ? lo - 1e-6 : hi + 1e-6);
+                    double beyond = Beyond(prism, LoopPoints(loop), t == lo ? lo - 1e-6 : hi + 1e-6, filled);
                     if (beyond > 0)
                         Faces.Add(floors[(loop, t)] = new FaceImpl(this, owner, "plane") { Origin = Vec.Add(plane.Origin, Vec.Mul(n, t)), Axis = Vec.Mul(n, t == lo ? 1 : -1), Area = LoopArea(loop) * beyond });
                 }
@@ -357,7 +361,7 @@ namespace SolidWorks.StandIn
                 Func<double, double[]> beside = u => line ? new[] { s.X1 + dx * u - mx * 1e-6, s.Y1 + dy * u - my * 1e-6 }
                     : new[] { s.Cx + r * Math.Cos(a1 + sweep * u), s.Cy + r * Math.Sin(a1 + sweep * u) };
                 // A cut's side spans only the material it passes through.
-                double[] span = cut ? Span(prism, beside) : new[] { lo, hi, length };
+                double[] span = cut ? Span(prism, beside, filled) : new[] { lo, hi, length };
                 if (span == null) continue;
                 double from = span[0], to = span[1];
                 FaceImpl side;
@@ -429,6 +433,15 @@ namespace SolidWorks.StandIn
                     foreach (var face in faces) { edge.AdjacentFaces.Add(face); face.Edges.Add(edge); }
                     Edges.Add(edge);
                 }
+            // A hole the cut shortened ends on the cut's face there.
+            foreach (var edge in trimmed)
+            {
+                var face = PlaneAt(edge.Center, null, a => Math.Abs(Vec.Dot(a, edge.Axis)) > 1 - 1e-9);
+                if (face == null) continue;
+                face.Area -= Math.PI * edge.Radius * edge.Radius;
+                face.Edges.Add(edge);
+                edge.AdjacentFaces.Add(face);
+            }
             _prisms.Add(prism);
             if (cut) Volume = Math.Max(0, Volume);
         }
@@ -453,12 +466,14 @@ namespace SolidWorks.StandIn
 
         private readonly List<Prism> _prisms = new List<Prism>();
 
-        private bool Material(double[] m)
+        // Whether a point is material; the holes given count as filled where they still run.
+        private bool Material(double[] m, List<FaceImpl> filled = null)
         {
             bool inside = false;
             foreach (var p in _prisms)
                 if (p.Holds(m)) inside = !p.Cut;
-            return inside;
+            return inside || filled?.Any(c => Vec.Len(Vec.Cross(Vec.Sub(m, c.Origin), c.Axis)) < c.Radius
+                && c.Extent.Any(p => Vec.Dot(Vec.Sub(p, m), c.Axis) > 0) && c.Extent.Any(p => Vec.Dot(Vec.Sub(p, m), c.Axis) < 0)) == true;
         }
 
         // The share of a new prism where it changes the body: material a cut takes away, or empty
@@ -496,7 +511,7 @@ namespace SolidWorks.StandIn
 
         // Where the side of a cut meets material, from sketch points just beside it: its ends along
         // the depth and the depth it covers on average; null where it meets none.
-        private double[] Span(Prism prism, Func<double, double[]> beside)
+        private double[] Span(Prism prism, Func<double, double[]> beside, List<FaceImpl> filled)
         {
             var cuts = Slices(prism);
             double from = double.MaxValue, to = double.MinValue, covered = 0;
@@ -505,7 +520,7 @@ namespace SolidWorks.StandIn
             {
                 var q = beside((i + 0.5) / n);
                 for (int k = 0; k + 1 < cuts.Count; k++)
-                    if (Material(Vec.Add(prism.Plane.ToModel(q[0], q[1]), Vec.Mul(prism.Plane.Normal, (cuts[k] + cuts[k + 1]) / 2))))
+                    if (Material(Vec.Add(prism.Plane.ToModel(q[0], q[1]), Vec.Mul(prism.Plane.Normal, (cuts[k] + cuts[k + 1]) / 2)), filled))
                     {
                         covered += (cuts[k + 1] - cuts[k]) / n;
                         from = Math.Min(from, cuts[k]);
@@ -520,10 +535,46 @@ namespace SolidWorks.StandIn
             Faces.FirstOrDefault(x => x.Kind == "plane" && x.GetFeature() != owner && normal(x.Axis) && PartDocument.DistanceToFace(x, p) < tolerance);
 
         // The share of an outline of the prism (or of all of it) with material at depth t.
-        private double Beyond(Prism prism, List<double[]> outline, double t)
+        private double Beyond(Prism prism, List<double[]> outline, double t, List<FaceImpl> filled = null)
         {
             var points = Grid(prism, outline ?? prism.Outlines.SelectMany(o => o).ToList()).Where(q => outline == null || InsidePoints(q, outline)).ToList();
-            return points.Count == 0 ? 0 : points.Count(q => Material(Vec.Add(prism.Plane.ToModel(q[0], q[1]), Vec.Mul(prism.Plane.Normal, t)))) / (double)points.Count;
+            return points.Count == 0 ? 0 : points.Count(q => Material(Vec.Add(prism.Plane.ToModel(q[0], q[1]), Vec.Mul(prism.Plane.Normal, t)), filled)) / (double)points.Count;
+        }
+
+        // A hole whose whole cross-section the cut takes over part of its length keeps the length
+        // still in material: the face it came through gets its area back, and its end moves to
+        // where the cut stops taking all of it (the new ends, each with its hole).
+        private List<EdgeImpl> Trim(Prism prism)
+        {
+            var ends = new List<EdgeImpl>();
+            foreach (var hole in Faces.Where(x => x.Kind == "cylinder" && x.Inward).ToList())
+                foreach (var e in hole.Edges.Where(x => x.IsCircle).ToList())
+                {
+                    Func<double[], double> at = p => Vec.Dot(Vec.Sub(p, e.Center), hole.Axis);
+                    Func<double, bool> covered = t => e.Points().All(p => prism.Holds(Vec.Add(p, Vec.Mul(hole.Axis, t))));
+                    double other = hole.Extent.Select(at).OrderBy(Math.Abs).Last(), sign = Math.Sign(other), near = 0, far = other;
+                    if (!covered(sign * 1e-7) || covered(other - sign * 1e-7)) continue;
+                    for (int i = 0; i < 60; i++)
+                    {
+                        double mid = (near + far) / 2;
+                        if (covered(mid)) near = mid; else far = mid;
+                    }
+                    foreach (var face in e.AdjacentFaces.Where(x => x != hole))
+                    {
+                        face.Area += Math.PI * e.Radius * e.Radius;
+                        face.Edges.Remove(e);
+                    }
+                    hole.Edges.Remove(e);
+                    Edges.Remove(e);
+                    hole.Area -= 2 * Math.PI * hole.Radius * Math.Abs(near);
+                    hole.Extent = hole.Extent.Select(p => Vec.Add(p, Vec.Mul(hole.Axis, sign * Math.Max(0, sign * (near - at(p)))))).ToArray();
+                    var end = e.Placed(this, new MathTransformImpl(new[] { 1.0, 0, 0, 0, 1, 0, 0, 0, 1 }.Concat(Vec.Mul(hole.Axis, near)).ToArray()));
+                    end.AdjacentFaces.Add(hole);
+                    hole.Edges.Add(end);
+                    Edges.Add(end);
+                    ends.Add(end);
+                }
+            return ends;
         }
 
         // The faces of the body that run along a cut lose the strip its outlines take across them,
