@@ -236,6 +236,9 @@ namespace DrariLia.Copilot
                 // Every end point of another entity is a candidate, and the nearest one within
                 // range wins.
                 var best = ends.Where(p => !ReferenceEquals(p.entity, line))
+                               .Select(p => (p.entity, p.end,
+                                   x: p.end == 1 ? p.entity.X1.Value : p.entity.X2.Value,
+                                   y: p.end == 1 ? p.entity.Y1.Value : p.entity.Y2.Value))
                                .Select(p => (p.entity, p.end, p.x, p.y, dist: Math.Sqrt(
                                    (p.x - lx) * (p.x - lx) + (p.y - ly) * (p.y - ly))))
                                .Where(p => p.dist > 1e-9 && p.dist <= EndpointSnapMm)

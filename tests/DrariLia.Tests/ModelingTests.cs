@@ -179,6 +179,15 @@ namespace DrariLia.Tests
             Assert.Equal(0, (int)results[6]["result"]["closed_contours"]);
             Assert.Equal("execution_failed", (string)results[7]["error_code"]);
             Assert.Contains("closed contour", (string)results[7]["error"]);
+
+            // Line ends written a hair apart are joined, and the contour closes.
+            object Line(double x1, double y1, double x2, double y2) => new { type = "line", x1, y1, x2, y2 };
+            var hair = Ok("cad_verb", new { calls = new object[]
+            {
+                new { name = "sketch.draw", @params = new { id = "hair", plane = "front", entities = new[] { Line(0, 0, 10, 0), Line(10, 0, 10, 10), Line(10, 10, 0, 10), Line(0, 10, 0, 0.005) } } },
+                new { name = "part.extrude", @params = new { sketch = "hair", depth_mm = 5 } },
+            } });
+            Assert.Equal(1, (int)hair["results"][0]["result"]["closed_contours"]);
         }
 
         [Fact]
