@@ -477,7 +477,7 @@ namespace DrariLia.Copilot
                     if (dim != null)
                     {
                         // SolidWorks returns this value in metres.
-                        var valueM = Convert.ToDouble(dim.GetSystemValue3((int)swInConfigurationOpts_e.swThisConfiguration, null));
+                        var valueM = Convert.ToDouble(((Array)dim.GetSystemValue3((int)swInConfigurationOpts_e.swThisConfiguration, null)).GetValue(0));
                         into.Add(new Dictionary<string, object>
                         {
                             ["name"] = dim.FullName,          // e.g. "D1@Sketch1"
@@ -804,7 +804,7 @@ namespace DrariLia.Copilot
             // metres-vs-mm slip from quietly resizing a part to a size 1000x
             // too small.
             double valueM = valueMm / 1000.0;
-            double before = Convert.ToDouble(dim.GetSystemValue3((int)swInConfigurationOpts_e.swThisConfiguration, null));
+            double before = Convert.ToDouble(((Array)dim.GetSystemValue3((int)swInConfigurationOpts_e.swThisConfiguration, null)).GetValue(0));
 
             int status = dim.SetSystemValue3(valueM,
                 (int)swSetValueInConfiguration_e.swSetValue_InAllConfigurations, null);
