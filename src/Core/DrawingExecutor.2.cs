@@ -233,7 +233,7 @@ namespace DrariLia.Core
                     for (int c = 0; c < table.TotalColumnCount; c++)
                         if ((table.get_Text(0, c) ?? "").Trim() == want[i]) { cur = c; break; }
                     if (cur < 0) continue;
-                    if (cur != i) table.MoveColumn(cur, 2, i);   // insert position 2
+                    table.MoveColumn(cur, 2, i);   // insert position 2 (to the end, in plan order)
                     // re-find it (the move shifts indices) before titling
                     int newPos = -1;
                     for (int c = 0; c < table.TotalColumnCount; c++)
@@ -411,6 +411,7 @@ namespace DrariLia.Core
                 string symbolCode = toleranceParts.Length > 0 ? toleranceParts[0].Trim() : "position";
                 string tolerance = toleranceParts.Length > 1 ? toleranceParts[1].Trim() : "0.05";
                 string datums = toleranceParts.Length > 2 ? toleranceParts[2].Trim() : "";
+                string datum2 = toleranceParts.Length > 3 ? toleranceParts[3].Trim() : "";
 
                 // Symbol name -> ANSI Y14.5 geometric characteristic glyph (Bug 4).
                 string geoSymbol;
@@ -418,7 +419,7 @@ namespace DrariLia.Core
                 {
                     case "position": case "true_position": geoSymbol = "⌖"; break;
                     case "flatness":         geoSymbol = "⏥"; break;
-                    case "straightness":     geoSymbol = "⌒"; break;
+                    case "straightness":     geoSymbol = "⏤"; break;
                     case "circularity": case "roundness": geoSymbol = "○"; break;
                     case "cylindricity":     geoSymbol = "⌭"; break;
                     case "perpendicularity": geoSymbol = "⟂"; break;
@@ -435,6 +436,7 @@ namespace DrariLia.Core
 
                 string tolValue = "|" + geoSymbol + "|" + (tolerance.Contains("Ø") ? "" : "Ø") + tolerance + "|";
                 if (!string.IsNullOrEmpty(datums)) tolValue += datums + "|";
+                if (!string.IsNullOrEmpty(datum2)) tolValue += datum2 + "|";
 
                 // Native feature-control frame (Bug 4.1) — IModelDoc2.IInsertGtol.
                 // Wrapped so any interop failure degrades to the note path.
@@ -449,7 +451,7 @@ namespace DrariLia.Core
                         bool diaTolerance = tolerance.Contains("Ø") || tolerance.Contains("⌀") || symbolCode.ToLower().Contains("position");
                         string tolNumber = tolerance.Replace("Ø", "").Replace("⌀", "").Trim();
                         gtol.SetFrameSymbols2(1, geoSymbol, diaTolerance, "", false, "", "", "", "");
-                        gtol.SetFrameValues2(1, tolNumber, "", datums, "", "");
+                        gtol.SetFrameValues2(1, tolNumber, "", datums, datum2, "");
                         var gAnn = (IAnnotation)gtol.IGetAnnotation();
                         gAnn?.SetPosition2(posX, posY, 0);
                         PluginLog.WriteLine($"[DrawAI] GD&T frame placed (native): {symbolCode} {tolerance} {datums}");
