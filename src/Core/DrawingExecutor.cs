@@ -39,7 +39,7 @@ namespace DrariLia.Core
                 if (!diaMm.HasValue)
                 {
                     if (dimPlan.Value.HasValue)
-                        diaMm = dimPlan.Type == "radial" ? dimPlan.Value.Value * 2.0 : dimPlan.Value.Value;
+                        diaMm = string.Equals(dimPlan.Type, "radial", StringComparison.OrdinalIgnoreCase) ? dimPlan.Value.Value * 2.0 : dimPlan.Value.Value;
                 }
                 if (!diaMm.HasValue && dimPlan.EntityNames != null && dimPlan.EntityNames.Count > 0)
                     diaMm = ParseDiameterFromEntityId(dimPlan.EntityNames[0]);
