@@ -598,12 +598,11 @@ namespace DrariLia.Core
                         if (sysVal != null)
                         {
                             double valInMeters = (double)sysVal;
-                            // SolidWorks drawing dimensions can return either real meters
-                            // or already-millimetered values depending on API path.
-                            // Normalize those variants explicitly to mm.
-                            if (valInMeters > 1.0)
+                            // System values are meters for linear dimensions and radians
+                            // for angular ones. Normalize to mm or degrees.
+                            if (dispDim.Type2 == (int)swDimensionType_e.swAngularDimension)
                             {
-                                state.Value = valInMeters;
+                                state.Value = valInMeters * 180.0 / Math.PI;
                             }
                             else
                             {
@@ -629,7 +628,7 @@ namespace DrariLia.Core
                     // Determine dimension type
                     try
                     {
-                        int dimType = dim.GetType();
+                        int dimType = dispDim.Type2;
                         state.DimensionType = GetDimensionTypeName(dimType);
                     }
                     catch { state.DimensionType = "Unknown"; }
@@ -810,12 +809,14 @@ namespace DrariLia.Core
         {
             switch (dimType)
             {
-                case (int)DimensionKind.Linear: return "linear";
-                case (int)DimensionKind.Angular: return "angular";
-                case (int)DimensionKind.Diameter: return "diameter";
-                case (int)DimensionKind.Radial: return "radius";
-                case (int)DimensionKind.Ordinate: return "ordinate";
-                case (int)DimensionKind.ArcLength: return "arc_length";
+                case (int)swDimensionType_e.swLinearDimension: return "linear";
+                case (int)swDimensionType_e.swAngularDimension: return "angular";
+                case (int)swDimensionType_e.swDiameterDimension: return "diameter";
+                case (int)swDimensionType_e.swRadialDimension: return "radius";
+                case (int)swDimensionType_e.swOrdinateDimension:
+                case (int)swDimensionType_e.swHorOrdinateDimension:
+                case (int)swDimensionType_e.swVertOrdinateDimension: return "ordinate";
+                case (int)swDimensionType_e.swArcLengthDimension: return "arc_length";
                 default: return "linear";
             }
         }

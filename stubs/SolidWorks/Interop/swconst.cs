@@ -156,6 +156,7 @@ namespace SolidWorks.Interop.swconst
         swAngularDimension = 5,
         swRadialDimension = 6,
         swDiameterDimension = 7,
+        swArcLengthDimension = 8,
     }
 
     public enum swDisplayMode_e
