@@ -712,11 +712,11 @@ namespace DrariLia.Copilot
             SelectData selData = ((ISelectionMgr)model.SelectionManager).CreateSelectData();
             selData.Mark = 1;
 
-            if (!((IEntity)entityA).Select4(true, selData))
+            if (!SelectForMate(entityA, selData))
             {
                 throw new InvalidOperationException($"Could not select side 'a' ({Describe(mate.A)}) in the assembly.");
             }
-            if (!((IEntity)entityB).Select4(true, selData))
+            if (!SelectForMate(entityB, selData))
             {
                 throw new InvalidOperationException($"Could not select side 'b' ({Describe(mate.B)}) in the assembly.");
             }
@@ -731,8 +731,8 @@ namespace DrariLia.Copilot
                 foreach (int a in new[] { (int)swMateAlign_e.swMateALIGN_ANTI_ALIGNED, (int)swMateAlign_e.swMateALIGN_ALIGNED })
                 {
                     model.ClearSelection2(true);
-                    ((IEntity)entityA).Select4(true, selData);
-                    ((IEntity)entityB).Select4(true, selData);
+                    SelectForMate(entityA, selData);
+                    SelectForMate(entityB, selData);
 
                     created = assembly.AddMate5(type, a, mate.Flip, distance, distance, distance,
                         1, 1, angle, angle, angle, false, false, 0, out errors);
