@@ -186,7 +186,7 @@ namespace DrariLia.Copilot
             {
                 return values;
             }
-            object raw = _args[name];
+            object raw = Unwrap(_args[name]);
             var single = raw as string;
             if (single != null)
             {
