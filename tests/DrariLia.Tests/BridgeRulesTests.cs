@@ -47,6 +47,24 @@ namespace DrariLia.Tests
         }
 
         [Fact]
+        public void ACommandTheCadThreadDidNotTakeInTimeIsBusyAndNeverRunsLater()
+        {
+            // The CAD thread is this one, and it pumps no messages until the caller has given up.
+            var cadThread = new System.Windows.Forms.Control();
+            Assert.NotEqual(System.IntPtr.Zero, cadThread.Handle);
+            var router = new CopilotCommandRouter(new ComDispatcher(cadThread, timeoutMs: 200));
+            int runs = 0;
+            router.Register("change", _ => ++runs, mutates: true, timeoutGate: true);
+
+            var response = Task.Run(() => router.Execute(Request("change"))).Result;
+            System.Windows.Forms.Application.DoEvents();
+
+            Assert.Equal("busy", response.ErrorCode);
+            Assert.Equal(0, runs);
+            cadThread.Dispose();
+        }
+
+        [Fact]
         public void HandlerFailureOtherThanARefusalIsExecutionFailed()
         {
             var router = NewRouter();

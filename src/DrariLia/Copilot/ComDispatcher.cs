@@ -113,10 +113,13 @@ namespace DrariLia.Copilot
             // posts asynchronously and the caller waits on an event with a timeout instead.
             Exception captured = null;
             T result = default(T);
+            int state = 0; // 0 = queued, 1 = running, 2 = abandoned
             using (var done = new ManualResetEventSlim(false))
             {
                 _marshaller.BeginInvoke((Delegate)new MethodInvoker(() =>
                 {
+                    if (Interlocked.CompareExchange(ref state, 1, 0) != 0)
+                        return;
                     try { result = work(); }
                     catch (Exception ex) { captured = ex; }
                     finally { try { done.Set(); } catch { } }
@@ -124,8 +127,13 @@ namespace DrariLia.Copilot
 
                 if (!done.Wait(_timeoutMs))
                 {
-                    PluginLog.WriteLine("[Copilot] ComDispatcher timed out after " + (_timeoutMs / 1000) + "s waiting for the SolidWorks main thread. A modal dialog is probably open in SolidWorks.");
-                    throw new TimeoutException("SolidWorks did not respond within " + (_timeoutMs / 1000) + " seconds. Close any open SolidWorks dialog and try again.");
+                    if (Interlocked.CompareExchange(ref state, 2, 0) == 0)
+                    {
+                        PluginLog.WriteLine("[Copilot] ComDispatcher timed out after " + (_timeoutMs / 1000) + "s waiting for the SolidWorks main thread. A modal dialog is probably open in SolidWorks.");
+                        throw new TimeoutException("SolidWorks did not respond within " + (_timeoutMs / 1000) + " seconds. Close any open SolidWorks dialog and try again.");
+                    }
+                    // The work has already started on the main thread; it cannot be abandoned.
+                    done.Wait();
                 }
             }
 
