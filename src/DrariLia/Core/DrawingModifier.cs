@@ -1573,7 +1573,7 @@ namespace DrariLia.Core
                 var sysVal = dim.GetSystemValue3((int)swInConfigurationOpts_e.swThisConfiguration, null);
                 if (sysVal is double sysMeters)
                 {
-                    return sysMeters > 1.0 ? Math.Abs(sysMeters) : Math.Abs(sysMeters) * 1000.0;
+                    return Math.Abs(sysMeters) * 1000.0;
                 }
             }
             catch { }
@@ -1594,13 +1594,15 @@ namespace DrariLia.Core
             string type = "linear";
             try
             {
-                switch ((int)dim.GetType())
+                switch (display.Type2)
                 {
-                    case 1: type = "angular"; break;
-                    case 2: type = "diameter"; break;
-                    case 3: type = "radius"; break;
-                    case 4: type = "ordinate"; break;
-                    case 5: type = "arc_length"; break;
+                    case (int)swDimensionType_e.swAngularDimension: type = "angular"; break;
+                    case (int)swDimensionType_e.swDiameterDimension: type = "diameter"; break;
+                    case (int)swDimensionType_e.swRadialDimension: type = "radius"; break;
+                    case (int)swDimensionType_e.swOrdinateDimension:
+                    case (int)swDimensionType_e.swHorOrdinateDimension:
+                    case (int)swDimensionType_e.swVertOrdinateDimension: type = "ordinate"; break;
+                    case (int)swDimensionType_e.swArcLengthDimension: type = "arc_length"; break;
                 }
             }
             catch { }
