@@ -55,6 +55,7 @@ namespace DrariLia.Core
             {
                 string type = feature.GetTypeName2() ?? "";
                 if (type == "CutListFolder") cutLists.Add(feature);
+                if (type == "SolidBodyFolder") CollectCutLists(feature, cutLists);
                 if (type == "WeldMemberFeat" || type == "WeldmentFeature") data.IsWeldment = true;
                 if (type == "SheetMetal") data.IsSheetMetal = true;
                 if (PlumbingTypes.Contains(type)) continue;
@@ -282,6 +283,16 @@ namespace DrariLia.Core
             {
                 manager.Get5(name.ToString(), false, out string value, out string resolved, out _);
                 into[name.ToString()] = resolved ?? value ?? "";
+            }
+        }
+
+        /// <summary>Cut-list folders anywhere below a folder in the tree.</summary>
+        private static void CollectCutLists(IFeature parent, List<IFeature> into)
+        {
+            for (var sub = parent.GetFirstSubFeature() as IFeature; sub != null; sub = sub.GetNextSubFeature() as IFeature)
+            {
+                if (sub.GetTypeName2() == "CutListFolder") into.Add(sub);
+                CollectCutLists(sub, into);
             }
         }
 
