@@ -277,6 +277,11 @@ namespace DrariLia.Tests
             Assert.Equal(Math.Round(30 * 30 - Math.PI * 100, 1), (double)floor["area_mm2"]);
             Assert.Equal(new[] { 10.0, 10, 6, 6, 7 }, Ok("get_geometry", new { })["cylindrical_faces"].Select(c => (double)c["length"]));
             Assert.Equal(new[] { Math.Round(80 * 80 - Math.PI * (2 * 25 + 100), 1), 720, 720 }, Bottom());
+
+            // A length is set and read in millimetres.
+            var set = Verb("plate.sldprt", "part.set_dimension", new { name = "D1@Boss-Extrude1", value_mm = 12 });
+            Assert.Equal(new[] { "10", "mm" }, new[] { (string)set["before"], (string)set["unit"] });
+            Assert.Equal(12.0, (double)Verb("plate.sldprt", "part.get_dimension", new { name = "D1@Boss-Extrude1" })["value"]);
         }
 
         [Fact]

@@ -598,19 +598,7 @@ namespace SolidWorks.StandIn
         public int SetSystemValue3(double value, int option, object configurations) => 1;
         public DimensionTolerance Tolerance => Data == null ? null : new ToleranceImpl(_display);
 
-        // 0 linear, 1 angular, 2 diameter, 3 radius, 4 ordinate.
-        int IDimension.GetType()
-        {
-            switch (Data?.DimKind)
-            {
-                case "angular": return 1;
-                case "diameter": return 2;
-                case "radius": return 3;
-                case "ordinate_h":
-                case "ordinate_v": return 4;
-                default: return 0;
-            }
-        }
+        int IDimension.GetType() => Angular ? (int)swDimensionParamType_e.swDimensionParamTypeDoubleAngular : (int)swDimensionParamType_e.swDimensionParamTypeDoubleLinear;
     }
 
     public partial class ToleranceImpl : DimensionTolerance

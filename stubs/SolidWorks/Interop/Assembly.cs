@@ -573,7 +573,8 @@ namespace SolidWorks.StandIn
         public int DrivenState => 0;
         public string FullName => "D1@" + _mate.Name;
         public object GetSystemValue3(int options, object configurations) => _mate.Value;
-        int IDimension.GetType() => _mate.Type == (int)swMateType_e.swMateANGLE ? 1 : 2;
+        int IDimension.GetType() => _mate.Type == (int)swMateType_e.swMateANGLE
+            ? (int)swDimensionParamType_e.swDimensionParamTypeDoubleAngular : (int)swDimensionParamType_e.swDimensionParamTypeDoubleLinear;
         public string Name { get => "D1"; set { } }
         public int SetSystemValue3(double value, int configuration, object configurations) { _mate.Value = value; return (int)swSetValueReturnStatus_e.swSetValue_Successful; }
         public double SystemValue => _mate.Value;

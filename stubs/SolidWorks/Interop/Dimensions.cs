@@ -120,7 +120,7 @@ namespace SolidWorks.StandIn
         public string FullName => Name + "@" + _owner.Name;
         public int DrivenState => 0;
         public DimensionTolerance Tolerance => null;
-        int IDimension.GetType() => IsAngle ? 1 : 2;
+        int IDimension.GetType() => IsAngle ? (int)swDimensionParamType_e.swDimensionParamTypeDoubleAngular : (int)swDimensionParamType_e.swDimensionParamTypeDoubleLinear;
 
         public double SystemValue => Measure();
         public double Value => IsAngle ? Measure() * 180 / Math.PI : Measure() * 1000;

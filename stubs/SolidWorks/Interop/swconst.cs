@@ -100,6 +100,13 @@ namespace SolidWorks.Interop.swconst
         swConstraintType_CORADIAL = 28,
     }
 
+    public enum swCosmeticEndConditions_e
+    {
+        swCosmeticEndConditionBlind = 0,
+        swCosmeticEndConditionThrough = 1,
+        swCosmeticEndConditionUpToNext = 2,
+    }
+
     public enum swCreateOrdDimError_e
     {
     }
@@ -134,6 +141,14 @@ namespace SolidWorks.Interop.swconst
     public enum swDimensionDrivenStates_e
     {
         swDimensionDriven = 1,
+    }
+
+    public enum swDimensionParamType_e
+    {
+        swDimensionParamTypeUnknown = 0,
+        swDimensionParamTypeDoubleLinear = 1,
+        swDimensionParamTypeDoubleAngular = 2,
+        swDimensionParamTypeInteger = 3,
     }
 
     public enum swDimensionTextParts_e

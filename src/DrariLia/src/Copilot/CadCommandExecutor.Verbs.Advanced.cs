@@ -259,9 +259,9 @@ namespace DrariLia.Copilot
                    "External thread: minor diameter; internal: major diameter. Default 0.85x / 1.15x the edge diameter.")]
         Dictionary<string, object> VerbCosmeticThread(BridgeArgs args)
         {
-            const int EndBlind = 0;
-            const int EndUpToNext = 1;
-            const int EndThroughAll = 2;
+            const int EndBlind = (int)swCosmeticEndConditions_e.swCosmeticEndConditionBlind;
+            const int EndUpToNext = (int)swCosmeticEndConditions_e.swCosmeticEndConditionUpToNext;
+            const int EndThroughAll = (int)swCosmeticEndConditions_e.swCosmeticEndConditionThrough;
 
             IModelDoc2 model = RequireBound();
             var edge = ResolveEntity(model, args.GetString("edge", null),
@@ -522,7 +522,7 @@ namespace DrariLia.Copilot
 
         // --- set / get dimension, delete feature ---
 
-        const int AngularDimensionParamType = 1;
+        const int AngularDimensionParamType = (int)swDimensionParamType_e.swDimensionParamTypeDoubleAngular;
 
         [CadVerb("part.set_dimension", "Change one driving dimension by its full name and rebuild.",
                  ReportsGeometry = true,
