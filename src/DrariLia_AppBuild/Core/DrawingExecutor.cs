@@ -67,6 +67,7 @@ namespace DrariLia.Core
                     PluginLog.WriteLine("[DrawAI] Auxiliary view '" + viewPlan.Id + "': could not select the fold edge.");
                     return null;
                 }
+                bool flipUsed = false;
                 IView aux = (IView)_drawDoc.CreateAuxiliaryViewAt2(x, y, 0.0, /*UseSketchLocation*/false, label, /*ArrowUp*/true, /*FlipDirection*/false);
                 if (aux == null)
                 {
@@ -76,6 +77,7 @@ namespace DrariLia.Core
                     if (fe.Select4(false, null))
                     {
                         aux = (IView)_drawDoc.CreateAuxiliaryViewAt2(x, y, 0.0, false, label, true, true);
+                        flipUsed = true;
                     }
                 }
                 if (aux == null)
@@ -104,7 +106,7 @@ namespace DrariLia.Core
                             _drawModel.ClearSelection2(true);
                             if (fe.Select4(false, null))
                             {
-                                aux = (IView)_drawDoc.CreateAuxiliaryViewAt2(x, y, 0.0, false, label, true, true);
+                                aux = (IView)_drawDoc.CreateAuxiliaryViewAt2(x, y, 0.0, false, label, true, !flipUsed);
                             }
                         }
                     }
