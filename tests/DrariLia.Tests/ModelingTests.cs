@@ -153,6 +153,21 @@ namespace DrariLia.Tests
             Assert.Equal("isometric", (string)shot["view"]);
             var reset = Ok("reset_design_part", new { document = doc });
             Assert.True((bool)reset["clean"]);
+
+            // Once the session's part is closed, a step is refused rather than applied to the part left active.
+            OpenSample();
+            _app.CloseDoc(doc);
+            var refused = Call("apply_design_step", new
+            {
+                document = doc, step_id = "s3",
+                graph = new
+                {
+                    sketches = new[] { new { id = "c", plane = "front", entities = new[] { Rect(0, 0, 20, 20) } } },
+                    features = new[] { new { id = "cube", type = "extrude", sketch = "c", depth_mm = 20 } },
+                },
+            });
+            Assert.Equal("no_active_document", (string)refused["error_code"]);
+            Assert.Equal(120 * 80 * 10 - Math.PI * 10 * (4 * 25 + 100), (double)Verb("plate.sldprt", "inspect.mass", new { })["volume_mm3"], 0);
         }
 
         [Fact]

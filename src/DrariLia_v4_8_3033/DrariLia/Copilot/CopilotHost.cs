@@ -1986,11 +1986,20 @@ namespace DrariLia.Copilot
                         : ((SolidWorks.Interop.sldworks.IModelDoc2)_swApp.ActiveDoc).GetTitle());
                     if (!string.Equals(active, wanted, StringComparison.OrdinalIgnoreCase))
                     {
-                        _swApp.ActivateDoc3(wanted, false, 1, ref _activateErrors);
+                        if (_swApp.ActivateDoc3(wanted, false, 1, ref _activateErrors) == null)
+                        {
+                            throw new InvalidOperationException("ActivateDoc3 returned no document.");
+                        }
                     }
                     return existing;
                 }
-                catch { /* fall through to the prior behaviour below */ }
+                catch
+                {
+                    // The session's own document is gone or cannot be brought forward;
+                    // never substitute whatever else happens to be active.
+                    throw new BridgeCommandException("no_active_document",
+                        "The session's part '" + document + "' is no longer open or cannot be activated in SolidWorks.");
+                }
             }
 
             var doc = RequireActiveDoc("part");
