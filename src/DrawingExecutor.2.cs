@@ -456,17 +456,17 @@ namespace DrariLia.Core
                     case "bilateral":
                         tol.Type = (int)swTolType_e.swTolBILAT;
                         if (dimPlan.ToleranceUpper.HasValue && dimPlan.ToleranceLower.HasValue)
-                            tol.SetValues(dimPlan.ToleranceUpper.Value / 1000.0, dimPlan.ToleranceLower.Value / 1000.0);
+                            tol.SetValues(dimPlan.ToleranceLower.Value / 1000.0, dimPlan.ToleranceUpper.Value / 1000.0);
                         break;
                     case "unilateral":
                         tol.Type = (int)swTolType_e.swTolBILAT; // SW has no native unilateral
                         if (dimPlan.ToleranceUpper.HasValue && dimPlan.ToleranceLower.HasValue)
-                            tol.SetValues(dimPlan.ToleranceUpper.Value / 1000.0, dimPlan.ToleranceLower.Value / 1000.0);
+                            tol.SetValues(dimPlan.ToleranceLower.Value / 1000.0, dimPlan.ToleranceUpper.Value / 1000.0);
                         break;
                     case "limit":
                         tol.Type = (int)swTolType_e.swTolLIMIT;
                         if (dimPlan.ToleranceUpper.HasValue && dimPlan.ToleranceLower.HasValue)
-                            tol.SetValues(dimPlan.ToleranceUpper.Value / 1000.0, dimPlan.ToleranceLower.Value / 1000.0);
+                            tol.SetValues(dimPlan.ToleranceLower.Value / 1000.0, dimPlan.ToleranceUpper.Value / 1000.0);
                         break;
                 }
             }

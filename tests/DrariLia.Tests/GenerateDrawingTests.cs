@@ -195,7 +195,7 @@ namespace DrariLia.Tests
             // In the front view: the thickness between two edges parallel on the sheet, and the
             // 20 mm hole, seen there edge-on, called out beside the view level with the hole.
             var plan = Plan(View("front", "front", 120, 120));
-            plan.Dimensions.Add(new DimensionPlan { Id = "t", Type = "linear", ViewId = "front", Target = "step", Value = 10 });
+            plan.Dimensions.Add(new DimensionPlan { Id = "t", Type = "linear", ViewId = "front", Target = "step", Value = 10, ToleranceType = "bilateral", ToleranceUpper = 0.1, ToleranceLower = -0.05 });
             plan.Dimensions.Add(new DimensionPlan { Id = "d", Type = "diameter", ViewId = "front", Target = "hole", Value = 20 });
 
             Execute(plan);
@@ -204,6 +204,8 @@ namespace DrariLia.Tests
             Assert.Equal(new[] { 10.0, 20.0 }, DimensionsMm(drawing));
             var dia = drawing.AllAnnotations.Single(a => a.Kind == "dimension" && a.Value > 0.015);
             Assert.True(dia.X > 0.06 && Math.Abs(dia.Y) < 0.006);   // the view spans x ±0.06, y ±0.005 about its centre
+            var thickness = drawing.AllAnnotations.Single(a => a.Kind == "dimension" && a.Value < 0.015);
+            Assert.Equal(new[] { -0.00005, 0.0001 }, new[] { thickness.TolMin, thickness.TolMax });
         }
 
         [Fact]

@@ -618,7 +618,7 @@ namespace SolidWorks.StandIn
             }
         }
 
-        public bool SetValues(double max, double min)
+        public bool SetValues(double min, double max)
         {
             if (Data == null) return false;
             ((AnnotationImpl)_display.GetAnnotation()).Document.Change();
