@@ -112,19 +112,34 @@ namespace DrariLia.Tests
         public void DeletingADimensionAndSavingSendsTheCorrectionReport()
         {
             var drawing = Generate();
-            var annotations = ((IFeature)drawing.FirstFeature()).GetFirstSubFeature() as IFeature;
-            Assert.True(annotations.Select2(false, 0));
-            ((IModelDoc2)drawing).EditDelete();
+            void DeleteFirstDimension()
+            {
+                var annotations = ((IFeature)drawing.FirstFeature()).GetFirstSubFeature() as IFeature;
+                Assert.True(annotations.Select2(false, 0));
+                ((IModelDoc2)drawing).EditDelete();
+            }
+            string folder = Path.Combine(_data, "corrections");
+            JObject Report(int count)
+            {
+                var clock = Stopwatch.StartNew();
+                while (!(Directory.Exists(folder) && Directory.GetFiles(folder).Length >= count) && clock.ElapsedMilliseconds < 10000)
+                    Thread.Sleep(20);
+                return JObject.Parse(File.ReadAllText(Directory.GetFiles(folder).OrderBy(f => f).ElementAt(count - 1)));
+            }
+            DeleteFirstDimension();
             int errors = 0, warnings = 0;
             Assert.True(((IModelDoc2)drawing).SaveAs4(Path.Combine(_data, "plate.slddrw"), 0, 1, ref errors, ref warnings));
 
-            string folder = Path.Combine(_data, "corrections");
-            var clock = Stopwatch.StartNew();
-            while (!(Directory.Exists(folder) && Directory.GetFiles(folder).Length > 0) && clock.ElapsedMilliseconds < 10000)
-                Thread.Sleep(20);
-            var report = JObject.Parse(File.ReadAllText(Directory.GetFiles(folder).Single()));
+            var report = Report(1);
             Assert.Equal("item_deleted_dimension", (string)report["changes"][0]["type"]);
             Assert.Equal(2, (int)report["final_state"]["dimension_count"]);
+
+            // Closing the drawing after a further deletion sends that one too.
+            DeleteFirstDimension();
+            _app.CloseDoc(((IModelDoc2)drawing).GetTitle());
+            report = Report(2);
+            Assert.Equal("item_deleted_dimension", (string)report["changes"][0]["type"]);
+            Assert.Equal(1, (int)report["final_state"]["dimension_count"]);
         }
 
         [Fact]

@@ -32,7 +32,7 @@ namespace DrariLia.Core
             _trackedDrawing = drawingDoc;
             _originalPlan = plan;
             _trackingStartTime = DateTime.UtcNow;
-            _pendingChanges.Clear();
+            lock (_pendingChanges) _pendingChanges.Clear();
             _isTracking = true;
             
             _initialState = CaptureDrawingState();
@@ -59,7 +59,7 @@ namespace DrariLia.Core
         {
             if (_pendingChanges.Count > 0 || HasChangedFromInitial())
             {
-                System.Threading.Tasks.Task.Run(async () => await SubmitCorrections());
+                _ = SubmitCorrections();
             }
             _isTracking = false;
             _eventsAttached = false;
@@ -70,7 +70,7 @@ namespace DrariLia.Core
         {
             if (!_isTracking) return 0;
             
-            _pendingChanges.Add(new DrariLia.Models.DrawingChange
+            lock (_pendingChanges) _pendingChanges.Add(new DrariLia.Models.DrawingChange
             {
                 Type = "item_added_" + GetEntityTypeName(entityType),
                 Timestamp = DateTime.UtcNow,
@@ -89,7 +89,7 @@ namespace DrariLia.Core
         {
             if (!_isTracking) return 0;
             
-            _pendingChanges.Add(new DrariLia.Models.DrawingChange
+            lock (_pendingChanges) _pendingChanges.Add(new DrariLia.Models.DrawingChange
             {
                 Type = "item_deleted_" + GetEntityTypeName(entityType),
                 Timestamp = DateTime.UtcNow,
@@ -126,10 +126,17 @@ namespace DrariLia.Core
                 DrawingState finalState = CaptureDrawingState();
                 var computed = ComputeChanges(_initialState, finalState);
 
-                if (computed.Count == 0 && _pendingChanges.Count == 0)
+                int pendingCount;
+                List<DrawingChange> changes;
+                lock (_pendingChanges)
+                {
+                    pendingCount = _pendingChanges.Count;
+                    changes = new List<DrawingChange>(_pendingChanges);
+                }
+
+                if (computed.Count == 0 && pendingCount == 0)
                     return;
 
-                var changes = new List<DrawingChange>(_pendingChanges);
                 changes.AddRange(computed);
 
                 var config = PluginConfig.Load();
@@ -147,7 +154,8 @@ namespace DrariLia.Core
 
                 await _cloudService.SubmitCorrections(report);
 
-                _pendingChanges.Clear();
+                lock (_pendingChanges)
+                    _pendingChanges.RemoveRange(0, Math.Min(pendingCount, _pendingChanges.Count));
             }
             catch (Exception ex)
             {
