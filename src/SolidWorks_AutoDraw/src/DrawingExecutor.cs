@@ -838,12 +838,12 @@ namespace DrariLia.Core
 
                 // The detail boundary is a circle sketched inside the parent view.
                 _drawModel.SketchManager.InsertSketch(true);
-                _drawModel.SketchManager.CreateCircle(circCx, circCy, 0, circCx + circRad, circCy, 0);
+                SketchSegment boundary = _drawModel.SketchManager.CreateCircle(circCx, circCy, 0, circCx + circRad, circCy, 0);
                 _drawModel.SketchManager.InsertSketch(true);
 
                 _drawModel.ClearSelection2(true);
-                _drawModel.Extension.SelectByID2("Arc1", "SKETCHSEGMENT",
-                    circCx, circCy, 0, false, 0, null, 0);
+                if (boundary != null)
+                    boundary.Select4(false, null);
 
                 IView detailView = (IView)_drawDoc.CreateDetailViewAt4(
                     posX, posY, 0,
