@@ -336,9 +336,7 @@ namespace DrariLia.Core
                 if (target == null) continue;
                 try
                 {
-                    var mi = target.GetType().GetMethod(method, args.Select(a => a.GetType()).ToArray());
-                    if (mi == null) continue;
-                    mi.Invoke(target, args);
+                    target.GetType().InvokeMember(method, System.Reflection.BindingFlags.InvokeMethod, null, target, args);
                     return true;
                 }
                 catch { }
