@@ -297,7 +297,11 @@ namespace DrariLia
                 // Raise the in-progress flag BEFORE the async work starts, so a Copilot "Draw" request
                 // arriving in the gap before the first await is refused busy instead of starting a
                 // second, overlapping strand of work on the same model.
-                Interlocked.Exchange(ref _drawingGenerationActive, 1);
+                if (Interlocked.CompareExchange(ref _drawingGenerationActive, 1, 0) != 0)
+                {
+                    Logger.Log("A drawing generation is already running.", LogLevel.Warning);
+                    return;
+                }
 
                 GenerateDrawingAsync(model);
             }

@@ -92,7 +92,11 @@ namespace DrariLia.Tests
             });
             Assert.True(chamfer.Ok, chamfer.Error);
 
+            // A second click while the first run is still going is turned away.
+            SynchronizationContext.SetSynchronizationContext(null);
+            _addin.OnGenerateDrawing();
             var drawing = Generate();
+            Assert.Single(_app.Documents.OfType<DrawingDocument>());
 
             Assert.Equal(new[] { "*Front", "*Top", "*Right", "*Isometric" }, drawing.AllViews.Select(v => v.Orientation));
             Assert.Equal(new[] { 10.0, 80.0, 120.0 }, DimensionsMm(drawing));
