@@ -195,6 +195,25 @@ namespace DrariLia.Core
                                 tableAnnotation = ReinsertHoleTable(view, annPlan, tableX, tableY,
                                                                     tagStyle, holeTableTemplate, useAxisSign: true);
                                 rows = tableAnnotation != null ? HoleTableRowCount(tableAnnotation) : 0;
+                                if (tableAnnotation == null)
+                                {
+                                    HoleTableOutcomes.Add(new HoleTableOutcome
+                                    {
+                                        AnnotationId = annPlan.Id,
+                                        ViewName = view.Name,
+                                        Created = false,
+                                        ExpectedRows = annPlan.ExpectedHoleCount,
+                                        RenderedRows = 0,
+                                        DatumIsPlanned = false,
+                                        TagStart = annPlan.TagStart,
+                                        Detail = "short hole table was removed; neither the widened retry nor the re-insert produced a table"
+                                    });
+                                    PluginLog.WriteLine(
+                                        "[DrawAI] Hole table FAILED on view '" + view.Name + "': the short " +
+                                        "table was removed and neither the widened retry nor the re-insert " +
+                                        "produced a table.");
+                                    return;
+                                }
                             }
                         }
                         else
