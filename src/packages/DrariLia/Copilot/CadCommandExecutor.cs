@@ -195,6 +195,9 @@ namespace DrariLia.Copilot
                 {
                     return created;
                 }
+                IFeature Rebuild(bool swReverse) => feature.Thickness.HasValue && feature.Thickness.Value > 0
+                    ? TryExtrudeThin(model, MapEndCondition(feature.EndCondition), Mm(feature.Depth ?? 0), swReverse, false, Deg2Rad(Math.Abs(feature.DraftAngle)), feature.DraftAngle > 0, feature.Merge, Mm(feature.Thickness.Value), Mm(Math.Abs(feature.StartOffset)))
+                    : TryExtrude(model, MapEndCondition(feature.EndCondition), Mm(feature.Depth ?? 0), swReverse, false, Deg2Rad(Math.Abs(feature.DraftAngle)), feature.DraftAngle > 0, feature.Merge, Mm(Math.Abs(feature.StartOffset)));
                 PluginLog.WriteLine("[Copilot] Base extrude '" + feature.Id + "' went " + (bodySide > 0 ? "forward" : "reverse") + " but IR asked for " + (irSign > 0 ? "forward" : "reverse") + " — flipping the direction convention and rebuilding.");
                 _normalConventionFlipped = !_normalConventionFlipped;
                 model.ClearSelection2(true);
@@ -208,10 +211,20 @@ namespace DrariLia.Copilot
                     model.ClearSelection2(true);
                     if (((IEntity)sketchFeature).Select4(false, null))
                     {
-                        IFeature rebuilt = TryExtrude(model, MapEndCondition(feature.EndCondition), Mm(feature.Depth ?? 0), SwReverseFlag(frame, irSign), false, Deg2Rad(Math.Abs(feature.DraftAngle)), feature.DraftAngle > 0, feature.Merge, Mm(Math.Abs(feature.StartOffset)));
+                        IFeature rebuilt = Rebuild(SwReverseFlag(frame, irSign));
                         if (rebuilt != null)
                         {
                             return rebuilt;
+                        }
+                    }
+                    _normalConventionFlipped = !_normalConventionFlipped;
+                    model.ClearSelection2(true);
+                    if (((IEntity)sketchFeature).Select4(false, null))
+                    {
+                        IFeature restored = Rebuild(SwReverseFlag(frame, irSign));
+                        if (restored != null)
+                        {
+                            return restored;
                         }
                     }
                 }
