@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Globalization;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
@@ -212,7 +213,7 @@ public partial class DrawingExecutor
         if (string.IsNullOrEmpty(target))
             return null;
         var match = Regex.Match(target, "dia[_\\s]*(\\d+\\.?\\d*)");
-        if (match.Success && double.TryParse(match.Groups[1].Value, out double diameter))
+        if (match.Success && double.TryParse(match.Groups[1].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out double diameter))
             return diameter;
         return null;
     }
@@ -222,7 +223,7 @@ public partial class DrawingExecutor
         if (string.IsNullOrEmpty(entityId))
             return null;
         var match = Regex.Match(entityId, "dia(\\d+\\.?\\d*)");
-        if (match.Success && double.TryParse(match.Groups[1].Value, out double diameter))
+        if (match.Success && double.TryParse(match.Groups[1].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out double diameter))
             return diameter;
         return null;
     }
@@ -390,6 +391,7 @@ public partial class DrawingExecutor
         bool hasPlanDims = plan.Dimensions != null && plan.Dimensions.Count > 0;
 
         DimensionOutcomes.Clear();
+        if (hasPlanDims)
         foreach (var dimPlan in plan.Dimensions)
         {
             IView plannedView = null;
@@ -637,6 +639,7 @@ public partial class DrawingExecutor
 
                 // Place sheet-specific dimensions
                 int dimsPlaced = 0, dimsFailed = 0;
+                if (sheetPlan.Dimensions != null)
                 foreach (var dimPlan in sheetPlan.Dimensions)
                 {
                     try { PlaceDimension(dimPlan); dimsPlaced++; }
@@ -670,7 +673,7 @@ public partial class DrawingExecutor
                 // Per-sheet placement tally.
                 PluginLog.WriteLine($"[DrawAI] Sheet '{sheetName}' complete: " +
                     $"views={viewsCreated}/{sheetPlan.Views.Count} created, " +
-                    $"dims {dimsPlaced} placed / {dimsFailed} failed (planned {sheetPlan.Dimensions.Count}), " +
+                    $"dims {dimsPlaced} placed / {dimsFailed} failed (planned {(sheetPlan.Dimensions?.Count ?? 0)}), " +
                     $"annotations {annsPlaced} placed / {annsFailed} failed " +
                     $"(planned {sheetPlan.Annotations.Count})");
 
@@ -770,9 +773,7 @@ public partial class DrawingExecutor
                               || completenessDown;
             if (needsRereview)
             {
-                PluginLog.WriteLine($"[DrawAI] Triggering re-review (stale={stalePasses}, contradiction={contradiction}, completenessDn={completenessDown}).");
-                passesRun++;
-                continue;
+                PluginLog.WriteLine($"[DrawAI] Correcting before re-review (stale={stalePasses}, contradiction={contradiction}, completenessDn={completenessDown}).");
             }
 
             // When improvement has stalled for two consecutive passes, try one deeper
