@@ -597,7 +597,7 @@ namespace DrariLia.Core
                             (int)swInConfigurationOpts_e.swThisConfiguration, null);
                         if (sysVal != null)
                         {
-                            double valInMeters = (double)sysVal;
+                            double valInMeters = ((double[])sysVal)[0];
                             // System values are meters for linear dimensions and radians
                             // for angular ones. Normalize to mm or degrees.
                             if (dispDim.Type2 == (int)swDimensionType_e.swAngularDimension)

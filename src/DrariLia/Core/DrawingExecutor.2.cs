@@ -207,8 +207,8 @@ namespace DrariLia.Core
                                 object rawSystemValue = sw.GetSystemValue3(
                                     (int)swInConfigurationOpts_e.swThisConfiguration,
                                     null);
-                                if (rawSystemValue is double v)
-                                    measurement = Math.Abs(v) * 1000.0;
+                                if (rawSystemValue is double[] v)
+                                    measurement = Math.Abs(v[0]) * 1000.0;
                             }
                             catch { }
                             displaySignature.Add(Math.Round(measurement, 6).ToString("R"));
@@ -365,8 +365,8 @@ namespace DrariLia.Core
                             IDimension sw = dispDim.GetDimension2(0);
                             if (sw == null) continue;
                             object rawVal = sw.GetSystemValue3((int)swInConfigurationOpts_e.swThisConfiguration, null);
-                            if (!(rawVal is double)) continue;
-                            double val = (double)rawVal;
+                            if (!(rawVal is double[] vals)) continue;
+                            double val = vals[0];
 
                             var (category, rawOrientation) = ClassifyDimension(dispDim);
 

@@ -1571,9 +1571,9 @@ namespace DrariLia.Core
             try
             {
                 var sysVal = dim.GetSystemValue3((int)swInConfigurationOpts_e.swThisConfiguration, null);
-                if (sysVal is double sysMeters)
+                if (sysVal is double[] sysMeters)
                 {
-                    return Math.Abs(sysMeters) * 1000.0;
+                    return Math.Abs(sysMeters[0]) * 1000.0;
                 }
             }
             catch { }

@@ -439,8 +439,8 @@ namespace DrariLia.Core
                         IDimension dim = dispDim.GetDimension2(0);
                         if (dim == null) continue;
 
-                        double actualMm = (double)dim.GetSystemValue3(
-                            (int)swInConfigurationOpts_e.swThisConfiguration, null) * 1000.0;
+                        double actualMm = ((double[])dim.GetSystemValue3(
+                            (int)swInConfigurationOpts_e.swThisConfiguration, null))[0] * 1000.0;
                         string text = dispDim.GetText(0);
 
                         double shownValue;
@@ -634,7 +634,7 @@ namespace DrariLia.Core
                     {
                         IDimension dim = dispDim.GetDimension2(0);
                         double valueMm = dim != null
-                            ? (double)dim.GetSystemValue3((int)swInConfigurationOpts_e.swThisConfiguration, null) * 1000.0
+                            ? ((double[])dim.GetSystemValue3((int)swInConfigurationOpts_e.swThisConfiguration, null))[0] * 1000.0
                             : 0;
                         if (valueMm < minAllowed)
                         {
@@ -666,7 +666,7 @@ namespace DrariLia.Core
                     {
                         IDimension dim = dispDim.GetDimension2(0);
                         double valueMm = dim != null
-                            ? (double)dim.GetSystemValue3((int)swInConfigurationOpts_e.swThisConfiguration, null) * 1000.0
+                            ? ((double[])dim.GetSystemValue3((int)swInConfigurationOpts_e.swThisConfiguration, null))[0] * 1000.0
                             : 0;
                         if (valueMm < minAllowed)
                         {

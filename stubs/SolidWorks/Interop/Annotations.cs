@@ -594,7 +594,7 @@ namespace SolidWorks.StandIn
         public string FullName => Data == null ? "" : Data.Name + "@" + (Data.View ?? "");
         public double SystemValue => Data?.Value ?? 0;
         public double Value => Angular ? SystemValue * 180 / Math.PI : SystemValue * 1000;
-        public object GetSystemValue3(int option, object configurations) => SystemValue;
+        public object GetSystemValue3(int option, object configurations) => new[] { SystemValue };
         public int SetSystemValue3(double value, int option, object configurations) => 1;
         public DimensionTolerance Tolerance => Data == null ? null : new ToleranceImpl(_display);
 

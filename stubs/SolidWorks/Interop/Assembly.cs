@@ -572,7 +572,7 @@ namespace SolidWorks.StandIn
 
         public int DrivenState => 0;
         public string FullName => "D1@" + _mate.Name;
-        public object GetSystemValue3(int options, object configurations) => _mate.Value;
+        public object GetSystemValue3(int options, object configurations) => new[] { _mate.Value };
         int IDimension.GetType() => _mate.Type == (int)swMateType_e.swMateANGLE
             ? (int)swDimensionParamType_e.swDimensionParamTypeDoubleAngular : (int)swDimensionParamType_e.swDimensionParamTypeDoubleLinear;
         public string Name { get => "D1"; set { } }

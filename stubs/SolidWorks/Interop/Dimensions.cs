@@ -124,7 +124,7 @@ namespace SolidWorks.StandIn
 
         public double SystemValue => Measure();
         public double Value => IsAngle ? Measure() * 180 / Math.PI : Measure() * 1000;
-        public object GetSystemValue3(int options, object configurations) => Measure();
+        public object GetSystemValue3(int options, object configurations) => new[] { Measure() };
 
         private double Measure()
         {
