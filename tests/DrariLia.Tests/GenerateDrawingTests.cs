@@ -92,7 +92,11 @@ namespace DrariLia.Tests
             });
             Assert.True(chamfer.Ok, chamfer.Error);
 
+            // A second click while the first run is still going is turned away.
+            SynchronizationContext.SetSynchronizationContext(null);
+            _addin.OnGenerateDrawing();
             var drawing = Generate();
+            Assert.Single(_app.Documents.OfType<DrawingDocument>());
 
             Assert.Equal(new[] { "*Front", "*Top", "*Right", "*Isometric" }, drawing.AllViews.Select(v => v.Orientation));
             Assert.Equal(new[] { 10.0, 80.0, 120.0 }, DimensionsMm(drawing));
@@ -112,19 +116,34 @@ namespace DrariLia.Tests
         public void DeletingADimensionAndSavingSendsTheCorrectionReport()
         {
             var drawing = Generate();
-            var annotations = ((IFeature)drawing.FirstFeature()).GetFirstSubFeature() as IFeature;
-            Assert.True(annotations.Select2(false, 0));
-            ((IModelDoc2)drawing).EditDelete();
+            void DeleteFirstDimension()
+            {
+                var annotations = ((IFeature)drawing.FirstFeature()).GetFirstSubFeature() as IFeature;
+                Assert.True(annotations.Select2(false, 0));
+                ((IModelDoc2)drawing).EditDelete();
+            }
+            string folder = Path.Combine(_data, "corrections");
+            JObject Report(int count)
+            {
+                var clock = Stopwatch.StartNew();
+                while (!(Directory.Exists(folder) && Directory.GetFiles(folder).Length >= count) && clock.ElapsedMilliseconds < 10000)
+                    Thread.Sleep(20);
+                return JObject.Parse(File.ReadAllText(Directory.GetFiles(folder).OrderBy(f => f).ElementAt(count - 1)));
+            }
+            DeleteFirstDimension();
             int errors = 0, warnings = 0;
             Assert.True(((IModelDoc2)drawing).SaveAs4(Path.Combine(_data, "plate.slddrw"), 0, 1, ref errors, ref warnings));
 
-            string folder = Path.Combine(_data, "corrections");
-            var clock = Stopwatch.StartNew();
-            while (!(Directory.Exists(folder) && Directory.GetFiles(folder).Length > 0) && clock.ElapsedMilliseconds < 10000)
-                Thread.Sleep(20);
-            var report = JObject.Parse(File.ReadAllText(Directory.GetFiles(folder).Single()));
+            var report = Report(1);
             Assert.Equal("item_deleted_dimension", (string)report["changes"][0]["type"]);
             Assert.Equal(2, (int)report["final_state"]["dimension_count"]);
+
+            // Closing the drawing after a further deletion sends that one too.
+            DeleteFirstDimension();
+            _app.CloseDoc(((IModelDoc2)drawing).GetTitle());
+            report = Report(2);
+            Assert.Equal("item_deleted_dimension", (string)report["changes"][0]["type"]);
+            Assert.Equal(1, (int)report["final_state"]["dimension_count"]);
         }
 
         [Fact]
@@ -195,7 +214,7 @@ namespace DrariLia.Tests
             // In the front view: the thickness between two edges parallel on the sheet, and the
             // 20 mm hole, seen there edge-on, called out beside the view level with the hole.
             var plan = Plan(View("front", "front", 120, 120));
-            plan.Dimensions.Add(new DimensionPlan { Id = "t", Type = "linear", ViewId = "front", Target = "step", Value = 10 });
+            plan.Dimensions.Add(new DimensionPlan { Id = "t", Type = "linear", ViewId = "front", Target = "step", Value = 10, ToleranceType = "bilateral", ToleranceUpper = 0.1, ToleranceLower = -0.05 });
             plan.Dimensions.Add(new DimensionPlan { Id = "d", Type = "diameter", ViewId = "front", Target = "hole", Value = 20 });
 
             Execute(plan);
@@ -204,6 +223,8 @@ namespace DrariLia.Tests
             Assert.Equal(new[] { 10.0, 20.0 }, DimensionsMm(drawing));
             var dia = drawing.AllAnnotations.Single(a => a.Kind == "dimension" && a.Value > 0.015);
             Assert.True(dia.X > 0.06 && Math.Abs(dia.Y) < 0.006);   // the view spans x ±0.06, y ±0.005 about its centre
+            var thickness = drawing.AllAnnotations.Single(a => a.Kind == "dimension" && a.Value < 0.015);
+            Assert.Equal(new[] { -0.00005, 0.0001 }, new[] { thickness.TolMin, thickness.TolMax });
         }
 
         [Fact]

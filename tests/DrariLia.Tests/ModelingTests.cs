@@ -153,6 +153,21 @@ namespace DrariLia.Tests
             Assert.Equal("isometric", (string)shot["view"]);
             var reset = Ok("reset_design_part", new { document = doc });
             Assert.True((bool)reset["clean"]);
+
+            // Once the session's part is closed, a step is refused rather than applied to the part left active.
+            OpenSample();
+            _app.CloseDoc(doc);
+            var refused = Call("apply_design_step", new
+            {
+                document = doc, step_id = "s3",
+                graph = new
+                {
+                    sketches = new[] { new { id = "c", plane = "front", entities = new[] { Rect(0, 0, 20, 20) } } },
+                    features = new[] { new { id = "cube", type = "extrude", sketch = "c", depth_mm = 20 } },
+                },
+            });
+            Assert.Equal("no_active_document", (string)refused["error_code"]);
+            Assert.Equal(120 * 80 * 10 - Math.PI * 10 * (4 * 25 + 100), (double)Verb("plate.sldprt", "inspect.mass", new { })["volume_mm3"], 0);
         }
 
         [Fact]
@@ -179,6 +194,15 @@ namespace DrariLia.Tests
             Assert.Equal(0, (int)results[6]["result"]["closed_contours"]);
             Assert.Equal("execution_failed", (string)results[7]["error_code"]);
             Assert.Contains("closed contour", (string)results[7]["error"]);
+
+            // Line ends written a hair apart are joined, and the contour closes.
+            object Line(double x1, double y1, double x2, double y2) => new { type = "line", x1, y1, x2, y2 };
+            var hair = Ok("cad_verb", new { calls = new object[]
+            {
+                new { name = "sketch.draw", @params = new { id = "hair", plane = "front", entities = new[] { Line(0, 0, 10, 0), Line(10, 0, 10, 10), Line(10, 10, 0, 10), Line(0, 10, 0, 0.005) } } },
+                new { name = "part.extrude", @params = new { sketch = "hair", depth_mm = 5 } },
+            } });
+            Assert.Equal(1, (int)hair["results"][0]["result"]["closed_contours"]);
         }
 
         [Fact]
@@ -268,6 +292,11 @@ namespace DrariLia.Tests
             Assert.Equal(Math.Round(30 * 30 - Math.PI * 100, 1), (double)floor["area_mm2"]);
             Assert.Equal(new[] { 10.0, 10, 6, 6, 7 }, Ok("get_geometry", new { })["cylindrical_faces"].Select(c => (double)c["length"]));
             Assert.Equal(new[] { Math.Round(80 * 80 - Math.PI * (2 * 25 + 100), 1), 720, 720 }, Bottom());
+
+            // A length is set and read in millimetres.
+            var set = Verb("plate.sldprt", "part.set_dimension", new { name = "D1@Boss-Extrude1", value_mm = 12 });
+            Assert.Equal(new[] { "10", "mm" }, new[] { (string)set["before"], (string)set["unit"] });
+            Assert.Equal(12.0, (double)Verb("plate.sldprt", "part.get_dimension", new { name = "D1@Boss-Extrude1" })["value"]);
         }
 
         [Fact]

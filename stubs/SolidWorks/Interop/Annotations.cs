@@ -594,23 +594,11 @@ namespace SolidWorks.StandIn
         public string FullName => Data == null ? "" : Data.Name + "@" + (Data.View ?? "");
         public double SystemValue => Data?.Value ?? 0;
         public double Value => Angular ? SystemValue * 180 / Math.PI : SystemValue * 1000;
-        public object GetSystemValue3(int option, object configurations) => SystemValue;
+        public object GetSystemValue3(int option, object configurations) => new[] { SystemValue };
         public int SetSystemValue3(double value, int option, object configurations) => 1;
         public DimensionTolerance Tolerance => Data == null ? null : new ToleranceImpl(_display);
 
-        // 0 linear, 1 angular, 2 diameter, 3 radius, 4 ordinate.
-        int IDimension.GetType()
-        {
-            switch (Data?.DimKind)
-            {
-                case "angular": return 1;
-                case "diameter": return 2;
-                case "radius": return 3;
-                case "ordinate_h":
-                case "ordinate_v": return 4;
-                default: return 0;
-            }
-        }
+        int IDimension.GetType() => Angular ? (int)swDimensionParamType_e.swDimensionParamTypeDoubleAngular : (int)swDimensionParamType_e.swDimensionParamTypeDoubleLinear;
     }
 
     public partial class ToleranceImpl : DimensionTolerance
@@ -630,7 +618,7 @@ namespace SolidWorks.StandIn
             }
         }
 
-        public bool SetValues(double max, double min)
+        public bool SetValues(double min, double max)
         {
             if (Data == null) return false;
             ((AnnotationImpl)_display.GetAnnotation()).Document.Change();

@@ -120,11 +120,11 @@ namespace SolidWorks.StandIn
         public string FullName => Name + "@" + _owner.Name;
         public int DrivenState => 0;
         public DimensionTolerance Tolerance => null;
-        int IDimension.GetType() => IsAngle ? 1 : 2;
+        int IDimension.GetType() => IsAngle ? (int)swDimensionParamType_e.swDimensionParamTypeDoubleAngular : (int)swDimensionParamType_e.swDimensionParamTypeDoubleLinear;
 
         public double SystemValue => Measure();
         public double Value => IsAngle ? Measure() * 180 / Math.PI : Measure() * 1000;
-        public object GetSystemValue3(int options, object configurations) => Measure();
+        public object GetSystemValue3(int options, object configurations) => new[] { Measure() };
 
         private double Measure()
         {

@@ -100,6 +100,13 @@ namespace SolidWorks.Interop.swconst
         swConstraintType_CORADIAL = 28,
     }
 
+    public enum swCosmeticEndConditions_e
+    {
+        swCosmeticEndConditionBlind = 0,
+        swCosmeticEndConditionThrough = 1,
+        swCosmeticEndConditionUpToNext = 2,
+    }
+
     public enum swCreateOrdDimError_e
     {
     }
@@ -136,6 +143,14 @@ namespace SolidWorks.Interop.swconst
         swDimensionDriven = 1,
     }
 
+    public enum swDimensionParamType_e
+    {
+        swDimensionParamTypeUnknown = 0,
+        swDimensionParamTypeDoubleLinear = 1,
+        swDimensionParamTypeDoubleAngular = 2,
+        swDimensionParamTypeInteger = 3,
+    }
+
     public enum swDimensionTextParts_e
     {
         swDimensionTextAll = 1,
@@ -156,6 +171,7 @@ namespace SolidWorks.Interop.swconst
         swAngularDimension = 5,
         swRadialDimension = 6,
         swDiameterDimension = 7,
+        swArcLengthDimension = 8,
     }
 
     public enum swDisplayMode_e
