@@ -14,7 +14,7 @@ namespace DrariLia.Core
 {
     public partial class DrawingExecutor
     {
-        // ───────── Item 4.2: balloon BOM callout ─────────
+        // ───────── balloon BOM callout ─────────
         // Place a BOM balloon referring to a named cut-list/sheet-metal item
         // (EntityNames[0]), labelled with the plan value (Value). The balloon
         // targets the item's visible edge on the chosen view.
@@ -205,7 +205,7 @@ namespace DrariLia.Core
             return false;
         }
 
-        // Item 2.3 — shape the cut-list table to the columns the plan asked for.
+        // Shape the cut-list table to the columns the plan asked for.
         // The executor deletes every column whose header text is not in the
         // plan's Columns, moves the survivors into plan order, and sets the
         // plan's column titles.
@@ -270,7 +270,7 @@ namespace DrariLia.Core
             catch { }
         }
 
-        // Item 2.2 — centre marks. Sequence:
+        // Centre marks. Sequence:
         //   1. Activate target view.
         //   2. If the plan names edges, select them and InsertCenterMark2.
         //   3. Otherwise try AutoInsertCenterMarks2 for holes only.
@@ -330,7 +330,7 @@ namespace DrariLia.Core
             try
             {
                 _drawDoc.ActivateView(view.Name);
-                // Absolute POSITIONS converted + view-relative fallbacks (Bug 2).
+                // Absolute POSITIONS converted + view-relative fallbacks.
                 double[] vpos = (double[])view.Position;
                 double posX = annPlan.PositionX > 0 ? annPlan.PositionX / 1000.0 : vpos[0] + SHEET_MARGIN_M;
                 double posY = annPlan.PositionY > 0 ? annPlan.PositionY / 1000.0 : vpos[1] + SHEET_MARGIN_M;
@@ -341,7 +341,7 @@ namespace DrariLia.Core
                 if (string.IsNullOrEmpty(raOnly)) raOnly = value;
 
                 // Leader the symbol to the machined surface so it reads as a surface
-                // finish, not a floating title. (Item 6.2.)
+                // finish, not a floating title.
                 bool hasLeader = false;
                 if (annPlan.EntityNames != null && annPlan.EntityNames.Count > 0)
                 {
@@ -364,7 +364,7 @@ namespace DrariLia.Core
                     if (annotation != null)
                     {
                         annotation.SetPosition2(posX, posY, 0);
-                        SetAnnotationTextHeight(annotation, IN_PLANE_ANCHOR_TOL_M);   // Bug 1 — text height
+                        SetAnnotationTextHeight(annotation, IN_PLANE_ANCHOR_TOL_M);   // text height
                     }
                 }
             }
@@ -401,7 +401,7 @@ namespace DrariLia.Core
             try
             {
                 _drawDoc.ActivateView(view.Name);
-                // Convert to absolute positions (Bug 2).
+                // Convert to absolute positions.
                 double[] vpos = (double[])view.Position;
                 double posX = annPlan.PositionX > 0 ? annPlan.PositionX / 1000.0 : vpos[0] + 0.020;
                 double posY = annPlan.PositionY > 0 ? annPlan.PositionY / 1000.0 : vpos[1] - 0.020;
@@ -413,7 +413,7 @@ namespace DrariLia.Core
                 string datums = toleranceParts.Length > 2 ? toleranceParts[2].Trim() : "";
                 string datum2 = toleranceParts.Length > 3 ? toleranceParts[3].Trim() : "";
 
-                // Symbol name -> ANSI Y14.5 geometric characteristic glyph (Bug 4).
+                // Symbol name -> ANSI Y14.5 geometric characteristic glyph.
                 string geoSymbol;
                 switch (symbolCode.ToLower())
                 {
@@ -438,7 +438,7 @@ namespace DrariLia.Core
                 if (!string.IsNullOrEmpty(datums)) tolValue += datums + "|";
                 if (!string.IsNullOrEmpty(datum2)) tolValue += datum2 + "|";
 
-                // Native feature-control frame (Bug 4.1) — IModelDoc2.IInsertGtol.
+                // Native feature-control frame — IModelDoc2.IInsertGtol.
                 // Wrapped so any interop failure degrades to the note path.
                 try
                 {
@@ -468,7 +468,7 @@ namespace DrariLia.Core
                     if (annotation != null)
                     {
                         annotation.SetPosition2(posX, posY, 0);
-                        SetAnnotationTextHeight(annotation, 0.003);   // Bug 1 — text height
+                        SetAnnotationTextHeight(annotation, 0.003);   // text height
                     }
                     PluginLog.WriteLine($"[DrawAI] GD&T placed as note: {tolValue}");
                 }
@@ -511,7 +511,7 @@ namespace DrariLia.Core
             }
             catch { }
         }
-        // ── Item 4.3: hole table needs datum + axes + circles ──
+        // ── hole table needs datum + axes + circles ──
         // Select the datum + standing axes + hole faces for InsertHoleTable2.
         // Returns false (with a diagnostic log) when a piece cannot be found —
         // the caller must not insert a datum-less table.
