@@ -364,7 +364,7 @@ namespace DrariLia.Core
                     if (annotation != null)
                     {
                         annotation.SetPosition2(posX, posY, 0);
-                        SetAnnotationTextHeight(annotation, IN_PLANE_ANCHOR_TOL_M);   // text height
+                        SetAnnotationTextHeight(annotation, ANNOTATION_TEXT_HEIGHT_M);
                     }
                 }
             }

@@ -15,7 +15,7 @@ namespace DrariLia.Core
         private const double SHEET_MARGIN_M = 0.010;
         private const double VIEW_POSITION_TOL_M = 0.001;
         private const double TABLE_STACK_GAP_M = 0.005;
-        private const double IN_PLANE_ANCHOR_TOL_M = 0.0035;
+        private const double ANNOTATION_TEXT_HEIGHT_M = 0.0035;
         private const double SHAFT_DIA_TEXT_CLEARANCE_M = 0.004;
         private const double DATUM_OFFSET_VALUE_TOL_MM = 0.05;
         private const double DATUM_OFFSET_NOTE_DROP_M = 0.008;

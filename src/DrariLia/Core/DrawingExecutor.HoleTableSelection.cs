@@ -537,7 +537,7 @@ namespace DrariLia.Core
                         ? Math.Min(_sheetHeightM - 0.008, tableY + TABLE_STACK_GAP_M)
                         : tableY + TABLE_STACK_GAP_M;
                     ann.SetPosition2(wx, wy, 0);
-                    SetAnnotationTextHeight(ann, IN_PLANE_ANCHOR_TOL_M);
+                    SetAnnotationTextHeight(ann, ANNOTATION_TEXT_HEIGHT_M);
                 }
                 PluginLog.WriteLine(
                     $"[DrawAI] Stamped hole-table datum WARNING beside the table on '{viewName}'.");
