@@ -255,7 +255,7 @@ namespace DrariLia
                 var cmdTab = _cmdMgr.GetCommandTab(docType, ADDIN_TITLE);
                 if (cmdTab != null)
                 {
-                    _cmdMgr.RemoveCommandTab((CommandTab)cmdTab);
+                    _cmdMgr.RemoveCommandTab(cmdTab);
                     cmdTab = null;
                 }
                 cmdTab = _cmdMgr.AddCommandTab(docType, ADDIN_TITLE);

@@ -116,7 +116,7 @@ namespace DrariLia.Copilot
             int state = 0; // 0 = queued, 1 = running, 2 = abandoned
             using (var done = new ManualResetEventSlim(false))
             {
-                _marshaller.BeginInvoke((Delegate)new MethodInvoker(() =>
+                _marshaller.BeginInvoke(new MethodInvoker(() =>
                 {
                     if (Interlocked.CompareExchange(ref state, 1, 0) != 0)
                         return;

@@ -171,7 +171,7 @@ namespace DrariLia.Copilot
             PluginLog.WriteLine("[Copilot] run_macro (" + (dryRun ? "DRY RUN" : "EXECUTE") + "): " + description);
 
             return dryRun
-                ? (object)_macroSandbox.DryRun(code, description)
+                ? _macroSandbox.DryRun(code, description)
                 : _macroSandbox.CompileAndRun(code, description);
         }
 

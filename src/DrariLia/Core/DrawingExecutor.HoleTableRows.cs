@@ -73,7 +73,7 @@ namespace DrariLia.Core
                     // Sheet metres back to model millimetres through the view scale.
                     double dx = (sheet[0] - datumSheet[0]) * 1000.0 / scale;
                     double dy = (sheet[1] - datumSheet[1]) * 1000.0 / scale;
-                    circles.Add(Tuple.Create((IEntity)(edgeObj as IEntity), dx, dy, cp[6] * 2000.0));
+                    circles.Add(Tuple.Create(edgeObj as IEntity, dx, dy, cp[6] * 2000.0));
                 }
 
                 int added = 0;
@@ -489,11 +489,11 @@ namespace DrariLia.Core
                 if (!string.IsNullOrWhiteSpace(requestedText))
                 {
                     string noteText = ToSolidWorksNoteText(requestedText.Trim());
-                    try { ((IDisplayDimension)note).SetText(0, noteText); }
+                    try { note.SetText(0, noteText); }
                     catch (Exception ex) { PluginLog.WriteLine("[DrawAI] Native hole callout " + plan.Id + ": SetText failed (" + ex.Message + "); keeping SolidWorks' own callout text."); }
                 }
                 string readBackText = "";
-                try { readBackText = ((IDisplayDimension)note).GetText(0) ?? ""; } catch { }
+                try { readBackText = note.GetText(0) ?? ""; } catch { }
                 PluginLog.WriteLine("[DrawAI] HoleCallout " + plan.Id + ": NATIVE callout placed" + (readBackText.Length > 0 ? " (text='" + readBackText + "')" : "") + ".");
                 return true;
             }

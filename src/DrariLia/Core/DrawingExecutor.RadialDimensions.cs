@@ -599,7 +599,7 @@ private void PlaceHoleToHoleDimension(DimensionPlan dimPlan, IView view)
                     {
                         ((object)dim).GetType().InvokeMember(prop,
                             System.Reflection.BindingFlags.SetProperty,
-                            null, (object)dim, new object[] { asDiameter });
+                            null, dim, new object[] { asDiameter });
                         return true;
                     }
                     catch (Exception propEx) when (IsUnknownComName(propEx))

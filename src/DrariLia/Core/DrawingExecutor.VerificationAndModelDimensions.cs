@@ -128,10 +128,7 @@ namespace DrariLia.Core
         {
             try
             {
-                string name = view?.Name;
-                if (name == null)
-                    name = "(null)";
-                return name;
+                return view?.Name ?? "(null)";
             }
             catch
             {

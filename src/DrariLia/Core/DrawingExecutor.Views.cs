@@ -743,7 +743,7 @@ namespace DrariLia.Core
                 SketchSegment cutLine = _drawModel.SketchManager.CreateLine(
                     sStartX, sStartY, 0, sEndX, sEndY, 0);
                 _drawModel.SketchManager.InsertSketch(true);
-                cutLineSegment = cutLine as ISketchSegment;
+                cutLineSegment = cutLine;
                 if (cutLine == null)
                 {
                     PluginLog.WriteLine("[DrawAI] Section view '" + viewPlan.Id + "': CreateLine returned nothing.");
