@@ -382,7 +382,7 @@ namespace DrariLia
                 }
                 else
                 {
-                    if (cachedScore.HasValue && cachedScore.Value < 0.85)
+                    if (cachedScore.HasValue && cachedScore.Value < PlanCache.MIN_REUSE_SCORE)
                         Logger.Log($"Cached plan had low score ({cachedScore.Value:F2}), regenerating...", LogLevel.Info);
 
                     Logger.SetProgress(2, 7, "AI planning");

@@ -62,7 +62,7 @@ namespace DrariLia.Copilot
             _versionInfo = versionInfo;
             _generateDrawingCallback = generateDrawingCallback;
             _isDrawingGenerationActive = isDrawingGenerationActive;
-            _dispatcher = new ComDispatcher(marshaller, timeoutMs: 600_000);
+            _dispatcher = new ComDispatcher(marshaller, timeoutMs: ComDispatcher.DefaultTimeoutMs);
             _router = new CopilotCommandRouter(_dispatcher);
             _featureExtractor = new DrariLia.Core.FeatureExtractor(swApp);
         }
@@ -1986,7 +1986,7 @@ namespace DrariLia.Copilot
                         : ((SolidWorks.Interop.sldworks.IModelDoc2)_swApp.ActiveDoc).GetTitle());
                     if (!string.Equals(active, wanted, StringComparison.OrdinalIgnoreCase))
                     {
-                        if (_swApp.ActivateDoc3(wanted, false, 1, ref _activateErrors) == null)
+                        if (_swApp.ActivateDoc3(wanted, false, (int)swRebuildOnActivation_e.swDontRebuildActiveDoc, ref _activateErrors) == null)
                         {
                             throw new InvalidOperationException("ActivateDoc3 returned no document.");
                         }
@@ -2411,7 +2411,7 @@ namespace DrariLia.Copilot
                                 : ((SolidWorks.Interop.sldworks.IModelDoc2)_swApp.ActiveDoc).GetTitle()), wanted,
                                 StringComparison.OrdinalIgnoreCase))
                         {
-                            _swApp.ActivateDoc3(wanted, false, 1, ref _activateErrors);
+                            _swApp.ActivateDoc3(wanted, false, (int)swRebuildOnActivation_e.swDontRebuildActiveDoc, ref _activateErrors);
                         }
                         return session;
                     }

@@ -642,7 +642,7 @@ namespace DrariLia.Core
                     try
                     {
                         // leader to the selected edge; a failure leaves the plain note
-                        annot.SetLeader3(1, 0, true, false, false, false);
+                        annot.SetLeader3((int)swLeaderStyle_e.swSTRAIGHT, 0, true, false, false, false);
                     }
                     catch { }
                     annot.SetPosition2(noteX, noteY, 0.0);

@@ -269,7 +269,7 @@ namespace DrariLia.Core
 
                 // Export as PNG.
                 int errors = 0, warnings = 0;
-                if (_drawModel.SaveAs4(filePath, 0, 1, ref errors, ref warnings) && File.Exists(filePath))
+                if (_drawModel.SaveAs4(filePath, 0, (int)swSaveAsOptions_e.swSaveAsOptions_Silent, ref errors, ref warnings) && File.Exists(filePath))
                 {
                     PluginLog.WriteLine("[DrawAI] Screenshot exported (300 DPI): " + filePath);
                     return filePath;
@@ -383,7 +383,7 @@ namespace DrariLia.Core
                     bool saved = false;
                     try
                     {
-                        saved = _drawModel.SaveAs4(filePath, 0, 1, ref errors, ref warnings);
+                        saved = _drawModel.SaveAs4(filePath, 0, (int)swSaveAsOptions_e.swSaveAsOptions_Silent, ref errors, ref warnings);
                     }
                     catch (Exception saveEx)
                     {

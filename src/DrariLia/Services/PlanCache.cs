@@ -16,7 +16,7 @@ namespace DrariLia.Services
     public static class PlanCache
     {
         // A cached plan whose drawing reviewed below this is planned again.
-        private const double MIN_REUSE_SCORE = 0.85;
+        internal const double MIN_REUSE_SCORE = 0.85;
 
         private static readonly object _lock = new object();
 
