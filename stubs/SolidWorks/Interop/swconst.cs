@@ -164,14 +164,14 @@ namespace SolidWorks.Interop.swconst
 
     public enum swDimensionType_e
     {
-        swHorOrdinateDimension = 1,
-        swOrdinateDimension = 2,
-        swVertOrdinateDimension = 3,
-        swLinearDimension = 4,
-        swAngularDimension = 5,
-        swRadialDimension = 6,
-        swDiameterDimension = 7,
-        swArcLengthDimension = 8,
+        swOrdinateDimension = 1,
+        swLinearDimension = 2,
+        swAngularDimension = 3,
+        swArcLengthDimension = 4,
+        swRadialDimension = 5,
+        swDiameterDimension = 6,
+        swHorOrdinateDimension = 7,
+        swVertOrdinateDimension = 8,
     }
 
     public enum swDisplayMode_e
