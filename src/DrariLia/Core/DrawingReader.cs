@@ -795,16 +795,6 @@ namespace DrariLia.Core
             }
         }
 
-        private enum DimensionKind
-        {
-            Linear = 0,
-            Angular = 1,
-            Diameter = 2,
-            Radial = 3,
-            Ordinate = 4,
-            ArcLength = 5
-        }
-
         private string GetDimensionTypeName(int dimType)
         {
             switch (dimType)
