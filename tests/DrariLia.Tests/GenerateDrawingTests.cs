@@ -131,12 +131,18 @@ namespace DrariLia.Tests
                 return JObject.Parse(File.ReadAllText(Directory.GetFiles(folder).OrderBy(f => f).ElementAt(count - 1)));
             }
             DeleteFirstDimension();
+            // A dimension dragged 10 mm is reported moved; the others are not, though one was deleted.
+            var moved = (IAnnotation)drawing.AllViews.Select(v => ((IView)drawing.View(v.Name)).GetFirstDisplayDimension5()).First(d => d != null).GetAnnotation();
+            var at = (double[])moved.GetPosition();
+            moved.SetPosition2(at[0] + 0.01, at[1], 0);
             int errors = 0, warnings = 0;
             Assert.True(((IModelDoc2)drawing).SaveAs4(Path.Combine(_data, "plate.slddrw"), 0, 1, ref errors, ref warnings));
 
             var report = Report(1);
             Assert.Equal("item_deleted_dimension", (string)report["changes"][0]["type"]);
             Assert.Equal(2, (int)report["final_state"]["dimension_count"]);
+            var move = report["changes"].Single(c => (string)c["type"] == "dimension_moved");
+            Assert.Equal(at[0] * 1000 + 10, (double)move["corrected"]["x"], 6);
 
             // Closing the drawing after a further deletion sends that one too.
             DeleteFirstDimension();

@@ -190,6 +190,11 @@ namespace DrariLia.Core
                             PositionY = pos != null && pos.Length > 1 ? pos[1] * 1000 : 0,
                             Scale = view.ScaleRatio != null ? ((double[])view.ScaleRatio)[0] : 1.0
                         });
+                        for (IDisplayDimension d = view.GetFirstDisplayDimension5(); d != null; d = d.GetNext5())
+                        {
+                            var dimPos = (double[])((IAnnotation)d.GetAnnotation()).GetPosition();
+                            state.Dimensions.Add(new DimensionState { FullName = d.GetDimension2(0)?.FullName, PositionX = dimPos[0] * 1000, PositionY = dimPos[1] * 1000 });
+                        }
                     }
                 }
 
@@ -275,10 +280,10 @@ namespace DrariLia.Core
                 });
             }
 
-            for (int i = 0; i < Math.Min(before.Dimensions.Count, after.Dimensions.Count); i++)
+            foreach (var d1 in before.Dimensions)
             {
-                var d1 = before.Dimensions[i];
-                var d2 = after.Dimensions[i];
+                var d2 = after.Dimensions.Find(d => d.FullName == d1.FullName);
+                if (d2 == null) continue;
 
                 double dx = d2.PositionX - d1.PositionX;
                 double dy = d2.PositionY - d1.PositionY;
