@@ -55,11 +55,14 @@ namespace DrariLia.Tests
 
                 var malformed = Post(server, "{\"command\": ");
                 var unknown = Post(server, "{\"command\":\"explode\",\"request_id\":\"3\"}");
+                var fromPage = new HttpRequestMessage(HttpMethod.Post, "http://127.0.0.1:" + server.Port + "/") { Content = new StringContent("{\"command\":\"status\"}") };
+                fromPage.Headers.Add("Origin", "http://example.com");
 
                 Assert.False((bool)malformed["ok"]);
                 Assert.Equal("bad_request", (string)malformed["error_code"]);
                 Assert.Equal("unknown_command", (string)unknown["error_code"]);
                 Assert.Equal("3", (string)unknown["request_id"]);
+                Assert.Equal(403, (int)Client.SendAsync(fromPage).Result.StatusCode);
             }
         }
     }

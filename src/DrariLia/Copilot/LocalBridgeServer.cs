@@ -14,6 +14,7 @@ namespace DrariLia.Copilot
     /// Each POST / carries a <see cref="BridgeRequest"/> JSON body and is answered with a
     /// <see cref="BridgeResponse"/> JSON body. "status" is answered from the router's status
     /// snapshot; every other command goes through <see cref="CopilotCommandRouter.Execute"/>.
+    /// A request that carries an Origin header comes from a web page and is refused with 403.
     /// Every request is handled on its own background thread, so status polls are answered
     /// while a long command runs.
     /// </summary>
@@ -81,6 +82,13 @@ namespace DrariLia.Copilot
                 if (context.Request.HttpMethod != "POST" || context.Request.Url.AbsolutePath != "/")
                 {
                     context.Response.StatusCode = 404;
+                    context.Response.Close();
+                    return;
+                }
+                // A web page's request carries an Origin header; the sidecar's plain POST has none.
+                if (context.Request.Headers["Origin"] != null)
+                {
+                    context.Response.StatusCode = 403;
                     context.Response.Close();
                     return;
                 }
